@@ -1,0 +1,7 @@
+namespace DefinitionLibrary.Hierarchy
+{
+    public interface INodeBase
+    {
+        int NodeId { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DefinitionLibrary.UI
+{
+    internal interface ICloseWindows
+    {
+        Action Close { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+namespace DefinitionLibrary.GitHub
+{
+    /// <summary>
+    /// Structure to support getting PR summary info
+    /// </summary>
+    class PRDataPageItem : PRUserDate
+    {
+        public string Slug;
+        public PullRequestCategory Category;
+    }
+
+    enum PullRequestCategory
+    {
+        NewDefinitionVersion, UpdateMaintainer
+    }
+}

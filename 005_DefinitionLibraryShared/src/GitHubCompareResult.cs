@@ -1,0 +1,9 @@
+namespace DefinitionLibrary.Shared
+{
+    public class GitHubCompareResult
+    {
+        public bool ValidConnection { get; set; } = true;
+        public bool Changed { get; set; }
+        public int VersionDiff { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DefinitionLibrary.Shared {
+  public interface IDownloadSingle
+  {
+    string RelativeFilePath { get; }
+  }
+}

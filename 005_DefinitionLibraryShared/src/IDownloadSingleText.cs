@@ -1,0 +1,6 @@
+namespace DefinitionLibrary.Shared {
+  public interface IDownloadSingleText : IDownloadSingle
+  {
+    string ContentType { get; }
+  }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace DefinitionLibrary.Shared {
+  public interface IFileInfo
+  {
+    string RelativePath { get; }
+    DateTime LastModifiedDateUtc { get; }
+  }
+}

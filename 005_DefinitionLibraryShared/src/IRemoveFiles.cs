@@ -1,0 +1,6 @@
+namespace DefinitionLibrary.Shared {
+  public interface IRemoveFiles
+  {
+    string[] RelativeFilePaths { get; }
+  }
+}

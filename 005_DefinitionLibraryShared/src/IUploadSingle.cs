@@ -1,0 +1,6 @@
+namespace DefinitionLibrary.Shared {
+  public interface IUploadSingle
+  {
+    string RelativeFilePath { get; }
+  }
+}

@@ -1,0 +1,6 @@
+namespace DefinitionLibrary.Shared {
+  public interface IUploadSingleBinary : IUploadSingle
+  {
+    byte[] Content { get; }
+  }
+}

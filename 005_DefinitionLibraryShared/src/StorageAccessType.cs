@@ -1,0 +1,10 @@
+namespace DefinitionLibrary.Shared {
+  public enum StorageAccessType
+  {
+    Untested,
+    Private,
+    Internal,
+    Public,
+    Inaccessible,
+  }
+}
