@@ -14,7 +14,7 @@ namespace DefinitionLibrary.FileSystem
         readonly IFileLogger logger;
 
         public Action<string> AuthLogCallback { get; set; }
-        public AuthState State => AuthState.SilentlyAuthenticated;
+        public AuthState State => AuthState.Authenticated;
         public bool IsAutomaticAuthenticationAvailable => true;
         public UserInfo UserInfo { get; private set; }
         public List<string> AuthLogs { get; private set; } = new();

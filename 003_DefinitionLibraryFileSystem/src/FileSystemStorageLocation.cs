@@ -32,6 +32,12 @@ namespace DefinitionLibrary.FileSystem
 
         public string GetDescriptionViewInBrowserUrl(string slug) => "file:///" + path.Replace("\\", "/") + "/documentation/" + slug + ".description.md";
 
+        public async Task<string> GetPublicDefinitionUrl(string slug, int version = 0)
+        {
+            if (version == 0) version = (await GetMetaData(slug, ContentFormat.Definition))?.Version ?? 0;
+            return "file:///" + path.Replace("\\", "/") + "/" + Helper.RelPath_Content(ContentFormat.Definition, slug, version);
+        }
+
 
         public FileSystemStorageLocation(FileSystemAuthenticationContext authContext, string path, IFileLogger logger, string pluginVersion)
         {
@@ -45,7 +51,7 @@ namespace DefinitionLibrary.FileSystem
         public StorageAccessType GetAccessType()
         {
             // Read / write is determined by location settings loaded in GetConnectionInfoForCurrentUser
-            return StorageAccessType.READ_ONLY;
+            return StorageAccessType.Private;
         }
 
         public Task<List<MetaData>> GetMetaData()
@@ -74,7 +80,7 @@ namespace DefinitionLibrary.FileSystem
                     {
                         var i = fileName.IndexOf('.');
                         var slug = fileName.Substring(0, i);
-                        if (GetMetaDataHistory(slug, ContentFormat.Undefined, out var metaDataHistory, out var metaDataContainer) && metaDataHistory != null && !metaDataBySlug.ContainsKey(slug))
+                        if (GetMetaDataHistory(slug, ContentFormat.Unknown, out var metaDataHistory, out var metaDataContainer) && metaDataHistory != null && !metaDataBySlug.ContainsKey(slug))
                         {
                             metaDataBySlug.Add(slug, metaDataHistory.OrderBy(md => md.DateTimeUtc).ToList());
                         }
@@ -134,7 +140,7 @@ namespace DefinitionLibrary.FileSystem
                 var fileStr = File.ReadAllText(localPath);
                 
                 metaDataContainer = fileStr.Deserialise<MetaDataContainer>();
-                if (metaDataContainer == null || metaDataContainer.Items == null || !metaDataContainer.Items.Any() || (cf != ContentFormat.Undefined && metaDataContainer.Items.Any(i => i.ContentFormat != cf)))
+                if (metaDataContainer == null || metaDataContainer.Items == null || !metaDataContainer.Items.Any() || (cf != ContentFormat.Unknown && metaDataContainer.Items.Any(i => i.ContentFormat != cf)))
                 {
                     return false;
                 }
@@ -522,12 +528,12 @@ namespace DefinitionLibrary.FileSystem
         {
             if (TryCheckAccess(out var hasReadAccess, out var hasWriteAccess))
             {
-                StorageAccessType = StorageAccessType.READ_ONLY;
+                StorageAccessType = StorageAccessType.Private;
                 IsPublishable = hasWriteAccess;
             }
             else
             {
-                StorageAccessType = StorageAccessType.Failed;
+                StorageAccessType = StorageAccessType.Inaccessible;
                 IsPublishable = false;
             }
 

@@ -494,14 +494,16 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             return null;
         }
 
-        public async Task<List<PRAuthorDateSummary>> GetAllLatestAuthoringInfo(string owner, string repo)
+        public Task<List<PRAuthorDateSummary>> GetAllLatestAuthoringInfo(string owner, string repo) => GetAllLatestAuthoringInfo(owner, repo, AccessToken, logger);
+
+        internal static async Task<List<PRAuthorDateSummary>> GetAllLatestAuthoringInfo(string owner, string repo, string accessToken, IFileLogger logger)
         {
             var authorsDates = new Dictionary<string, PRAuthorDateSummary>();
             try
             {
                 using var httpClient = Helper.CreateHttpClient(logger);
                 httpClient.DefaultRequestHeaders.Add("User-Agent", "DefinitionLibrary");
-                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", AccessToken);
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", accessToken);
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                 string afterCursor = null;

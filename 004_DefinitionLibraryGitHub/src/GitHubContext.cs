@@ -1114,6 +1114,14 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             return null;
         }
 
+        public async Task<List<PRAuthorDateSummary>> GetAllPRsAndAuthorsFromRepo()
+        {
+            var summaries = new List<PRAuthorDateSummary>();
+            foreach (var connection in Connections?.Values ?? Enumerable.Empty<ConnectionItemForRemoteContext>())
+                summaries.AddRange(await GitHubAuthenticationContext.GetAllLatestAuthoringInfo(connection.Owner, connection.Repo, AccessToken, Logger) ?? new List<PRAuthorDateSummary>());
+            return summaries;
+        }
+
         public async Task<List<string>> GetAllBranchNamesFromRepo(int connectionIndex)
         {
             if (connectionIndex >= Connections.Count) return null;

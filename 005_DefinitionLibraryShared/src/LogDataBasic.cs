@@ -24,4 +24,8 @@ public class LogDataBasic
     public virtual int Version { get; set; }
 
     public virtual string LocationId { get; set; }
+
+    public virtual string RepoOwner { get; set; }
+
+    public virtual string RepoName { get; set; }
 }
