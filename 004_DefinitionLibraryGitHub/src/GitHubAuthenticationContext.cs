@@ -129,16 +129,16 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
         public async Task GetPublicRepoInfoAndTrySavedAuthToken()
         {
-            if (State != AuthState.Default) return;
+            if (State != AuthState.NotAuthenticated) return;
 
-            State = AuthState.Authenticating;
+            State = AuthState.InProgress;
             AuthLog("Authenticating ...");
             await GetAndTestSavedToken();
         }
 
         public async Task<bool> GetAndSaveNewTokenToFile()
         {  
-            if (State != AuthState.New)
+            if (State != AuthState.NeedsInteraction)
                 return true;
 
             var usedLogins = GetUsedLoginsFn.Invoke(this);
@@ -214,7 +214,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             }
             catch (Exception e)
             {
-                State = AuthState.Failed;
+                State = AuthState.Errored;
                 AuthLog(e.Message);
             }
             return false;
@@ -224,7 +224,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             if (File.Exists(TokenFilePath)) File.Delete(TokenFilePath);
             AccessToken = null;
-            State = AuthState.Default;
+            State = AuthState.NotAuthenticated;
 
             AuthLogs.Clear();
             return Task.CompletedTask;
@@ -385,7 +385,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
             if (AccessToken == null)
             {
-                State = AuthState.New;
+                State = AuthState.NeedsInteraction;
             }
             else
             {
@@ -1087,7 +1087,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             try
             {
-                var relativePath = Helper.RelPath_Content(ContentFormat.Grasshopper, slug);
+                var relativePath = Helper.RelPath_Content(ContentFormat.Definition, slug);
                 string shaToRetrieve = null;
 
                 if (version == 0)
@@ -1533,7 +1533,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 logger?.Log("Empty value(s) found in URL",
                     "repoName", repoName ?? "",
                     "owner", owner ?? "");
-                return StorageAccessType.Invalid;
+                return StorageAccessType.Inaccessible;
             }
 
             var serialiser = new DataContractJsonSerializer(typeof(GitHubPublicRepoGetResponse));
@@ -1563,7 +1563,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 catch (HttpRequestException)
                 { /* silent */ }
             }
-            return StorageAccessType.NotFoundOrInaccessibleWithCurrentCredentials;
+            return StorageAccessType.Inaccessible;
         }
                 
         private async Task<UserInfo> GetCurrentUser()

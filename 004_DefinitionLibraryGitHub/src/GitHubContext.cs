@@ -177,7 +177,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         }
         public RepoAccessType GetRepoAccessType(int connectionIndex)
         {
-            if (Connections.Count <= connectionIndex) return RepoAccessType.Unknown;
+            if (Connections.Count <= connectionIndex) return RepoAccessType.Untested;
             return Connections[connectionIndex].RepoAccessType;
         }
         public void ResetAuth()
@@ -187,12 +187,12 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 File.Delete(TokenFilePath);
             }
             AccessToken = null;
-            State = AuthState.NotStarted;
+            State = AuthState.NotAuthenticated;
             AuthLogs.Clear();
         }
         public async Task GetPublicRepoInfoAndTrySavedAuthToken()
         {
-            if (State != AuthState.NotStarted) return;
+            if (State != AuthState.NotAuthenticated) return;
             Logs.Clear();
             State = AuthState.InProgress;
             AuthLog("Authenticating ...");
@@ -263,11 +263,11 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             // Now that we are sure there is a valid folder in the right location
             if (AccessToken == null)
             {
-                State = AuthState.Fail;
+                State = AuthState.NeedsInteraction;
             }
             else
             {
-                State = AuthState.PublicRepoAccessSuccess;
+                State = AuthState.Authenticated;
                 GitHubGraphQlConnection = new Octokit.GraphQL.Connection(new Octokit.GraphQL.ProductHeaderValue("DefinitionLibrary"), AccessToken);
                 AuthLog("Authentication is complete.");
             }
@@ -287,7 +287,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             {
                 // Create tasks to check the public repo connections
                 tasks.Add(i, (ConnectToPublicRepo(Connections[i].Owner, Connections[i].Repo, serialiser))
-                    .ContinueWith(previousTask => previousTask.Result ? RepoAccessType.PublicOnly : RepoAccessType.NoAccess));
+                    .ContinueWith(previousTask => previousTask.Result ? RepoAccessType.Public : RepoAccessType.Inaccessible));
 
             }
             serialiser = null;
@@ -298,9 +298,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
             foreach (int i in tasks.Keys)
             {
-                if (tasks[i].Result == RepoAccessType.PublicOnly)
+                if (tasks[i].Result == RepoAccessType.Public)
                 {
-                    Connections[i].RepoAccessType = RepoAccessType.PublicOnly;
+                    Connections[i].RepoAccessType = RepoAccessType.Public;
                 }
             }
 
@@ -455,7 +455,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
         public async Task<bool> GetAndSaveNewTokenToFile(string clientId)
         {
-            if (State != AuthState.Fail) return true;
+            if (State != AuthState.NeedsInteraction) return true;
             var request = new OauthDeviceFlowRequest(clientId);
             request.Scopes.Add("repo");
 
@@ -494,7 +494,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                             AccessToken = null;
                             Logger.Log(ex, nameof(AccessToken), AccessToken);
                         }
-                        State = AuthState.PublicRepoAccessSuccess;
+                        State = AuthState.Authenticated;
                         // Convert string to byte array
                         byte[] originalBytes = Encoding.UTF8.GetBytes(token.AccessToken);
 
@@ -513,7 +513,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             }
             catch (Exception ex)
             {
-                State = AuthState.Error;
+                State = AuthState.Errored;
                 AuthLog(ex.Message);
             }
             return false;
@@ -1393,7 +1393,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
             var revision = new Revision(pluginVersion)
             {
-                RepoUrl = connection.Url,
+                Url = connection.Url,
                 RelativePath = $"gh/{newMetaData.Slug}.gh",
                 Version = newVersion,
                 Name = newMetaData.Name,
@@ -1873,7 +1873,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             // Assuming that anything non-public is blocked from unauthorised access
             if (v == null || v != RepositoryVisibility.Public) return RepoAccessType.Private;
-            return RepoAccessType.PublicOnly;
+            return RepoAccessType.Public;
         }
         public static MetaData DeserialiseMetaData(string text, string repoOwner, string repoName, string slug, string author, IFileLogger logger = null)
         {

@@ -32,7 +32,7 @@ namespace DefinitionLibrary.GitHub
 
         public bool IsPublishablePublic(string login)
         {
-            return (StorageAccessType==StorageAccessType.PublicInfoUri && IsPublishable);
+            return (StorageAccessType==StorageAccessType.Public && IsPublishable);
         }
 
         public List<string> Logs = new List<string>();
@@ -77,7 +77,7 @@ namespace DefinitionLibrary.GitHub
             owner = parsed.Item1;
             repo = parsed.Item2;
             var sat = await authContext.GetStorageAccessType(owner, repo);
-            var resolved = sat != StorageAccessType.None && sat != StorageAccessType.Unknown;
+            var resolved = sat != StorageAccessType.Untested && sat != StorageAccessType.Inaccessible;
             return new Tuple<bool, string>(resolved, resolved ? null : "Inaccessible GitHub URL");
         }
 
@@ -96,7 +96,7 @@ namespace DefinitionLibrary.GitHub
             string repo = parsed.Item2;
 
             var sat = await authContext.GetStorageAccessType(owner, repo);
-            var resolved = sat != StorageAccessType.None && sat != StorageAccessType.Unknown;
+            var resolved = sat != StorageAccessType.Untested && sat != StorageAccessType.Inaccessible;
             string errorMessage = resolved ? null : "URL is inaccessible";
 
             return new Tuple<bool, string, string>(resolved, errorMessage, url);
@@ -251,7 +251,7 @@ namespace DefinitionLibrary.GitHub
 
         public async Task<byte[]> GetDefinitionContents(string slug, int version = 0, bool okIfNotFound = false)
         {
-            return await authContext.GetDefinitionOrCodeContents(owner, repo, slug, Helper.RelPath_Content(ContentFormat.PowerToysMarkdown, slug), version, okIfNotFound);
+            return await authContext.GetDefinitionOrCodeContents(owner, repo, slug, Helper.RelPath_Content(ContentFormat.Definition, slug), version, okIfNotFound);
         }
         public async Task<byte[]> GetCodeContents(ContentFormat cf, string slug, int version = 0, bool okIfNotFound = false)
         {
@@ -293,7 +293,7 @@ namespace DefinitionLibrary.GitHub
 
                 var remoteSha1 = metaDataHistory[version - 1];
                 //Compare the sha1 of each definition
-                bool changed = !Extensions.Eq(definitionSha1, remoteSha1);
+                bool changed = !DefinitionLibrary.Shared.Extensions.Eq(definitionSha1, remoteSha1);
                 int versionDiff = metaDataHistory.Count() - version;
 
                 return new DefinitionCompareResult() { Changed = changed, VersionDiff = versionDiff, ValidConnection = true };
@@ -345,7 +345,7 @@ namespace DefinitionLibrary.GitHub
 
         public async Task<bool> RemoveDefinition(string slug)
         {
-            return await authContext.RemoveDefinitionOrCode(ContentFormat.PowerToysMarkdown, owner, repo, slug);
+            return await authContext.RemoveDefinitionOrCode(ContentFormat.Definition, owner, repo, slug);
         }
 
         public async Task<bool> RemoveCode(ContentFormat cf, string slug)

@@ -7,6 +7,8 @@ namespace DefinitionLibrary.GitHub
     {
         public string Slug;
         public PullRequestCategory Category;
+
+        public PRDataPageItem() : base(null, null, null) { }
     }
 
     enum PullRequestCategory

@@ -276,6 +276,9 @@ public static class Helper
             return "metadata";
     }
 
+    public static string FolderName_Metadata => RelPath_Json();
+    public static string FolderName_Documentation => RelPath_Md();
+
     public static string RelPath_Md(string slug = null)
     {
         if (!string.IsNullOrEmpty(slug))

@@ -26,6 +26,12 @@ public class MetaData : SlugNameVersion
         Author = author;
     }
 
+    public MetaData(string slug, string author, string repoOwner, string repoName) : this(slug, author)
+    {
+        RepoOwner = repoOwner;
+        RepoName = repoName;
+    }
+
     /// <summary>
     /// New definitions start at version 1 with the slug derived from name. An empty author leaves
     /// Author and Maintainer null, and nested entries are copied into a new list.

@@ -53,6 +53,8 @@ public class Revision : SlugNameVersion
 
     public Revision() { }
 
+    public Revision(string pluginVersion) { PluginVersion = pluginVersion; }
+
     public Revision(MetaData md, string url, string relPath, Guid? originalDocumentId)
     {
         Slug = md.Slug;

@@ -31,6 +31,11 @@ namespace DefinitionLibrary.Shared {
       this.Slug = slug;
       this.Version = version;
     }
+    public SlugNameVersion(string name, string slug, int version, string repoOwner, string repoName) : this(name, slug, version)
+    {
+      this.RepoOwner = repoOwner;
+      this.RepoName = repoName;
+    }
     public SlugNameVersion(SlugNameVersion toCopy)
     {
       if (!string.IsNullOrEmpty(toCopy?.Name))

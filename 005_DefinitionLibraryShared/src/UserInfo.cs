@@ -5,6 +5,7 @@ namespace DefinitionLibrary.Shared {
   {
     #region fields
     public string Login;
+    public string Email;
     private string name;
     public string Name
     {
