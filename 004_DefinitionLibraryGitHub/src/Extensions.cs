@@ -74,7 +74,7 @@ namespace DefinitionLibrary.GitHub
                 {
                     client.DefaultRequestHeaders.Add("User-Agent", "test");
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", accessToken);
-                    client.BaseAddress = new Uri("https://api.github.com/graphql");
+                    client.BaseAddress = new Uri(Shared.Helper.GitHubApiBaseUrl + "/graphql");
 
                     using (HttpResponseMessage response = await client.PostAsync("",
                         new StringContent(retData.RequestQueryJson, Encoding.UTF8, "application/json")))

@@ -105,7 +105,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
             if (!string.IsNullOrEmpty(this.clientId))
             {
-                Client = new GitHubClient(new Octokit.ProductHeaderValue("DefinitionLibrary"));
+                Client = new GitHubClient(new Octokit.ProductHeaderValue("DefinitionLibrary"), new Uri(Helper.GitHubApiBaseUrl));
             }
 
             if (!string.IsNullOrEmpty(login))
@@ -273,7 +273,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     int page = 1;
                     while (true)
                     {
-                        var url = $"https://api.github.com/user/repos?per_page={100}&page={page}";
+                        var url = $"{Helper.GitHubApiBaseUrl}/user/repos?per_page={100}&page={page}";
                         var response = await httpClient.GetAsync(url);
                         response.EnsureSuccessStatusCode();
 
@@ -291,7 +291,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         
                         await Task.WhenAll(repositoryPage.Select(async repo =>
                         {
-                            var repoContentsUrl = repo.HtmlUrl.Replace("https://github.com", "https://api.github.com/repos") + "/contents";
+                            var repoContentsUrl = $"{Helper.GitHubApiBaseUrl}/repos/{repo.FullName}/contents";
 
                             var responseRepoContents = await httpClient.GetAsync(repoContentsUrl);
                             if (responseRepoContents.IsSuccessStatusCode)
@@ -542,7 +542,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     var query1 = "{\"query\": \"" + query.Replace(Environment.NewLine, " ").Replace("\"", "\\\"") + "\"}";
                     var content = new StringContent(query1, System.Text.Encoding.UTF8, "application/json");
 
-                    var httpResponse = await httpClient.PostAsync("https://api.github.com/graphql", content);
+                    var httpResponse = await httpClient.PostAsync(Helper.GitHubApiBaseUrl + "/graphql", content);
                     httpResponse.EnsureSuccessStatusCode();
 
                     var response = await httpResponse.Content.Deserialise<GetPullRequestsResponse>();
@@ -771,7 +771,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                 var content = new StringContent(graphqlQuery, System.Text.Encoding.UTF8, "application/json");
-                var httpResponse = await httpClient.PostAsync("https://api.github.com/graphql", content);
+                var httpResponse = await httpClient.PostAsync(Helper.GitHubApiBaseUrl + "/graphql", content);
 
                 httpResponse.EnsureSuccessStatusCode();
 
@@ -1434,7 +1434,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
             try
             {
-                var branchDeleteUrl = $"https://api.github.com/repos/{owner}/{repo}/git/refs/heads/{branchName}";
+                var branchDeleteUrl = $"{Helper.GitHubApiBaseUrl}/repos/{owner}/{repo}/git/refs/heads/{branchName}";
 
                 using (var httpClient = Helper.CreateHttpClient(logger))
                 {
@@ -1545,7 +1545,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     httpClient.DefaultRequestHeaders.Add("User-Agent", "DefinitionLibrary");
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", AccessToken);               
 
-                    var response = await httpClient.GetAsync($"https://api.github.com/repos/{owner}/{repoName}");
+                    var response = await httpClient.GetAsync($"{Helper.GitHubApiBaseUrl}/repos/{owner}/{repoName}");
                     if (response.IsSuccessStatusCode)
                     {
                         try
@@ -1714,7 +1714,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
                         // Send the request
-                        var httpResponse = await httpClient.PostAsync("https://api.github.com/graphql", content);
+                        var httpResponse = await httpClient.PostAsync(Helper.GitHubApiBaseUrl + "/graphql", content);
 
                         if (httpResponse.IsSuccessStatusCode)
                         {
@@ -1761,7 +1761,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 UseShellExecute = true
             };
 
-            Process.Start(psi);
+            // Under Mono with no desktop browser Process.Start throws; the code is in the log either way.
+            try { Process.Start(psi); }
+            catch (System.ComponentModel.Win32Exception) { AuthLog("No browser could be launched: open " + url + " to enter the code."); }
         }
 
         private string ReadEncryptedToken()
@@ -1915,7 +1917,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", AccessToken);
 
                     var base64Content = Convert.ToBase64String(Encoding.UTF8.GetBytes(EmptyRepoInitialFileContent));
-                    var restCallContentsUrl = $"https://api.github.com/repos/{owner}/{repo}/contents/{EmptyRepoInitialFileName}";
+                    var restCallContentsUrl = $"{Helper.GitHubApiBaseUrl}/repos/{owner}/{repo}/contents/{EmptyRepoInitialFileName}";
 
                     var content = new StringContent($"{{" +
                         $"{"branch".InQuotes()}:{MainBranchName.InQuotes()}," +

@@ -125,7 +125,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
         public GitHubContext(List<ConnectionItem> connections, IFileLogger logger, string pluginVersion)
         {
-            Client = new GitHubClient(new Octokit.ProductHeaderValue("DefinitionLibrary"));
+            Client = new GitHubClient(new Octokit.ProductHeaderValue("DefinitionLibrary"), new Uri(Helper.GitHubApiBaseUrl));
             Connections = connections
                 ?.Select(nc => new ConnectionItemForRemoteContext(nc))
                 .ToConcurrentDictionary();
@@ -321,7 +321,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 {
                     client.DefaultRequestHeaders.Add("User-Agent", "DefinitionLibrary");
 
-                    var response = await client.GetAsync($"https://api.github.com/repos/{owner}/{repoName}");
+                    var response = await client.GetAsync($"{Helper.GitHubApiBaseUrl}/repos/{owner}/{repoName}");
                     if (response.IsSuccessStatusCode)
                     {
                         // Need to deserialize just the "private" property to check if the repo is private or public.
@@ -942,7 +942,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         var requestContent = new StreamContent(requestStream);
                         requestContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-                        var response = await _httpClient.PostAsync("https://api.github.com/graphql", requestContent);
+                        var response = await _httpClient.PostAsync(Helper.GitHubApiBaseUrl + "/graphql", requestContent);
                         response.EnsureSuccessStatusCode();
 
                         var stream = await response.Content.ReadAsStreamAsync(); // Directly obtaining the stream
@@ -1088,7 +1088,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
 
                     // Prepare API request parameters
                     var base64Content = Convert.ToBase64String(Encoding.UTF8.GetBytes(EmptyRepoInitialFileContent));
-                    var apiUrl = $"https://api.github.com/repos/{connection.Owner}/{connection.Repo}/contents/{EmptyRepoInitialFileName}";
+                    var apiUrl = $"{Helper.GitHubApiBaseUrl}/repos/{connection.Owner}/{connection.Repo}/contents/{EmptyRepoInitialFileName}";
                     var content = new StringContent("{" + "branch".InQuotes() + ":" + BranchName.InQuotes() + "," + "message".InQuotes() + ":" + "Initial commit".InQuotes() + "," + "content".InQuotes() + ":" + base64Content.InQuotes() + "}", Encoding.UTF8, "application/json");
 
                     // Send file creation request to GitHub
@@ -1607,7 +1607,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             // Delete the slug branch
             try
             {
-                string apiUrl = $"https://api.github.com/repos/{connection.Owner}/{connection.Repo}/git/refs/heads/{branchName}";
+                string apiUrl = $"{Helper.GitHubApiBaseUrl}/repos/{connection.Owner}/{connection.Repo}/git/refs/heads/{branchName}";
 
                 var httpClientFactory = Helper.ServiceProvider.GetService<IHttpClientFactory>();
                 using (var client = httpClientFactory.CreateClient())

@@ -119,11 +119,17 @@ public static class Helper
     }
 
     /// <summary>
+    /// GitHub's API base URL, used by every GitHub call; another value (a replacement of GitHub's API) serves raw content under /raw.
+    /// </summary>
+    public static string GitHubApiBaseUrl { get; set; } = "https://api.github.com";
+
+    /// <summary>
     /// Gets a url that is used to fetch raw content from gh
     /// </summary>
     public static string GetRawContentUrl(string repoOwner, string repoName, string shaToRetrieve, string relativePath)
     {
-        return $"https://raw.githubusercontent.com/{repoOwner}/{repoName}/{shaToRetrieve}/{relativePath}";
+        var rawBase = GitHubApiBaseUrl == "https://api.github.com" ? "https://raw.githubusercontent.com" : GitHubApiBaseUrl + "/raw";
+        return $"{rawBase}/{repoOwner}/{repoName}/{shaToRetrieve}/{relativePath}";
     }
 
     public static bool TryParseSharePointUrl(this string url, out string organisation, out string[] pathSegmentsAfterSites)
