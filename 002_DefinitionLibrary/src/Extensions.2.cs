@@ -15,23 +15,23 @@ namespace DefinitionLibrary
         public static ContentFormat GetContentFormat(this GH_Component component)
         {
             if (component == null)
-                return ContentFormat.None;
+                return ContentFormat.Unknown;
 
             string compTypeFullName = component.GetType()?.FullName;
             if (compTypeFullName.StartsWith("ScriptComponents"))
                 return ContentFormat.CSharp;
             else if (compTypeFullName.StartsWith("GhPython"))
-                return ContentFormat.Python2;
+                return ContentFormat.IronPython;
             else if (compTypeFullName.StartsWith("RhinoCodePluginGH"))
             {
                 if (compTypeFullName.EndsWith("CSharpComponent"))
                     return ContentFormat.CSharp;
                 else if (compTypeFullName.EndsWith("IronPython2Component"))
-                    return ContentFormat.Python2;
+                    return ContentFormat.IronPython;
                 else if (compTypeFullName.EndsWith("Python3Component"))
                     return ContentFormat.Python3;
             }
-            return ContentFormat.None;
+            return ContentFormat.Unknown;
         }
 
         public static Revision ExtractRevision(this GH_Component scriptComponent)
@@ -41,7 +41,7 @@ namespace DefinitionLibrary
 
             bool isRhino8 = Extensions.IsRhino8(scriptComponent);
 
-            if (!isRhino8 && contentFormat == ContentFormat.Python2)
+            if (!isRhino8 && contentFormat == ContentFormat.IronPython)
             {
                 var codeExtracted = ScriptComponentUtilities.ExtractPythonCode_r7(scriptComponent, out string code);
                 if (codeExtracted.Item1 && !string.IsNullOrEmpty(code))
@@ -511,7 +511,7 @@ namespace DefinitionLibrary
             }
 
             int nestedLevels = 1; // Adjust the number here if you need further nesting levels. 
-            if (hopsParamsGuidsAction != HopsParamsGuidsAction.None)
+            if (hopsParamsGuidsAction != HopsParamsGuidsAction.Unchanged)
             {
                 ReplaceNestedHopsInputParamsInstanceIds(archive, ref  nestedLevels, hopsParamsGuidsAction == HopsParamsGuidsAction.CreateNewReal);
             }            
@@ -550,7 +550,7 @@ namespace DefinitionLibrary
                     }
                 }
 
-                if (documentIdsAction != DocumentIdsAction.None)
+                if (documentIdsAction != DocumentIdsAction.Unchanged)
                     AssignTopAndClusterDocumentIds(doc, documentIdsAction, originalDocumentId, logger);
 
                 return doc;

@@ -13,7 +13,7 @@ namespace DefinitionLibrary
     {
         public static void AssignTopAndClusterDocumentIds(this GH_Document doc, DocumentIdsAction documentIdsAction, Guid? originalGuid, IFileLogger logger)
         {
-            if (documentIdsAction == DocumentIdsAction.Retain)
+            if (documentIdsAction == DocumentIdsAction.Unchanged)
                 return;
 
             AssignDocumentId(doc, documentIdsAction, originalGuid, logger);
@@ -36,7 +36,7 @@ namespace DefinitionLibrary
         public static void AssignDocumentId(this GH_Document doc, DocumentIdsAction documentIdsAction, Guid? originalGuid, IFileLogger logger)
         {
             var rev = doc.ExtractRevision();
-            if ((rev == null && originalGuid == null) || documentIdsAction == DocumentIdsAction.Retain)
+            if ((rev == null && originalGuid == null) || documentIdsAction == DocumentIdsAction.Unchanged)
                 return;
 
             var guid = default(Guid);

@@ -140,16 +140,14 @@ public static partial class Extensions
       ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated
       (
         doc: doc,
-        sourceCode: sourceCode,
+        publishedSourceCode: sourceCode,
         scriptDescription: scriptDescription,
-        scriptConnectionString: scriptConnectionString,
+        connString: scriptConnectionString,
         logger: logger,
-        instanceGuid: out _,
-        position: null,
+        newInstanceGuid: out _,
         cf: cf,
-        codeLanguage: null,
-        scriptNickName: scriptNickName,
-        panX: 0, panY: 0
+        nickName: scriptNickName,
+        x: 0, y: 0
       );
     }
     else
@@ -157,14 +155,13 @@ public static partial class Extensions
       ScriptComponentUtilities.CreateOrUpdateScriptComponent
       (
         doc: doc,
-        sourceCode: sourceCode,
+        publishedSourceCode: sourceCode,
         scriptDescription: scriptDescription,
-        scriptConnectionString: scriptConnectionString,
+        connString: scriptConnectionString,
         logger: logger,
-        instanceGuid: out _,
-        position: null,
-        language: null, skipAssemblyLoad: null, cf: cf, isDefaultName: null,
-        scriptNickName: scriptNickName, panX: 0, panY: 0
+        newInstanceGuid: out _,
+        cf: cf,
+        nickName: scriptNickName, x: 0, y: 0
       );
     }
     return true;
@@ -190,7 +187,7 @@ public static partial class Extensions
       var clusterRevisions = clusterDocument.Properties?.Revisions.ToList();
       var clusterDef = new GH_Cluster();
       clusterDef.CreateFromDocument(clusterDocument);
-      Helper.ApplyFreeSpotRepositioning(Instances.ActiveCanvas.Document, clusterDef);
+      Helper.ApplyFreeSpotRepositioning(Instances.ActiveCanvas.Document, new IGH_DocumentObject[] { clusterDef });
       if (!string.IsNullOrEmpty(clusterNickName) && clusterNickName.Eq(CanvasContext.DefaultClusterName) is false)
       {
         clusterDef.NickName = clusterNickName;
@@ -271,7 +268,7 @@ public static partial class Extensions
       }
       dynamic oo = comp;
       oo.RemoteDefinitionLocation = path;
-      Helper.ApplyFreeSpotRepositioning(Instances.ActiveCanvas.Document, comp);
+      Helper.ApplyFreeSpotRepositioning(Instances.ActiveCanvas.Document, new IGH_DocumentObject[] { comp });
       if (hostDoc.AddObject(comp, false, int.MaxValue))
       {
         comp.Attributes.Pivot = new System.Drawing.PointF(pivotX, pivotY);

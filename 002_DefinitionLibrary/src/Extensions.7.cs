@@ -521,7 +521,7 @@ namespace DefinitionLibrary
             if (base64Code == null)
                 return new Tuple<bool, string>(false, "sourceCode is null");
 
-            string tagLanguageTitle = cf == ContentFormat.IronPython3 ? "Py3": cf == ContentFormat.IronPython2? "IPy2": cf == ContentFormat.CSharp ? "C#" : "";
+            string tagLanguageTitle = cf == ContentFormat.Python3 ? "Py3": cf == ContentFormat.IronPython? "IPy2": cf == ContentFormat.CSharp ? "C#" : "";
 
             // Find the Container chunk
             var containerChunk = doc.Descendants("chunk")
@@ -552,11 +552,11 @@ namespace DefinitionLibrary
                     taxon = "*.*.csharp";
                     version = "*.*";
                     break;
-                case ContentFormat.IronPython2:
+                case ContentFormat.IronPython:
                     taxon = "*.*.python";
                     version = "2.*";
                     break;
-                case ContentFormat.IronPython3:
+                case ContentFormat.Python3:
                     taxon = "*.*.python";
                     version = "3.*";
                     break;
@@ -647,7 +647,7 @@ namespace DefinitionLibrary
 
             if (!isRhino8)
             {
-                if (cf == ContentFormat.IronPython2)
+                if (cf == ContentFormat.IronPython)
                     return "";
                 else if (cf == ContentFormat.CSharp)
                     return Component?.Description;

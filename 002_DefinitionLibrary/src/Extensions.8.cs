@@ -15,13 +15,8 @@ using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Undo.Actions;
 using Grasshopper.Kernel.Undo;
 
-using DefinitionLibrary.CentralSettings;
-using DefinitionLibrary.Dispatcher.Messages.TreeEvents;
 using DefinitionLibrary.Shared;
 using DefinitionLibrary.Hierarchy;
-using DefinitionLibrary.Library;
-using DefinitionLibrary.Library.Models;
-using DefinitionLibrary.Relay;
 
 using Rhino.Geometry;
 
@@ -36,7 +31,6 @@ namespace DefinitionLibrary
         public static float PlacementOffset = 20;
 
         public enum DocumentIdsAction { Unchanged, UseOriginal = 2 }
-        public enum HopsParamsGuidsAction { Unchanged, Nullify, CreateNewReal }
 
         private static readonly string HopsLibId = "82cb7266-a8bc-4d3e-99f6-b91504c7117f"; // constant guid from Hops assembly
         private static readonly string HopsComponentId = "c69bb52c-88ba-4640-b69f-188d111029e8"; // constant guid from Hops component

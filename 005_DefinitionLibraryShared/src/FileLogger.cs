@@ -34,6 +34,18 @@ public class FileLogger : IFileLogger
 
     private object lockObj = new object();
 
+    private bool stopped;
+
+    public string FilePath => filePath;
+
+    public void StopLogging() => stopped = true;
+
+    public void RestartLogging(string filePath)
+    {
+        this.filePath = filePath;
+        stopped = false;
+    }
+
     public FileLogger(string logFolder)
     {
         // LaunchDateTime must be set before LogFolder, because the LogFolder setter builds the
@@ -246,7 +258,7 @@ public class FileLogger : IFileLogger
 
     private Task<bool> AppendLines(params string[] lines)
     {
-        if (lines != null && lines.Any())
+        if (lines != null && lines.Any() && !stopped)
         {
             var linesToWrite = lines.ToList();
 

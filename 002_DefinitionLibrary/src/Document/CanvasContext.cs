@@ -547,7 +547,7 @@ namespace DefinitionLibrary.Document
 
         private Func<DateTime, byte[]> CreateFinaliseByteContentFn(IDocumentNode node, DateTime? publishDate, string slug, Guid? originalDocumentId = default)
         {
-            if (node.ContentFormat == ContentFormat.V0Graph)
+            if (node.ContentFormat == ContentFormat.Definition)
             {
                 return (DateTime dt) => FinaliseContentForDefinition((DocumentNodeBase)node, dt, originalDocumentId);
             }
@@ -572,7 +572,7 @@ namespace DefinitionLibrary.Document
             }
 
             // Give a chance for the publish router to use this as a no-op
-           if (pcToPublish.PublishType == PublishType.NA)
+           if (pcToPublish.PublishType == PublishType.None)
             {
                 rsm.LogCallback = null;
                 pcToPublish.PublishProgress = PublishProgress.Completed;
@@ -612,7 +612,7 @@ namespace DefinitionLibrary.Document
                     definitionGroupTrackingIdToUseIfChange = pcToPublish?.Nodes?.First().DocumentId;
 
 
-                    string displayTypeMessage = pcToPublish.NewMetaData.ContentFormat == ContentFormat.V0Graph ? "definition" : "script";
+                    string displayTypeMessage = pcToPublish.NewMetaData.ContentFormat == ContentFormat.Definition ? "definition" : "script";
                     LogCallback?.Invoke($"Communicating with library to publish this as a {displayTypeMessage}");
                 }
                 else
@@ -823,7 +823,7 @@ namespace DefinitionLibrary.Document
                         }
                     }
 
-                    cc.ChangeType = (n.DocumentNode.IsModified ||  n.DocumentNode.HasModifiedDescendants) || versionHistoryBySlug[r.Slug].Count != 1 ? ChangeType.Version : ChangeType.NA;
+                    cc.ChangeType = (n.DocumentNode.IsModified ||  n.DocumentNode.HasModifiedDescendants) || versionHistoryBySlug[r.Slug].Count != 1 ? ChangeType.Available : ChangeType.None;
                     cc.Label = location.Label;
                     cc.Platform = location.LocationType;
                     cc.Owner = location.Owner;
@@ -912,7 +912,7 @@ namespace DefinitionLibrary.Document
 
                 int locationIndex = rsm.GetLocationIndex(newRevision.Url);
 
-                if (cf == ContentFormat.V0Graph)
+                if (cf == ContentFormat.Definition)
                 {
                     var downloadResult = await DownloadHierarchy(locationIndex, newRevision, false);
 
@@ -971,7 +971,7 @@ namespace DefinitionLibrary.Document
                         cn.SetDescription(ChangeCandidates[index].LatestDescriptionMarkdown);
                     }
 
-                    if (cf == ContentFormat.V0Graph)
+                    if (cf == ContentFormat.Definition)
                     {
                         DefinitionLibrary.Hierarchy.Hierarchy replacementTree;
                         if (cn is SnippetContainerNode)
@@ -1239,7 +1239,7 @@ namespace DefinitionLibrary.Document
                         continue;
                     }
 
-                    Revision currentRevision = new(await location.GetMetaData(slug, version, ContentFormat.V0Graph), location.LocationId, Helper.RelPath_Content(ContentFormat.V0Graph, slug), externalDoc.DocumentID);
+                    Revision currentRevision = new(await location.GetMetaData(slug, version, ContentFormat.Definition), location.LocationId, Shared.Helper.RelPath_Content(ContentFormat.Definition, slug), externalDoc.DocumentID);
 
                     DefinitionLibrary.Hierarchy.Extensions.ApplyRevision(externalDoc, currentRevision);
 
@@ -1302,7 +1302,7 @@ namespace DefinitionLibrary.Document
                 return new DownloadHierarchyResult(false, deserialiseMessages.ToArray());
             }
 
-            Revision revision = new(await loc.GetMetaData(rootSlug, rootVersion, ContentFormat.V0Graph), loc.LocationId, Helper.RelPath_Content(ContentFormat.V0Graph, rootSlug), rootDocument.DocumentID);
+            Revision revision = new(await loc.GetMetaData(rootSlug, rootVersion, ContentFormat.Definition), loc.LocationId, Shared.Helper.RelPath_Content(ContentFormat.Definition, rootSlug), rootDocument.DocumentID);
             revision.Date = rootDocument.Properties.Date;
             DefinitionLibrary.Hierarchy.Extensions.ApplyRevision(rootDocument, revision);
 

@@ -171,7 +171,7 @@ namespace DefinitionLibrary.Document
                         }
                     }
                 }
-                EncodedFileLogger logger1 = logger as EncodedFileLogger;
+                FileLogger logger1 = logger as FileLogger;
                 string filePath = (string)logger1.FilePath.Clone();
                 logger1.StopLogging();
                 GH_ReaderWriterForHops.CallWriteReadForInternalDefinitionWithTimeout(hopsComponent, logger, newInternalDoc);

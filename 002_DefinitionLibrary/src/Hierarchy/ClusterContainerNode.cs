@@ -28,7 +28,7 @@ namespace DefinitionLibrary.Hierarchy
         public void UpdateDocument(GH_Document document)
         {
             var cluster = (GH_Cluster)Component;
-            cluster.UpdateDocument(document);
+            cluster.CreateFromDocument(document);
         }
         public void Save(HashSet<string> savedClusters = null)
         {

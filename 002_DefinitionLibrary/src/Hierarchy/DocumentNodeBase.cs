@@ -18,7 +18,7 @@ namespace DefinitionLibrary.Hierarchy
         public abstract Revision Revision { get; }
         public abstract string FilePath { get; }
 
-        public virtual ContentFormat ContentFormat => ContentFormat.Gh;
+        public virtual ContentFormat ContentFormat => ContentFormat.Definition;
         public IFileLogger logger { get; protected set; }
 
         protected byte[] _lastDocBytesHash;

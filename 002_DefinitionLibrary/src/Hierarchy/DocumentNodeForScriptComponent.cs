@@ -72,7 +72,7 @@ namespace DefinitionLibrary.Hierarchy
             get
             {
                 var rhino8 = ((GH_Component)parentContainer?.Component)?.IsRhino8() ?? true;
-                if (ContentFormat == ContentFormat.GhPython3 && !rhino8 && parentContainer.Component != null)
+                if (ContentFormat == ContentFormat.IronPython && !rhino8 && parentContainer.Component != null)
                 {
                     var result = ((GH_Component)parentContainer?.Component).ExtractPythonCode_r7(out var code);
                     if (result != null && result.Item1)
@@ -167,23 +167,23 @@ namespace DefinitionLibrary.Hierarchy
 
             if (!component.IsRhino8())
             {
-                if (ContentFormat == ContentFormat.GhCsharp7)
+                if (ContentFormat == ContentFormat.CSharp)
                 {
                     sourceCodeToPublish = component.CreateCSharpSourceCodeToPublish_r7(slug);
                 }
-                else if (ContentFormat == ContentFormat.GhPython3)
+                else if (ContentFormat == ContentFormat.IronPython)
                 {
                     sourceCodeToPublish = component.CreatePythonSourceCodeToPublish_r7();
                 }
             }
             else
             {
-                if (parentContainer.ContentFormat == ContentFormat.GhCsharp7)
+                if (parentContainer.ContentFormat == ContentFormat.CSharp)
                 {
                     sourceCodeToPublish = component.CreateCSharpSourceCodeToPublish_r8(slug);
                 }
-                else if (parentContainer.ContentFormat == ContentFormat.GhPython3 ||
-                         parentContainer.ContentFormat == ContentFormat.GhPython)
+                else if (parentContainer.ContentFormat == ContentFormat.IronPython ||
+                         parentContainer.ContentFormat == ContentFormat.Python3)
                 {
                     sourceCodeToPublish = component.CreatePythonSourceCodeToPublish_r8(parentContainer.ContentFormat);
                 }

@@ -267,9 +267,9 @@ namespace DefinitionLibrary.Hierarchy
                     creationResult = new GH_Document();
                     creationResult.AssignDocumentId((Guid)this.DocumentId);
                     success = SnippetUtilities.FillDocumentWithSnippetObjects(
-                        snippetObjects: snippetObjs,
-                        doc: creationResult,
-                        snippetGroup: (GH_Group)parentContainer.Component,
+                        originalObjects: snippetObjs,
+                        targetDoc: creationResult,
+                        referenceGroup: (GH_Group)parentContainer.Component,
                         logger: logger); ;
 
                     if (this.Revision is not null)
@@ -349,10 +349,10 @@ namespace DefinitionLibrary.Hierarchy
                     return [];
                 }
 
-                var docBytes = doc.ToByteArray(Extensions.HopsParamsGuidsAction.Unchanged, logger);
+                var docBytes = doc.ToByteArray(DefinitionLibrary.Extensions.HopsParamsGuidsAction.Unchanged, logger);
                 var deserialisedDoc = docBytes is null
                     ? null
-                    : docBytes.DeserialiseToGhDocument(Extensions.DocumentIdsAction.UseOriginal, Extensions.HopsParamsGuidsAction.Nullify, logger, out var documentId, out var warnings);
+                    : docBytes.DeserialiseToGhDocument(DefinitionLibrary.Extensions.DocumentIdsAction.UseOriginal, DefinitionLibrary.Extensions.HopsParamsGuidsAction.Nullify, logger, out var documentId, out var warnings);
 
                 var revision = this.Revision;
                 var canvasDocId = revision is null ? deserialisedDoc.DocumentID : revision.OriginalDocumentId;
@@ -374,7 +374,7 @@ namespace DefinitionLibrary.Hierarchy
                     }
                 }
 
-                return deserialisedDoc.ToContentForGitSha1(documentId: canvasDocId, logger: logger);
+                return deserialisedDoc.ToContentForGitSha1(originalDocumentId: canvasDocId, Logger: logger);
             }
         }
 

@@ -155,7 +155,7 @@ public static class Extensions
     }
     else if (obj.IsHops())
     {
-      if (Helper.ExtractUnderlyingDocumentFromHops(obj, out GH_Document? foundDoc, Logger: logger, mayRecurse: true, otherExternalOpenDocs: otherExternalOpenDocs) == true)
+      if (Helper.ExtractUnderlyingDocumentFromHops(obj, out GH_Document? foundDoc, logger: logger, loadExternal: true, otherExternalOpenDocs: otherExternalOpenDocs) == true)
       {
         doc = foundDoc;
       }
@@ -684,7 +684,7 @@ public static class Extensions
                 else
                 {
                   // case 2 - copy the internalised document
-                  if (Helper.ExtractUnderlyingDocumentFromHops(origActuallyCopied[index], out GH_Document? internalisedDoc, Logger: logger) == true && internalisedDoc != null)
+                  if (Helper.ExtractUnderlyingDocumentFromHops(origActuallyCopied[index], out GH_Document? internalisedDoc, logger: logger) == true && internalisedDoc != null)
                   {
                     var internalLibBytes = internalisedDoc.ToByteArray(DefinitionLibrary.Extensions.HopsParamsGuidsAction.Unchanged, logger);
                     var internalisedDocCopy = internalLibBytes?.DeserialiseToGhDocument(DefinitionLibrary.Extensions.DocumentIdsAction.UseOriginal, DefinitionLibrary.Extensions.HopsParamsGuidsAction.Nullify, logger, out var _, out var _);
@@ -1120,7 +1120,7 @@ public static class Extensions
     }
     else
     {
-      if (an.Component.IsRhino8() == false)
+      if (((GH_Component)an.Component).IsRhino8() == false)
       {
         return Document.CanvasContext.DefaultRhino8IronPythonNickName;
       }

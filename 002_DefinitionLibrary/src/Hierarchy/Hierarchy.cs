@@ -577,7 +577,7 @@ namespace DefinitionLibrary.Hierarchy
                         if (!candidates.ContainsKey(scriptCompNodesKey))
                         {
                             candidates[scriptCompNodesKey] = new U();
-                            candidates[scriptCompNodesKey].Initialise(logger, depth);
+                            candidates[scriptCompNodesKey].Initialise(logger, depth, 0);
                         }
 
                         var existingCandidate = candidates[scriptCompNodesKey];
@@ -634,7 +634,7 @@ namespace DefinitionLibrary.Hierarchy
 
                    
 
-                            candidates[documentNodeGroupId].Initialise(logger, depth, pathLength: maxPath);
+                            candidates[documentNodeGroupId].Initialise(logger, depth, maxNumDescendants: maxPath);
                         }
 
                         var existingCandidate = candidates[documentNodeGroupId];

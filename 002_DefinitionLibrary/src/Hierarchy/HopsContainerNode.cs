@@ -83,7 +83,7 @@ namespace DefinitionLibrary.Hierarchy
     public void SetFilePath(string filePath)
     {
       Component.SetHopsPath(filePath);
-      if (!DefinitionLibrary.Extensions.IsPlaceHolder(filePath))
+      if (!filePath.IsPlaceHolder())
       {
         DefinitionLibrary.Shared.Extensions.IsUrl(filePath);
       }

@@ -55,7 +55,7 @@ namespace DefinitionLibrary.Hierarchy
         // Rhino 7
         if (!isRhino8)
         {
-          if (ContentFormat == ContentFormat.CsharpDefinition)
+          if (ContentFormat == ContentFormat.CSharp)
           {
             ((GH_Component)Component).Description = value;
           }
@@ -76,11 +76,11 @@ namespace DefinitionLibrary.Hierarchy
         // Rhino 7
         if (!isRhino8)
         {
-          if (ContentFormat == ContentFormat.CPython3Prefix)
+          if (ContentFormat == ContentFormat.IronPython)
           {
             value = ((DocumentNodeForScriptComponent)DocumentNode)?.RawGhPythonSourceCode?.ReadInitialMarkdown();
           }
-          else if (contentFormat == ContentFormat.CsharpDefinition)
+          else if (contentFormat == ContentFormat.CSharp)
           {
             value = ((dynamic)Component).TooltipDesc;
           }
@@ -93,15 +93,15 @@ namespace DefinitionLibrary.Hierarchy
           var idx = storageString.IndexOf(ConnectionStringSubstring);
           value = idx < 0 ? storageString : storageString.Substring(0, idx).Trim(Environment.NewLine.ToCharArray());
         }
-        if (!isRhino8 && ContentFormat == ContentFormat.CsharpDefinition && !value.Eq(CanvasContext.DefaultRhino7CSharpDescription))
+        if (!isRhino8 && ContentFormat == ContentFormat.CSharp && !value.Eq(CanvasContext.DefaultRhino7CSharpDescription))
         { return value; }
-        if (!isRhino8 && ContentFormat == ContentFormat.CPython3Prefix && !value.Eq(CanvasContext.DefaultRhino7PythonDescription))
+        if (!isRhino8 && ContentFormat == ContentFormat.IronPython && !value.Eq(CanvasContext.DefaultRhino7PythonDescription))
         { return value; }
-        if (isRhino8 && ContentFormat == ContentFormat.CsharpDefinition && !value.Eq(CanvasContext.DefaultRhino8CSharpDescription))
+        if (isRhino8 && ContentFormat == ContentFormat.CSharp && !value.Eq(CanvasContext.DefaultRhino8CSharpDescription))
         { return value; }
-        if (isRhino8 && ContentFormat == ContentFormat.CPython3Prefix && !value.Eq(CanvasContext.DefaultRhino8IronPythonDescription))
+        if (isRhino8 && ContentFormat == ContentFormat.IronPython && !value.Eq(CanvasContext.DefaultRhino8IronPythonDescription))
         { return value; }
-        if (isRhino8 && ContentFormat == ContentFormat.CPython3 && !value.Eq(CanvasContext.DefaultRhino8Python3Tooltip))
+        if (isRhino8 && ContentFormat == ContentFormat.Python3 && !value.Eq(CanvasContext.DefaultRhino8Python3Tooltip))
         { return value; }
         else { return null; }
       }
@@ -111,14 +111,14 @@ namespace DefinitionLibrary.Hierarchy
         // Rhino 7
         if (!isRhino8 && !string.IsNullOrEmpty(value))
         {
-          if (ContentFormat == ContentFormat.CPython3Prefix)
+          if (ContentFormat == ContentFormat.IronPython)
           {
             var sourceCode = ((DocumentNodeForScriptComponent)DocumentNode)?.RawGhPythonSourceCode;
             if(sourceCode == null) { return; }
             sourceCode.InsertMarkdown(value);
             return;
           }
-          else if (ContentFormat == ContentFormat.CsharpDefinition)
+          else if (ContentFormat == ContentFormat.CSharp)
           {
             ((dynamic)Component).TooltipDesc = value;
             return;
@@ -143,7 +143,7 @@ namespace DefinitionLibrary.Hierarchy
       get
       {
         bool isRhino8 = ((GH_Component)Component).IsRhino8();
-        if (ContentFormat == ContentFormat.CPython3Prefix && !isRhino8)
+        if (ContentFormat == ContentFormat.IronPython && !isRhino8)
         {
           var sourceCode = ((DocumentNodeForScriptComponent)DocumentNode)?.RawGhPythonSourceCode;
           if (sourceCode == null) { return null; }
@@ -162,7 +162,7 @@ namespace DefinitionLibrary.Hierarchy
         bool isRhino8 = ((GH_Component)Component).IsRhino8();
         var docNode = (DocumentNodeForScriptComponent)DocumentNode;
         if (docNode == null) { return; }
-        if (ContentFormat == ContentFormat.CPython3Prefix && !isRhino8)
+        if (ContentFormat == ContentFormat.IronPython && !isRhino8)
         {
           docNode.RawGhPythonSourceCode = docNode.RawGhPythonSourceCode?.InsertConnectionString(value);
           return;
@@ -187,7 +187,7 @@ namespace DefinitionLibrary.Hierarchy
         bool isRhino8 = ((GH_Component)Component).IsRhino8();
         if ((DocumentNodeForScriptComponent)DocumentNode == null) { return false; }
         // For CPython3 components in Rhino 7, description will have to be explicitly given, with an info about cPython connection string
-        if(ContentFormat != ContentFormat.CPython3Prefix || isRhino8) { StorageString = null; }
+        if(ContentFormat != ContentFormat.IronPython || isRhino8) { StorageString = null; }
         return true;
       }
       catch (Exception e)

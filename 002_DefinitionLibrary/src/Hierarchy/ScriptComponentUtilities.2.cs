@@ -58,7 +58,7 @@ namespace DefinitionLibrary.Hierarchy
             string libName = null,
             string compType = null,
             bool? isRhino8Arg = null,
-            ContentFormat cf = ContentFormat.Undefined,
+            ContentFormat cf = ContentFormat.Unknown,
             GH_Component existingComponent = null,
             string nickName = null,
             float x = 0,
@@ -96,7 +96,7 @@ namespace DefinitionLibrary.Hierarchy
 
                 // Determine component type
                 // Check if given format and versions are consistent
-                if (cf == ContentFormat.Undefined && !string.IsNullOrEmpty(libName) && !string.IsNullOrEmpty(compType))
+                if (cf == ContentFormat.Unknown && !string.IsNullOrEmpty(libName) && !string.IsNullOrEmpty(compType))
                 {
                     // Inputs are tried in a fixed order: library and component type strings when
                     // no format is given, then a format with an explicit version, then the
@@ -107,12 +107,12 @@ namespace DefinitionLibrary.Hierarchy
                     }
                 }
                 // get the rest from given content format
-                else if (cf != ContentFormat.Undefined && isRhino8Arg != null)
+                else if (cf != ContentFormat.Unknown && isRhino8Arg != null)
                 {
                     isRhino8 = isRhino8Arg.Value;
 
                     // Only the two Py3 formats count as Python, so Csharp leaves isPython false.
-                    isPython = cf == ContentFormat.Py3Rh7 || cf == ContentFormat.Py3Rh8;
+                    isPython = cf == ContentFormat.IronPython || cf == ContentFormat.Python3;
 
                     // Here libName and compType are overwritten with the values derived from the
                     // format and version, whatever the caller passed.
@@ -157,9 +157,9 @@ namespace DefinitionLibrary.Hierarchy
                     // than ||, each line of the condition is one whole alternative.
                     if (existingComponent != null && !string.IsNullOrEmpty(existingComponent.NickName))
                     {
-                        if (cf == ContentFormat.Csharp && !existingComponent.NickName.Eq(DefaultCSharpNickName) ||
-                            cf == ContentFormat.Py3Rh7 && !existingComponent.NickName.Eq(DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(DefaultRhino8IronPythonNickName) ||
-                            cf == ContentFormat.Py3Rh8 && !existingComponent.NickName.Eq(DefaultRhino8Python3NickName))
+                        if (cf == ContentFormat.CSharp && !existingComponent.NickName.Eq(DefaultCSharpNickName) ||
+                            cf == ContentFormat.IronPython && !existingComponent.NickName.Eq(DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(DefaultRhino8IronPythonNickName) ||
+                            cf == ContentFormat.Python3 && !existingComponent.NickName.Eq(DefaultRhino8Python3NickName))
                         {
                             nickName = existingComponent.NickName;
                         }
@@ -301,7 +301,7 @@ namespace DefinitionLibrary.Hierarchy
                     newObj.NickName = nickName;
                 }
 
-                if (!isRhino8 && cf == ContentFormat.Csharp)
+                if (!isRhino8 && cf == ContentFormat.CSharp)
                 {
                     // For Rhino 7 C#, the connection string goes into Description below the marker
                     // line. TooltipDesc is resolved at run time through dynamic, so if that member

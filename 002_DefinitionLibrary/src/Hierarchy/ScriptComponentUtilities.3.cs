@@ -52,7 +52,7 @@ namespace DefinitionLibrary.Hierarchy
                                                      IFileLogger logger,
                                                      out Guid? newInstanceGuid,
                                                      string compType = null,
-                                                     ContentFormat cf = ContentFormat.None,
+                                                     ContentFormat cf = ContentFormat.Unknown,
                                                      GH_Component existingComponent = null,
                                                      string nickName = null,
                                                      float x = 0f,
@@ -101,7 +101,7 @@ namespace DefinitionLibrary.Hierarchy
                 // The format is settled in one of three ways. With a type string but no format, it
                 // is derived from the type string. With an explicit format, the type string is
                 // derived from it. With neither, it is read from the existing component.
-                if (cf == ContentFormat.None && !string.IsNullOrEmpty(compType))
+                if (cf == ContentFormat.Unknown && !string.IsNullOrEmpty(compType))
                 {
                     // The boolean result is ignored. The out values still set cf, isPython and
                     // isRhino8, and an empty compType is caught by the check further down.
@@ -116,7 +116,7 @@ namespace DefinitionLibrary.Hierarchy
                     // case only an existing component can supply the format.
                     switch (cf)
                     {
-                        case ContentFormat.None:
+                        case ContentFormat.Unknown:
                             // Reading the existing component overwrites cf, isPython, isRhino8 and
                             // compType together, so the rebuild matches the kind of component
                             // being replaced.
@@ -144,7 +144,7 @@ namespace DefinitionLibrary.Hierarchy
                         default:
                             // Only the two Python formats count as Python. Any other explicit
                             // format, such as Rhino8CSharp, takes the C# preparation path.
-                            isPython = cf == ContentFormat.Rhino8IronPython || cf == ContentFormat.Rhino8Python3;
+                            isPython = cf == ContentFormat.IronPython || cf == ContentFormat.Python3;
                             // Any compType passed by the caller is replaced here by the one
                             // derived from cf.
                             ContentFormatToLibNameCompType(cf, true, out _, out compType);
@@ -165,11 +165,11 @@ namespace DefinitionLibrary.Hierarchy
                 // Preserve NickName here. Rhino does this automatically when e.g. variables or
                 // parameters are changed
                 if (string.IsNullOrEmpty(nickName) && existingComponent != null && !string.IsNullOrEmpty(existingComponent.NickName) &&
-                    ((cf == ContentFormat.Rhino8CSharp && !existingComponent.NickName.Eq(CanvasContext.DefaultCSharpNickName)) ||
-                    (cf == ContentFormat.Rhino8IronPython &&
+                    ((cf == ContentFormat.CSharp && !existingComponent.NickName.Eq(CanvasContext.DefaultCSharpNickName)) ||
+                    (cf == ContentFormat.IronPython &&
                         (!existingComponent.NickName.Eq(CanvasContext.DefaultRhino7PythonNickName) &&
                         !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8IronPythonNickName))) ||
-                    (cf == ContentFormat.Rhino8Python3 && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))))
+                    (cf == ContentFormat.Python3 && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))))
                 {
                     // The old nickname is kept only when the caller supplied none and it differs
                     // from the default nickname for the target language. For example, an

@@ -83,7 +83,7 @@ namespace DefinitionLibrary.Hierarchy
 						// as well
 						comments.Add("// " + trimmed);
 					}
-					else if (trimmed.StartsWith("using ") && !standardUsings.Any(su => Extensions.Eq(su, trimmed)))
+					else if (trimmed.StartsWith("using ") && !standardUsings.Any(su => Shared.Extensions.Eq(su, trimmed)))
 					{
 						// Collect using statements that aren't already in the standard using statements
 						startingUsingStatements.Add(trimmed);
@@ -507,7 +507,7 @@ namespace DefinitionLibrary.Hierarchy
 				// The signature match uses Extensions.Eq on the name. Without a match, type comes
 				// only from the comment and access starts as item.
 				ParamSpec sigParamSpec = sigParamSpecs != null ?
-												sigParamSpecs.FirstOrDefault(sp => Extensions.Eq(sp.Name, paramName)) :
+												sigParamSpecs.FirstOrDefault(sp => Shared.Extensions.Eq(sp.Name, paramName)) :
 												null;
 
 				// These may get a default value if missing from the comments that are only there to
@@ -576,10 +576,10 @@ namespace DefinitionLibrary.Hierarchy
 
 					// Each flag is true only when its key is present and its value equals "true"
 					// under Extensions.Eq.
-					reverse = optionMap.ContainsKey("Reverse") && Extensions.Eq(optionMap["Reverse"], "true");
-					simplify = optionMap.ContainsKey("Simplify") && Extensions.Eq(optionMap["Simplify"], "true");
-					flatten = optionMap.ContainsKey("Flatten") && Extensions.Eq(optionMap["Flatten"], "true");
-					graft = optionMap.ContainsKey("Graft") && Extensions.Eq(optionMap["Graft"], "true");
+					reverse = optionMap.ContainsKey("Reverse") && Shared.Extensions.Eq(optionMap["Reverse"], "true");
+					simplify = optionMap.ContainsKey("Simplify") && Shared.Extensions.Eq(optionMap["Simplify"], "true");
+					flatten = optionMap.ContainsKey("Flatten") && Shared.Extensions.Eq(optionMap["Flatten"], "true");
+					graft = optionMap.ContainsKey("Graft") && Shared.Extensions.Eq(optionMap["Graft"], "true");
 					defaultValues = (optionMap.ContainsKey("Default")) ? optionMap["Default"] : "<none>";
 				}
 
@@ -772,7 +772,7 @@ namespace DefinitionLibrary.Hierarchy
 					// An empty type or "object" maps to "System.Object" before ToPascalCase forms
 					// the lookup key, and a spec whose key has no template entry adds no
 					// parameter.
-					string importParamTypeName = (String.IsNullOrEmpty(sigParamSpec.ParamType) || Extensions.Eq(sigParamSpec.ParamType, "object")) ? "System.Object" : sigParamSpec.ParamType;
+					string importParamTypeName = (String.IsNullOrEmpty(sigParamSpec.ParamType) || Shared.Extensions.Eq(sigParamSpec.ParamType, "object")) ? "System.Object" : sigParamSpec.ParamType;
 					string parsedSigParamType = importParamTypeName.ToPascalCase();
 					if (templateInputs[componentType].ContainsKey(parsedSigParamType))
 					{

@@ -156,7 +156,7 @@ public static partial class ScriptComponentUtilities
   /// <returns>String for updated cs code.</returns>
   public static string CreateCSharpSourceCodeToPublish_r8(this GH_Component scriptComponentObject, string slug, string testOverride = null)
   {
-    bool updatedLib = Helper.NewRhinoCodePluginFunctionality;
+    bool updatedLib = DefinitionLibrary.Helper.NewRhinoCodePluginFunctionality;
     scriptComponentObject.ExtractCode_r8(out string code);
     // The override is used only when extraction yields null. The code must be non-null by the
     // Split call below.
@@ -339,7 +339,7 @@ public static partial class ScriptComponentUtilities
     // The presence of a "def RunScript(" definition decides the format. It controls both whether
     // the signature gets type hints and whether types also go into the comments.
     bool updatedLib = code.Contains("def RunScript(");
-    bool updatedLibcSharp = Helper.NewRhinoCodePluginFunctionality;
+    bool updatedLibcSharp = DefinitionLibrary.Helper.NewRhinoCodePluginFunctionality;
     AddInputOutputCommentsForPublishing(
       scriptComponentObject,
       sb,
@@ -348,12 +348,12 @@ public static partial class ScriptComponentUtilities
       p => p.TypeStr_r8(true, updatedLibcSharp),
       isPython: true,
       out int numCommentsCreated,
-      addInputTypesAndAccessLevel: cf == ContentFormat.GHC_PythonNet_old || (cf == ContentFormat.GHC_PythonNet_New && !updatedLib),
+      addInputTypesAndAccessLevel: cf == ContentFormat.IronPython || (cf == ContentFormat.Python3 && !updatedLib),
       addOutputTypes: true);
     if (numCommentsCreated > 0)
       sb.AppendLine();
 
-    if (updatedLib && cf == ContentFormat.GHC_PythonNet_New)
+    if (updatedLib && cf == ContentFormat.Python3)
     {
       StringBuilder insertionTypes = new StringBuilder();
       insertionTypes.Append("def RunScript(self,");

@@ -55,7 +55,7 @@ namespace DefinitionLibrary.Hierarchy
         /// </summary>
         public static void PrepareTemplate(IFileLogger logger)
         {
-            var (pluginLoaded, loadingError) = Extensions.EnsureGrasshopperPluginLoaded("RhinoCodePluginGH", logger);
+            var (pluginLoaded, loadingError) = DefinitionLibrary.Extensions.EnsureGrasshopperPluginLoaded("RhinoCodePluginGH", logger);
             // A null plugin result stops the export before any file is opened or written.
             if (pluginLoaded == null) { return; }
             string templatePath = @"C:\_Workspace\Repo\definition-library\src\DefinitionLibrary\Rhino8ScriptComponentsTemplate.gh";
@@ -105,7 +105,7 @@ namespace DefinitionLibrary.Hierarchy
             if (templateInputs == null || templateInputs.Any() == false ||
                 templateOutputs == null || templateOutputs.Any() == false)
             {
-                if (!PopulateFromTemplate(logger).success)
+                if (!PopulateFromTemplate(logger).Item1)
                 { return false; }
             }
             return true;
@@ -204,7 +204,7 @@ namespace DefinitionLibrary.Hierarchy
         /// becomes "int32", maps to "int", and with list access returns "List&lt;int&gt;"; an
         /// unmapped hint such as "rhino.geometry.arc" becomes "object".
         /// </summary>
-        static string MapTypeForInput_r7(IGH_Param param)
+        static string MapTypeForInput_r7(this IGH_Param param)
         {
             // generic type
             string typeString = ((string)(((dynamic)param)?.TypeHint?.TypeName ?? "object")).Trim().ToLowerInvariant();
@@ -301,7 +301,7 @@ namespace DefinitionLibrary.Hierarchy
         /// Example for a tree with {0}: 1, 2 and {1}: 3 → "Branch{0}:[1,2]|Branch{1}:[3]"; a list
         /// gives "[1,2,3]" and an item gives the first value's text.
         /// </summary>
-        static string GetDefaultString(IGH_Param param, GH_ParamAccess access)
+        static string GetDefaultString(this IGH_Param param, GH_ParamAccess access)
         {
             try
             {

@@ -123,7 +123,7 @@ namespace DefinitionLibrary.Hierarchy
             {
                 // The plugin is loaded first so that the assembly-qualified type name can be
                 // resolved; a non-null Item1 means success, and Item2 holds the error text.
-                var pluginFetch = Extensions.EnsureGrasshopperPluginLoaded(library, logger);
+                var pluginFetch = DefinitionLibrary.Extensions.EnsureGrasshopperPluginLoaded(library, logger);
                 if (pluginFetch.Item1 != null)
                 {
                     // For example, typeName "X.Y" and library "X" give "X.Y, X".
@@ -146,7 +146,7 @@ namespace DefinitionLibrary.Hierarchy
         /// otherwise the converter is used, with a default of "object" or "System.Object". "no type
         /// hint" becomes System.Object even for Python, and Python "string" becomes "str".
         /// </summary>
-        static string TypeStr_r8(IGH_Param p, bool isPython, bool updatedLib)
+        static string TypeStr_r8(this IGH_Param p, bool isPython, bool updatedLib)
         {
             string typeStr = null;
             if (updatedLib)
@@ -171,7 +171,7 @@ namespace DefinitionLibrary.Hierarchy
         /// Only Param_ScriptVariable carries a type hint; any other param gets the default object
         /// type for the language. For Python, a System.Object hint is reported as "object".
         /// </summary>
-        static string TypeStr_r7(IGH_Param p, bool isPython)
+        static string TypeStr_r7(this IGH_Param p, bool isPython)
         {
             if (p is Grasshopper.Kernel.Parameters.Param_ScriptVariable p_sv)
             {
@@ -195,7 +195,7 @@ namespace DefinitionLibrary.Hierarchy
             out bool isPython, out bool isRhino8,
             out string libName, out string compType)
         {
-            cf = ContentFormat.Uninit;
+            cf = ContentFormat.Unknown;
             isPython = false;
             isRhino8 = false;
             compType = null;
@@ -224,7 +224,7 @@ namespace DefinitionLibrary.Hierarchy
             string compType,
             out ContentFormat cf, out bool isPython, out bool isRhino8)
         {
-            cf = ContentFormat.Uninit;
+            cf = ContentFormat.Unknown;
             isPython = false;
 
             isRhino8 = compType.StartsWith("RhinoCodePluginGH");
@@ -232,17 +232,17 @@ namespace DefinitionLibrary.Hierarchy
             if (compType.StartsWith("ScriptComponents") || compType.EndsWith("CSharpComponent"))
             {
                 isPython = false;
-                cf = ContentFormat.Cs;
+                cf = ContentFormat.CSharp;
             }
             else if (compType.StartsWith("GhPython") || compType.EndsWith("IronPython2Component"))
             {
                 isPython = true;
-                cf = ContentFormat.Py2;
+                cf = ContentFormat.IronPython;
             }
             else if (compType.EndsWith("Python3Component"))
             {
                 isPython = true;
-                cf = ContentFormat.Py3;
+                cf = ContentFormat.Python3;
             }
 
             return true;
@@ -260,14 +260,14 @@ namespace DefinitionLibrary.Hierarchy
             compType = null;
             if (!isRhino8)
             {
-                if (cf == ContentFormat.Cs) { compType = csR7CompName; }
-                else if (cf == ContentFormat.Py2) { compType = pyCompName; }
+                if (cf == ContentFormat.CSharp) { compType = csR7CompName; }
+                else if (cf == ContentFormat.IronPython) { compType = pyCompName; }
             }
             else
             {
-                if (cf == ContentFormat.Cs) { compType = csR8CompName; }
-                else if (cf == ContentFormat.Py2) { compType = py2CompName; }
-                else if (cf == ContentFormat.Py3) { compType = py3CompName; }
+                if (cf == ContentFormat.CSharp) { compType = csR8CompName; }
+                else if (cf == ContentFormat.IronPython) { compType = py2CompName; }
+                else if (cf == ContentFormat.Python3) { compType = py3CompName; }
             }
             if (!string.IsNullOrEmpty(compType))
             {

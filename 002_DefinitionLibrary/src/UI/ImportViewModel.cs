@@ -201,7 +201,7 @@ namespace DefinitionLibrary.UI
             IRemoteStorageLocation defLoc = rsm.GetLocationByIndex(connIndex);
             int latestVersion = this.selectedSearchResult.LatestVersion;
             bool success = false;
-            if (this.selectedSearchResult.ContentFormat == ContentFormat.GrasshopperDefinition)
+            if (this.selectedSearchResult.ContentFormat == ContentFormat.Definition)
             {
                 success = await defLoc.RemoveDefinition(slugToRemove);
             }
@@ -631,12 +631,12 @@ namespace DefinitionLibrary.UI
         public Visibility DownloadVisibility { get { return isDownloadingDocument ? Visibility.Collapsed : Visibility.Visible; } }
         public Visibility DownloadProgressVisibility { get { return DownloadVisibility.Not(); } }
 
-        public bool ImportAsSnippetEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.GrasshopperDefinition && !isDownloadingDocument && !isImportingHops && !isImportingCluster && !isImportingScript; } }
-        public bool ImportAsScriptEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat != ContentFormat.GrasshopperDefinition && !isDownloadingDocument && !isImportingHops && !isImportingCluster && !isImportingSnippet; } }
+        public bool ImportAsSnippetEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.Definition && !isDownloadingDocument && !isImportingHops && !isImportingCluster && !isImportingScript; } }
+        public bool ImportAsScriptEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat != ContentFormat.Definition && !isDownloadingDocument && !isImportingHops && !isImportingCluster && !isImportingSnippet; } }
         public bool ImportAsClusterEnabled
-        { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.GrasshopperDefinition && resultItemHistorySelection.Clusterable && !isDownloadingDocument && !isImportingHops && !isImportingSnippet && !isImportingScript; } }
-        public bool ImportAsHopsEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.GrasshopperDefinition && resultItemHistorySelection.Hopable && !isDownloadingDocument && !isImportingCluster && !isImportingSnippet&& !isImportingScript; } }
-        public bool DownloadAndOpenEnabled { get { return selectedSearchResult != null && resultItemHistory != null && selectedSearchResult.ContentFormat == ContentFormat.GrasshopperDefinition && !isImportingCluster && !isImportingHops && !isImportingSnippet && !isImportingScript; } }
+        { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.Definition && resultItemHistorySelection.Clusterable && !isDownloadingDocument && !isImportingHops && !isImportingSnippet && !isImportingScript; } }
+        public bool ImportAsHopsEnabled { get { return selectedSearchResult != null && resultItemHistorySelection != null && selectedSearchResult.ContentFormat == ContentFormat.Definition && resultItemHistorySelection.Hopable && !isDownloadingDocument && !isImportingCluster && !isImportingSnippet&& !isImportingScript; } }
+        public bool DownloadAndOpenEnabled { get { return selectedSearchResult != null && resultItemHistory != null && selectedSearchResult.ContentFormat == ContentFormat.Definition && !isImportingCluster && !isImportingHops && !isImportingSnippet && !isImportingScript; } }
         public bool EnableClearNestedNames { get { return this.NestedNames != null && this.NestedNames.Any(); } }
         public bool EnableClearTags { get { return this.Tags != null && this.Tags.Any(); } }
         public bool EnableClearRepositories { get { return this.AddedRepositories != null && this.AddedRepositories.Any(); } }
@@ -955,7 +955,7 @@ namespace DefinitionLibrary.UI
                 if (mds[i] != null && mds[i].ContentFormat != ContentFormat.Unknown && (removedMdIndices == null || !removedMdIndices.Contains(i)))
                 {
                     // Filter by type of document
-                    if (mds[i].ContentFormat == ContentFormat.GrasshopperDefinition)
+                    if (mds[i].ContentFormat == ContentFormat.Definition)
                     {
                         if ((mds[i].Clusterable && this.displayClusterable) || (mds[i].Hopable && this.displayHopable) || (!mds[i].Clusterable && !mds[i].Hopable && this.displayFile))
                         {

@@ -173,11 +173,11 @@ public class PublishCandidateViewModel : BasePublishViewModel
             {
                 switch (((DocumentNodeForScriptComponent)firstNode).ContentFormat)
                 {
-                    case ContentFormat.CSharpCluster:
+                    case ContentFormat.CSharp:
                         return "C# script component";
-                    case ContentFormat.IronPythonCluster:
+                    case ContentFormat.IronPython:
                         return "IronPython script component";
-                    case ContentFormat.PythonCluster:
+                    case ContentFormat.Python3:
                         return "Python 3 script component";
                     default:
                         return "Unknown script component";

@@ -245,11 +245,11 @@ namespace DefinitionLibrary.UI
         {
             switch (state)
             {
-                case AuthState.NoContext:
+                case AuthState.NotAuthenticated:
                     return "Not authenticated";
-                case AuthState.Authenticating:
+                case AuthState.InProgress:
                     return "Authentication in progress";
-                case AuthState.NeedInteractiveLogin:
+                case AuthState.NeedsInteraction:
                     return "Needs interactive authentication";
                 case AuthState.Authenticated:
                     return $"Authenticated as {login ?? "(unknown)"}";
