@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using System.Xml.Linq;
 using GH_IO.Serialization;
 using GH_IO.Types;
@@ -437,7 +438,14 @@ namespace GH_IO.Serialization
             catch (Exception e) { root.AddMessage("Binary archive could not be read: " + e.Message, GH_Message_Type.error); return false; }
         }
 
-        public string Serialize_Xml() => new XDocument(new XElement("Archive", root.ToXml())).ToString();
+        public string Serialize_Xml()
+        {
+            // Carriage returns are written as character references so that text items keep them.
+            var sb = new StringBuilder();
+            using (var w = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true, NewLineHandling = NewLineHandling.Entitize }))
+                new XElement("Archive", root.ToXml()).WriteTo(w);
+            return sb.ToString();
+        }
 
         public bool Deserialize_Xml(string xml)
         {

@@ -48,7 +48,6 @@ namespace Grasshopper.GUI
             Size = new Size(1000, 700);
             var canvas = new GH_Canvas { Dock = DockStyle.Fill };
             MainMenuStrip = new MenuStrip();
-            MainMenuStrip.Items.Add(new ToolStripMenuItem("File"));
             Controls.Add(canvas);
             Controls.Add(MainMenuStrip);
             Instances.EditorCreated(this, canvas);

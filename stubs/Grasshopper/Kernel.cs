@@ -364,15 +364,13 @@ namespace Grasshopper.Kernel
 
     public class GH_DocObjectEventArgs : EventArgs
     {
-        internal GH_DocObjectEventArgs(GH_Document document, IList<IGH_DocumentObject> objects) { Document = document; Objects = objects; }
-        public GH_Document Document { get; }
+        internal GH_DocObjectEventArgs(IList<IGH_DocumentObject> objects) { Objects = objects; }
         public IList<IGH_DocumentObject> Objects { get; }
     }
 
     public class GH_DocModifiedEventArgs : EventArgs
     {
-        internal GH_DocModifiedEventArgs(GH_Document document, bool modified) { Document = document; Modified = modified; }
-        public GH_Document Document { get; }
+        internal GH_DocModifiedEventArgs(bool modified) { Modified = modified; }
         public bool Modified { get; }
     }
 
@@ -405,7 +403,7 @@ namespace Grasshopper.Kernel
             {
                 if (modified == value) return;
                 modified = value;
-                if (RaiseEvents) ModifiedChanged?.Invoke(this, new GH_DocModifiedEventArgs(this, value));
+                if (RaiseEvents) ModifiedChanged?.Invoke(this, new GH_DocModifiedEventArgs(value));
             }
         }
 
@@ -424,7 +422,7 @@ namespace Grasshopper.Kernel
             if (obj is GH_DocumentObject d) d.doc = this;
             ResolveSources();
             IsModified = true;
-            if (RaiseEvents) ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(this, new List<IGH_DocumentObject> { obj }));
+            if (RaiseEvents) ObjectsAdded?.Invoke(this, new GH_DocObjectEventArgs(new List<IGH_DocumentObject> { obj }));
             return true;
         }
 
@@ -438,7 +436,7 @@ namespace Grasshopper.Kernel
             }
             if (obj is GH_DocumentObject d) d.doc = null;
             IsModified = true;
-            if (RaiseEvents) ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(this, new List<IGH_DocumentObject> { obj }));
+            if (RaiseEvents) ObjectsDeleted?.Invoke(this, new GH_DocObjectEventArgs(new List<IGH_DocumentObject> { obj }));
             return true;
         }
 
@@ -675,6 +673,7 @@ namespace Grasshopper.Kernel
         {
             try { return asm.GetTypes(); }
             catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+            catch (Exception) { return new Type[0]; }
         }
 
         static bool UsesHost(Assembly asm) =>
@@ -687,8 +686,11 @@ namespace Grasshopper.Kernel
                 if (asm.IsDynamic || !scanned.Add(asm) || !UsesHost(asm)) continue;
                 foreach (var t in TypesOf(asm))
                 {
-                    if (t.IsAbstract || !typeof(IGH_DocumentObject).IsAssignableFrom(t) || t.GetConstructor(Type.EmptyTypes) == null) continue;
-                    try { proxies.Add(new Proxy { Type = t, Guid = ((IGH_DocumentObject)Activator.CreateInstance(t)).ComponentGuid, Location = asm.Location }); }
+                    try
+                    {
+                        if (!t.IsAbstract && typeof(IGH_DocumentObject).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null)
+                            proxies.Add(new Proxy { Type = t, Guid = ((IGH_DocumentObject)Activator.CreateInstance(t)).ComponentGuid, Location = asm.Location });
+                    }
                     catch (Exception) { }
                 }
             }
