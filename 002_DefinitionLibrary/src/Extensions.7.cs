@@ -364,6 +364,8 @@ namespace DefinitionLibrary
             return result;
         }
 
+        public static void OpenInBrowser(this string url) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+
         public static bool IsGitHubRepoUrl(this string url)
         {
             if (string.IsNullOrWhiteSpace(url))

@@ -18,6 +18,8 @@ namespace DefinitionLibrary
 {
     public static partial class Extensions
     {
+        public static bool Eq(this Guid g1, Guid g2) => g1 == g2;
+
         public static bool Eq(this GH_Revision r1, GH_Revision r2)
         {
             if (r1 == null && r2 == null)

@@ -184,7 +184,7 @@ namespace DefinitionLibrary
             return method?.Name;
         }
 
-        public static Dictionary<string,string> GetSimpleDictionaryFromEndpoint(string[] urls, IFileLogger logger, string actionDescription, int timeoutMs)
+        public static Dictionary<string,string> GetSimpleDictionaryFromEndpoint(string[] urls, IFileLogger logger, string actionDescription, int timeoutMs = 100000 /* HttpWebRequest's own default */)
         {
             foreach (var url in urls)
             {

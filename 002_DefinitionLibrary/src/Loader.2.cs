@@ -1,12 +1,9 @@
-using DefinitionLibrary.Import;
-using DefinitionLibrary.MockDefinitionLibrary;
 using DefinitionLibrary.Shared;
 using System;
 using Eto.Forms;
 using Eto.Drawing;
 using Grasshopper;
 using Grasshopper.Documentation;
-using Grasshopper.Getters;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI.Ribbon;

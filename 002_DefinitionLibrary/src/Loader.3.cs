@@ -115,11 +115,11 @@ namespace DefinitionLibrary
                   .InfoFromScriptComponent((GH_Component)selectedObjects[0],
                                            out ContentFormat _,
                                            out bool _,
-                                           out bool csCanBeCompiled,
+                                           out bool componentIsRhino8,
                                            out string _,
                                            out string _))
               {
-                if (isScriptingSupported && !csCanBeCompiled)
+                if (isScriptingSupported && !componentIsRhino8)
                   singleRelevantSelectedIsUpdatableIfDocActive = false;
               }
               else

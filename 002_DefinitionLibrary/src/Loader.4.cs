@@ -1,10 +1,5 @@
 using DefinitionLibrary.Document;
-using DefinitionLibrary.Github;
-using DefinitionLibrary.Github.ComparisonResults;
-using DefinitionLibrary.Github.Exceptions;
 using DefinitionLibrary.GitHub;
-using DefinitionLibrary.GitHub.Http;
-using DefinitionLibrary.Github.GraphQLQueries;
 using DefinitionLibrary.Hierarchy;
 using DefinitionLibrary.MicrosoftGraph;
 using DefinitionLibrary.Shared;
@@ -74,9 +69,11 @@ namespace DefinitionLibrary
         return new Tuple<bool, List<ClusterContainerNode>>(false, stale);
       }
     }
+#if false // an empty older copy: the built OnPublishClick is in Loader.7.cs (see the README)
     private async void OnPublishClick(object sender, EventArgs e)
     {
     }
+#endif
     private async void OnUpdateClick(object sender, EventArgs e)
     {
       try
@@ -195,6 +192,7 @@ namespace DefinitionLibrary
         Instances.ActiveCanvas.Refresh();
       }
     }
+#if false // an older copy: the built OnDisconnectSelectedClick is in Loader.6.cs (see the README)
     private async void OnDisconnectSelectedClick(object sender, EventArgs e)
     {
       try
@@ -237,6 +235,7 @@ namespace DefinitionLibrary
         logger?.Log($"DisconnectSelectedClick error", exc);
       }
     }
+#endif
     private void OnSaveClusterGhxClick(object sender, EventArgs e)
     {
       try
@@ -270,6 +269,7 @@ namespace DefinitionLibrary
         logger?.Log($"OnSaveClusterGhxClick error", exc);
       }
     }
+#if false // a developer tool of another version (IGitHubContext, cached parts): nothing wires it (see the README)
     private async void OnSaveLocalRemoteContentClick(object sender, EventArgs e)
     {
       try
@@ -390,6 +390,7 @@ namespace DefinitionLibrary
         logger?.Log($"OnSaveLocalRemoteContentClick error", exc);
       }
     }
+#endif
     private async Task OnSettingsClick(object sender, EventArgs e)
     {
       try

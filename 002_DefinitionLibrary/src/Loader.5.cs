@@ -77,11 +77,11 @@ namespace DefinitionLibrary
                         var context = authContextsToAuth[i];
                         var locations = rsm.GetRemoteStorageLocations(context);
 
-                        if (context.State == AuthState.Unknown)
+                        if (context.State == AuthState.NotAuthenticated)
                         {
                             if (context is IGitHubAuthenticationContext gitHubContext)
                             {
-                                var dialog = new Authenticate2(gitHubContext, locations, onTaskCompletion: null);
+                                var dialog = new Authenticate2(gitHubContext, locations, label: null);
 
                                 UIHelper.Position(dialog);
                                 dialogResults[i] = dialog.ShowDialog();
@@ -92,7 +92,7 @@ namespace DefinitionLibrary
                             }
                             else if (context is IMicrosoftGraphAuthenticationContext graphContext)
                             {
-                                var dialog = new AuthenticateMicrosoftGraph(graphContext, locations, onTaskCompletion: null);
+                                var dialog = new AuthenticateMicrosoftGraph(graphContext, locations, label: null);
 
                                 UIHelper.Position(dialog);
                                 dialogResults[i] = dialog.ShowDialog();
@@ -152,9 +152,9 @@ namespace DefinitionLibrary
         private bool HasCloudUrl(IDocumentNode node) => node?.Revision?.Url?.IsUrl() == true;
 
         private bool NeedsAuth(IAuthenticationContext context) => context != null && (
-            context.State == AuthState.Unknown
+            context.State == AuthState.NotAuthenticated
             ||
-            context.State == AuthState.NeedLogin);
+            context.State == AuthState.NeedsInteraction);
 
         #endregion
 

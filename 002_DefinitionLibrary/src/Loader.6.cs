@@ -13,7 +13,6 @@ using Grasshopper.GUI.Canvas;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Base;
 using Grasshopper.Kernel.Parameters;
-using NodeInCode;
 using Rhino.Render;
 using Action = System.Action;
 using DefinitionLibrary.FileSystem;
@@ -22,8 +21,6 @@ using System.Xml.Linq;
 using Clipboard = System.Windows.Clipboard;
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBox = System.Windows.Forms.MessageBox;
-using Panel = Grasshopper.GUI.Canvas.Panel;
-using Point = Rhino.Geometry.Point;
 
 
 namespace DefinitionLibrary

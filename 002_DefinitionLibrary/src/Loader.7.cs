@@ -145,12 +145,12 @@ namespace DefinitionLibrary
                 }
 
                 var cctx = new CanvasContext(
-                    hcn: hostDh,
+                    definitionHierachy: hostDh,
                     rsm: this.rsm,
-                    defaultDownloadDir: Settings.DefaultDownloadDirectory,
-                    l: logger,
-                    relativeLocalTopFilesNodes: relativeFileClusters,
-                    caches: null
+                    defaultSaveDirectory: Settings.DefaultDownloadDirectory,
+                    logger: logger,
+                    entangledDocumentNodeSetOverride: relativeFileClusters,
+                    containerNodesOverride: null
                 );
 
                 // If a graph cluster is selected and relations are detected, refuse to publish and tell them they need to update their clusters.
@@ -165,7 +165,8 @@ namespace DefinitionLibrary
                 }
 
                 var positioner = new CanvasPositioner();
-                var window = new Publish(rsm: this.rsm, cctx: cctx, positioner: positioner, logger: logger);
+                var window = new Publish(rsm: this.rsm, dc: cctx, cp: positioner, logger: logger);
+#if false // a hook into another program's scene (orgSceneVer, DefinitionLibraryPlugInAccess): none of it exists here (see the README)
                 window.ViewModel.Published += (s, args) =>
                 {
                     if (topRevision != null && topRevision.IsOrContainsRevisionSet(orgSceneVer, out _))
@@ -173,6 +174,7 @@ namespace DefinitionLibrary
                         DefinitionLibraryPlugInAccess.GetDefinitionLibraryPlugIn()?.ResetEconomyScene();
                     }
                 };
+#endif
 
                 UIHelper.Position(window);
                 window.ShowDialog();
@@ -200,7 +202,7 @@ namespace DefinitionLibrary
             }
 
             Hierarchy.Hierarchy newHierachy = null;
-            await Task.Run(() => newHierachy = Hierarchy.Hierarchy.FromDocument(doc, this));
+            await Task.Run(() => newHierachy = new Hierarchy.Hierarchy(doc, logger));
 
             if (newHierachy != null)
             {

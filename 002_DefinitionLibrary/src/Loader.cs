@@ -116,7 +116,7 @@ namespace DefinitionLibrary
                 }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler { UseProxy = false });
 #pragma warning restore CA1416 // Validate platform compatibility
 
-                Helper.ServiceProvider = services.BuildServiceProvider();
+                Shared.Helper.ServiceProvider = services.BuildServiceProvider();
 
                 Instances.CanvasCreated += OnCanvasCreated;
                 return GH_LoadingInstruction.Proceed;
@@ -158,7 +158,7 @@ namespace DefinitionLibrary
 
             try
             {
-                Settings ??= Helper.DeserialiseSettings();
+                Settings ??= Shared.Helper.DeserialiseSettings();
                 ((FileLogger)logger).LogFolder = Settings?.LogDirectory ?? Settings.AppDataLogsFolder;
                 Instances.DocumentEditor.Load += OnDocumentEditorLoad;
 
@@ -207,7 +207,7 @@ namespace DefinitionLibrary
             try
             {
                 // GH bug - will fire repeatedly if opening the settings dialog after selecting a script component
-                if (e.NewDocument == null || e.OldDocument == null || (hostDh?.RootDocumentNode?.Document != null && hostDh?.RootDocumentNode?.Document == e.NewDocument))
+                if (e.NewDocument == null || e.OldDocument == null || ((hostDh?.RootDocumentNode as DocumentNodeBase)?.Document != null && (hostDh?.RootDocumentNode as DocumentNodeBase)?.Document == e.NewDocument))
                     return;
 
                 await OnDocumentAddedOrChanged(e.NewDocument);
@@ -384,7 +384,7 @@ namespace DefinitionLibrary
                 if (auth == null)
                     return Task.FromResult(new DefinitionCompareResult { ValidConnection = false });
 
-                if (auth.State != AuthState.Valid)
+                if (auth.State != AuthState.Authenticated)
                     return Task.FromResult(new DefinitionCompareResult { ValidConnection = false });
 
                 var location = rsm.GetLocationByUrl(r.Url);
@@ -468,7 +468,7 @@ namespace DefinitionLibrary
         {
             var pubsToCompare = new Dictionary<Guid, Tuple<Revision, byte[], ContentFormat>>();
 
-            var containersToCompare = this.hostDh?.RootDocumentNode?.GetLocalContainers();
+            var containersToCompare = (this.hostDh?.RootDocumentNode as DocumentNode)?.GetLocalContainers();
             containersToCompare = subset == null ? containersToCompare :
                 containersToCompare?.Where(c => subset.Contains(c.InstanceId));
 
@@ -509,10 +509,8 @@ namespace DefinitionLibrary
 
 
 
-            if (this.hostDh == null)
-                this.hostDh = new Hierarchy.Hierarchy(doc, logger);
-            else
-                this.hostDh.Update(doc);
+            // Builds hostDh, labels the published objects and watches the script components.
+            await LPlaceTopDocNodeInHierarchy(doc, changedOverride);
 
 
             if (this.hostDh?.RootDocumentNode != null)
@@ -520,8 +518,7 @@ namespace DefinitionLibrary
                 var revision = this.hostDh.RootDocumentNode.Revision;
                 this.ObjectDecorator.RevisionForHostDocument = revision;
 
-                this.atLeastOnePublishedCluster =
-                    this.hostDh.RootDocumentNode.ContainsPublishedClusters();
+                this.atLeastOnePublishedCluster = HasAtLeastOnePublishedCluster();
 
                 this.topChanged = changedOverride;
             }

@@ -72,6 +72,11 @@ namespace DefinitionLibrary
             return true;
         }
 
+        public Revision RevisionForHostDocument { get; set; }
+        public ConcurrentDictionary<Guid, int> VersionsFromRemotes => VersionDiffByInstanceId;
+        public ConcurrentDictionary<Guid, bool> DiffForContainersWithChangedUpstream => ChangedByInstanceId;
+        public void RefreshCanvas() => Instances.ActiveCanvas?.Refresh();
+
         public bool IsTryingRightNowToConnect
         {
             get { return isTryingRightNowToConnect; }

@@ -49,7 +49,7 @@ public static class Helper
         return $"https://github.com/{repoOwner}/{repoName}";
     }
 
-    public static Tuple<string, string> ParseRepoUrl(string repo)
+    public static Tuple<string, string> ParseRepoUrl(this string repo)
     {
         string ownerSlashRepo = repo.ToLower()
                                     .Replace("https://github.com/", "");

@@ -178,11 +178,11 @@ namespace DefinitionLibrary.UI
         public Visibility ProfileOptionsVisibility { get; private set; }
 
         public bool CanConfirm => this.selectedType.Eq(contextTypeFileSystem) ||
-                                        (NewContext != null && NewContext.State == AuthState.VERIFIED);
+                                        (NewContext != null && NewContext.State == AuthState.Authenticated);
 
         public bool CanAuthenticate =>
                                     (!string.IsNullOrWhiteSpace(ClientId) || isDefaultChecked) &&
-                                    (NewContext == null || (NewContext != null && NewContext.State != AuthState.VERIFIED)) &&
+                                    (NewContext == null || (NewContext != null && NewContext.State != AuthState.Authenticated)) &&
                                     this.ClientIdVisibility == Visibility.Visible;
 
         public string AuthenticationStatusText => NewContext == null ? null : UIHelper.AuthenticationStatusText(NewContext.State, NewContext.UserInfo?.Login);
@@ -194,7 +194,7 @@ namespace DefinitionLibrary.UI
             get => this.isDefaultChecked;
             set
             {
-                if (this.isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.VERIFIED)
+                if (this.isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
                 {
                     NewContext.ResetAuth();
                     this.NewContext = null;
@@ -222,7 +222,7 @@ namespace DefinitionLibrary.UI
             get => this.isCustomChecked;
             set
             {
-                if (this.isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.VERIFIED)
+                if (this.isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
                 {
                     NewContext.ResetAuth();
                     this.NewContext = null;

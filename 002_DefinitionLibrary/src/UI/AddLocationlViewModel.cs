@@ -153,12 +153,12 @@ namespace DefinitionLibrary.UI
 
                 if (resolved && !string.IsNullOrEmpty(canonicalUrl))
                 {
-                    if (this.newStorageLocation.StorageAccessType == StorageAccessType.Unknown)
+                    if (this.newStorageLocation.StorageAccessType == StorageAccessType.Untested)
                     {
                         await this.newStorageLocation.GetConnectionInfoForCurrentUser();
                     }
 
-                    if (this.newStorageLocation.StorageAccessType != StorageAccessType.Unknown &&
+                    if (this.newStorageLocation.StorageAccessType != StorageAccessType.Untested &&
                         this.newStorageLocation.StorageAccessType != StorageAccessType.Inaccessible)
                     {
                         this.checkStatusText = url.Eq(canonicalUrl) ? $"Successfully checked {url}" : "Successfully resolved to " + canonicalUrl;

@@ -90,19 +90,19 @@ namespace DefinitionLibrary.UI
         {
             get
             {
-                if (authContext.State == AuthState.AUTHENTICATED)
+                if (authContext.State == AuthState.Authenticated)
                 {
                     return "Authenticated";
                 }
-                else if (authContext.State == AuthState.UNAUTHENTICATED)
+                else if (authContext.State == AuthState.NeedsInteraction)
                 {
                     return "Not authenticated yet";
                 }
-                else if (authContext.State == AuthState.ERRORED)
+                else if (authContext.State == AuthState.Errored)
                 {
                     return "Errored";
                 }
-                else if (authContext.State == AuthState.AUTHENTICATING)
+                else if (authContext.State == AuthState.InProgress)
                 {
                     return "Authentication is in progress";
                 }
@@ -127,7 +127,7 @@ namespace DefinitionLibrary.UI
 
             bool hasExplanationToDisplay = false;
 
-            if (authContext.State == AuthState.UNAUTHENTICATED)
+            if (authContext.State == AuthState.NeedsInteraction)
             {
                 OnPropertyChanged("AuthenticationStatus");
 
@@ -149,7 +149,7 @@ namespace DefinitionLibrary.UI
             }
 
             //When Authenticated, load and connect privileges
-            if (authContext.State == AuthState.AUTHENTICATED)
+            if (authContext.State == AuthState.Authenticated)
             {
                 //*** Now Load Privileges
                 if (locations != null && locations.Any())

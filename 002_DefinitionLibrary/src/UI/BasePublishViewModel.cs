@@ -14,7 +14,7 @@ namespace DefinitionLibrary.UI
 
         public bool IsTopLevelCandidate => isTopLevelCandidate;
 
-        public abstract string DescriptionMarkdown { get; }
+        public virtual string DescriptionMarkdown => null;
 
         public abstract Visibility Visibility { get; }
 

@@ -418,7 +418,7 @@ namespace DefinitionLibrary.UI
                 ChangeLog = l;
             };
 
-            cc.LogCallback = l => Helper.RunOnUiThread(() => updateLogOnUi(l), true);
+            cc.LogCallback = l => DefinitionLibrary.Helper.RunOnUiThread(() => updateLogOnUi(l), true);
 
             var ancestralInstanceIds = Cand.ContainerNodes
             ?.Where(cn => cn.ParentDocumentNode?.AncestorContainerNodes != null)

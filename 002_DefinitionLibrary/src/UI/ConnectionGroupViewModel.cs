@@ -2,7 +2,6 @@ using DefinitionLibrary.GitHub;
 using DefinitionLibrary.MicrosoftGraph;
 using DefinitionLibrary.FileSystem;
 using DefinitionLibrary.Shared;
-using DefinitionLibrary.Utils;
 using Grasshopper.Kernel;
 using Rhino;
 using Rhino.Display;

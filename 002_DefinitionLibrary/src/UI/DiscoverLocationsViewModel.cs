@@ -1,5 +1,4 @@
 using DefinitionLibrary.Shared;
-using DefinitionLibrary.Utils;
 using Eto.Forms;
 using System;
 using System.Collections.Generic;
@@ -167,13 +166,13 @@ namespace DefinitionLibrary.UI
                     if (newStorageLocation != null)
                     {
                         // populate the read/write status for OneDrive/SharePoint
-                        if (newStorageLocation.StorageAccessType == StorageAccessType.NoAccess)
+                        if (newStorageLocation.StorageAccessType == StorageAccessType.Untested)
                         {
                             await newStorageLocation.GetConnectionInfoForCurrentUser();
                         }
 
-                        if (newStorageLocation.StorageAccessType != StorageAccessType.NoAccess 
-                            && newStorageLocation.StorageAccessType != StorageAccessType.Error)
+                        if (newStorageLocation.StorageAccessType != StorageAccessType.Untested 
+                            && newStorageLocation.StorageAccessType != StorageAccessType.Inaccessible)
                         {
                             if (retStorageLocations == null)
                             {

@@ -1,5 +1,4 @@
 using DefinitionLibrary.Shared;
-using DefinitionLibrary.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

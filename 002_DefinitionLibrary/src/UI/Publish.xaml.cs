@@ -1,4 +1,5 @@
 using DefinitionLibrary.Document;
+using DefinitionLibrary.Shared;
 using System;
 using System.Linq;
 using System.Windows;

@@ -150,7 +150,7 @@ namespace DefinitionLibrary.UI
             var cgvm = sender as ConnectionGroupViewModel;
             if (cgvm != null)
             {
-                var result = MessageBox.Show($"This will remove {e.Location.Label} from the library.\n\nThis will not affect any logic but a (no connection) label will be displayed above any affected clusters or Hops components.\n\nAre you sure you want to proceed?", "Remove Definition", buttons: MessageBoxButton.YesNo);
+                var result = MessageBox.Show($"This will remove {e.Location.Label} from the library.\n\nThis will not affect any logic but a (no connection) label will be displayed above any affected clusters or Hops components.\n\nAre you sure you want to proceed?", "Remove Definition", button: MessageBoxButton.YesNo);
                 if (result == MessageBoxResult.Yes)
                 {
                     cgvm.RemoveConnection(e.Location);

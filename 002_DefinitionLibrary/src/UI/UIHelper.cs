@@ -241,6 +241,8 @@ namespace DefinitionLibrary.UI
             e.Handled = true;
         }
 
+        public static Visibility Not(this Visibility visibility) => visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
+
         public static string AuthenticationStatusText(AuthState state, string login)
         {
             switch (state)
