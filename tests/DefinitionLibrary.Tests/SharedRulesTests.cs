@@ -9,7 +9,7 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void LocationUrlsParseIntoTheirParts()
         {
-            var repo = Helper.ParseRepoUrl("https://github.com/Owner/Repo");
+            var repo = Shared.Helper.ParseRepoUrl("https://github.com/Owner/Repo");
             Assert.Equal(("owner", "repo"), (repo.Item1, repo.Item2));
 
             Assert.True("https://contoso.sharepoint.com/sites/Team/Shared%20Documents/Forms/AllItems.aspx".TryParseSharePointUrl(out var org, out var segments));
@@ -17,14 +17,14 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(new[] { "Team", "Shared%20Documents" }, segments);
             Assert.False("https://example.com/sites/Team".TryParseSharePointUrl(out _, out _));
 
-            Assert.True(Helper.TryParseOneDriveBusinessUrl("https://contoso-my.sharepoint.com/personal/jo_contoso_com/Documents/Defs", out org, out segments));
+            Assert.True(Shared.Helper.TryParseOneDriveBusinessUrl("https://contoso-my.sharepoint.com/personal/jo_contoso_com/Documents/Defs", out org, out segments));
             Assert.Equal("contoso", org);
             Assert.Equal(new[] { "Documents", "Defs" }, segments);
-            Assert.False(Helper.TryParseOneDriveBusinessUrl("https://contoso-my.sharepoint.com/personal/jo_contoso_com", out _, out _));
+            Assert.False(Shared.Helper.TryParseOneDriveBusinessUrl("https://contoso-my.sharepoint.com/personal/jo_contoso_com", out _, out _));
 
-            Assert.True(Helper.TryParseOneDrivePersonalUrl("https://onedrive.live.com/?cid=ABC&id=ABC!101", out var cid, out var id));
+            Assert.True(Shared.Helper.TryParseOneDrivePersonalUrl("https://onedrive.live.com/?cid=ABC&id=ABC!101", out var cid, out var id));
             Assert.Equal(("ABC", "ABC!101"), (cid, id));
-            Assert.False(Helper.TryParseOneDrivePersonalUrl("https://onedrive.live.com/?id=ABC!101", out _, out _));
+            Assert.False(Shared.Helper.TryParseOneDrivePersonalUrl("https://onedrive.live.com/?id=ABC!101", out _, out _));
         }
 
         [Fact]
@@ -33,8 +33,8 @@ namespace DefinitionLibrary.Tests
             Assert.Equal("my_cluster-2", "My Cluster-2!".ToSlug());
             Assert.Equal("", ((string)null).ToSlug());
             Assert.Equal("my cluster", "my_cluster".FromSlug());
-            Assert.Equal("gh/my_cluster.007.gh", Helper.RelPath_Content(ContentFormat.Definition, "my_cluster", 7));
-            Assert.Equal("py3/s.001.py", Helper.RelPath_Content(ContentFormat.Python3, "s", 1));
+            Assert.Equal("gh/my_cluster.007.gh", Shared.Helper.RelPath_Content(ContentFormat.Definition, "my_cluster", 7));
+            Assert.Equal("py3/s.001.py", Shared.Helper.RelPath_Content(ContentFormat.Python3, "s", 1));
         }
 
         [Fact]

@@ -21,8 +21,8 @@ namespace DefinitionLibrary.Tests
 
         public GitHubServerFixture()
         {
-            Helper.ServiceProvider = new ServiceCollection().AddHttpClient().BuildServiceProvider();
-            Helper.GitHubApiBaseUrl = Server.BaseUrl;
+            Shared.Helper.ServiceProvider = new ServiceCollection().AddHttpClient().BuildServiceProvider();
+            Shared.Helper.GitHubApiBaseUrl = Server.BaseUrl;
             Server.AddUser("alice", "Alice Archer");
             Server.AddUser("bob", "Bob Builder");
             Server.DeviceFlowLogin = "alice";

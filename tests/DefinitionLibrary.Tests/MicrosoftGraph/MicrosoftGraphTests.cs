@@ -22,7 +22,7 @@ namespace DefinitionLibrary.Tests
 
         public GraphServerFixture()
         {
-            Helper.ServiceProvider = new ServiceCollection().AddHttpClient().BuildServiceProvider();
+            Shared.Helper.ServiceProvider = new ServiceCollection().AddHttpClient().BuildServiceProvider();
             Server.Start();
             MicrosoftGraphSettings.GraphBaseUrl = Server.BaseUrl + "/v1.0";
             MicrosoftGraphSettings.SignInBaseUrl = Server.BaseUrl;
