@@ -30,7 +30,7 @@ namespace DefinitionLibrary.Tracking
         protected void Hashify(EventTelemetry et)
         {
             // get all the slugs
-            var slugs = et.Properties.Keys.Where(k => k.ToLower().Contains("slug")).ToList();
+            var slugs = et.Properties.Keys.Where(k => k.ToLower().Contains("slug") && !k.EndsWith("Hash")).ToList();
             foreach (var slug in slugs)
             {
                 et.Properties.Add(slug + "Hash", et.Properties[slug].GetHashCode().ToString("x2"));
