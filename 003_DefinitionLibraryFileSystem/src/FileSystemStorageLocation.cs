@@ -526,7 +526,7 @@ namespace DefinitionLibrary.FileSystem
 
         public Task GetConnectionInfoForCurrentUser()
         {
-            if (TryCheckAccess(out var hasReadAccess, out var hasWriteAccess))
+            if (TryCheckAccess(out var hasReadAccess, out var hasWriteAccess) && hasReadAccess)
             {
                 StorageAccessType = StorageAccessType.Private;
                 IsPublishable = hasWriteAccess;

@@ -572,7 +572,7 @@ namespace DefinitionLibrary.UI
                 using var textInput = new StreamReader(decompressingStream);
                 return textInput.ReadToEnd().DeserialiseSettingsFromJson<SettingsForShareableCode>();
             }
-            catch (Exception e) when (e is FormatException || e is InvalidDataException)
+            catch (Exception e) when (e is FormatException || e is InvalidDataException || e is IOException)
             {
                 return null;
             }
