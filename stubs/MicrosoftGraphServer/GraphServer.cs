@@ -52,11 +52,11 @@ namespace MicrosoftGraphServer
       listener.Start();
       thread = new Thread( () =>
       {
-        while( listener.IsListening )
+        while( true )
         {
-          try { var ctx = listener.GetContext(); lock( this ) Handle( ctx ); }
-          catch( Exception ) when( !listener.IsListening ) { }
-          catch( Exception e ) { Console.Error.WriteLine( e ); }
+          HttpListenerContext ctx;
+          try { ctx = listener.GetContext(); } catch( Exception ) { return; } // closed
+          try { lock( this ) Handle( ctx ); } catch( Exception e ) { Console.Error.WriteLine( e ); }
         }
       } ) { IsBackground = true };
       thread.Start();
