@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -9,14 +10,37 @@ namespace DefinitionLibrary.Tests
 {
     static class Ui
     {
-        // As the host runs the plug-in: on a WinForms UI thread (Helper.RunOnUiThread marshals to it), pumping messages until done.
+        // As the host runs the plug-in: on a UI thread (Helper.RunOnUiThread marshals to it), running its posted work and
+        // pumping WinForms messages until done. The thread has a context of its own: Mono's WindowsFormsSynchronizationContext
+        // posts to the thread that first made one, which may be another test's thread.
         public static void Run(Func<Task> body)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var context = new ThreadContext();
+            WindowsFormsSynchronizationContext.AutoInstall = false; // keep it when controls are created
+            SynchronizationContext.SetSynchronizationContext(context);
             Helper.InitialiseUiContext();
             var task = body();
-            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(1); }
+            while (!task.IsCompleted) { context.RunPosted(); Application.DoEvents(); Thread.Sleep(1); }
             task.GetAwaiter().GetResult();
+        }
+
+        class ThreadContext : SynchronizationContext
+        {
+            readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
+
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(() => d(state));
+
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                using var done = new ManualResetEventSlim();
+                Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                done.Wait();
+            }
+
+            public void RunPosted()
+            {
+                while (posted.TryDequeue(out var action)) action();
+            }
         }
 
         public static GH_Document Document(params IGH_DocumentObject[] objects)
