@@ -119,6 +119,7 @@ namespace DefinitionLibrary.Hierarchy
                         bool isPlaceholder = hopsFilePath.IsPlaceHolder();
                         if (isPlaceholder){
                             logger?.Log("Hops file path is a placeholder", "HopsFilePath", hopsFilePath);
+                            documentNode.AddChildContainer(childContainer); // without a document yet: CanvasContext.GraftSubtrees downloads it
                             continue;
                         }
                         bool isLocalPath = hopsFilePath.IsLocalOrNetworkPath();

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using DefinitionLibrary.Document;
+using DefinitionLibrary.Hierarchy;
+using DefinitionLibrary.Shared;
+using GH_IO.Serialization;
+using Grasshopper;
+using Grasshopper.GUI;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Special;
+using RhinoCodePluginGH.Components;
+using RhinoCodePluginGH.Parameters;
+using Xunit;
+
+namespace DefinitionLibrary.Tests
+{
+    // The Import window's work (Loader.OnImportClick, UI/ImportViewModel) on a file-system location, as its view model
+    // calls it: RemoteStorageManager lists, the location gives history and description, CanvasContext downloads, Helper
+    // puts the result on the active canvas.
+    public class ImportTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
+        string Library => Path.Combine(folder, "library");
+        string Downloads => Path.Combine(folder, "downloads");
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        // As Loader does: a RemoteStorageManager reading a file-system connection group, authenticated as AuthenticateContexts does.
+        async Task<RemoteStorageManager> Manager()
+        {
+            Directory.CreateDirectory(Library);
+            Directory.CreateDirectory(Downloads);
+            var rsm = new RemoteStorageManager(null, DefinitionLibraryInfo.PluginVersion);
+            rsm.ReadSettings(new Settings { ConnectionGroups = new List<ConnectionGroup> { new ConnectionGroup { Urls = new List<string> { Library } } } });
+            var context = rsm.AuthenticationContexts.Single();
+            await context.GetPublicRepoInfoAndTrySavedAuthToken();
+            await rsm.GetRemoteStorageLocations(context).Single().GetConnectionInfoForCurrentUser();
+            return rsm;
+        }
+
+        // As the Publish window does: every candidate of the document's hierarchy published, the unnamed top one named.
+        async Task Publish(RemoteStorageManager rsm, GH_Document document, string name)
+        {
+            var cc = new CanvasContext(new Hierarchy.Hierarchy(document, null), rsm, Downloads, null);
+            Assert.True(await cc.CreatePublishCandidates());
+            for (int i = 0; i < cc.PublishCandidates.Count; i++)
+            {
+                var md = cc.PublishCandidates[i].NewMetaData;
+                if (md != null && string.IsNullOrEmpty(md.Name)) md.Name = name;
+                Assert.True(await cc.Publish(i));
+            }
+        }
+
+        // As ImportViewModel does for a selected result: its history (the latest version selected) and its description.
+        static async Task<(MetaData, string, int)> Select(RemoteStorageManager rsm, string slug)
+        {
+            var (listed, index) = (await rsm.GetMetaData()).Single(t => t.Item1.Slug == slug);
+            var location = rsm.GetLocationByIndex(index);
+            var history = await location.GetMetaDataHistory(slug, listed.ContentFormat);
+            return (history.Last(), await location.GetDescriptionMarkdown(slug), index);
+        }
+
+        static GH_Document Canvas(GH_Document document)
+        {
+            Instances.DocumentServer.AddDocument(document);
+            Instances.ActiveCanvas.Document = document;
+            return document;
+        }
+
+        // A definition Hops can run: a param in an "RH_OUT" group.
+        static IGH_DocumentObject[] Hopable(float x)
+        {
+            var y = new Param_ScriptVariable { NickName = "y" };
+            y.Attributes.Pivot = new PointF(x, 0);
+            var output = new GH_Group { NickName = "RH_OUT:y" };
+            output.AddObject(y.InstanceGuid);
+            return new IGH_DocumentObject[] { y, output };
+        }
+
+        static GH_Cluster Tool()
+        {
+            var (input, x, output) = (new GH_ClusterHook { NickName = "in" }, new Param_ScriptVariable { NickName = "x" }, new GH_ClusterHook { NickName = "out" });
+            x.AddSource(input);
+            output.AddSource(x);
+            var tool = Ui.Cluster("Tool", input, x, output);
+            tool.Description = "Doubles";
+            return tool;
+        }
+
+        [Fact]
+        public void ImportListsTheLibraryAndPutsItsClusterHopsAndSnippetOnAnotherCanvasWithTheirRevisions() => Ui.Run(async () =>
+        {
+            System.Reflection.Assembly.Load("Hops"); // the host loads its plug-ins
+            using var editor = new GH_DocumentEditor();
+            var rsm = await Manager();
+            var (a, b) = (new Param_ScriptVariable { NickName = "a" }, new Param_ScriptVariable { NickName = "b" });
+            a.Attributes.Pivot = new PointF(500, 0);
+            b.Attributes.Pivot = new PointF(500, 100);
+            var snippet = new GH_Group { NickName = "Snip" };
+            snippet.AddObject(a.InstanceGuid);
+            snippet.AddObject(b.InstanceGuid);
+            await Publish(rsm, Ui.Document(new IGH_DocumentObject[] { Tool(), a, b, snippet }.Concat(Hopable(1000)).ToArray()), "Area");
+            Assert.Equal(new[] { "area", "snip", "tool" }, (await rsm.GetMetaData()).Select(t => t.Item1.Slug).OrderBy(s => s));
+
+            var target = Canvas(new GH_Document());
+            var cc = new CanvasContext(rsm, Downloads, null);
+            var (tool, description, index) = await Select(rsm, "tool");
+            Assert.Equal(("Doubles", 1, true), (description, tool.Version, tool.Clusterable));
+            var download = await cc.DownloadHierarchy(index, tool, false);
+            var clusterId = Helper.AddClusterToActiveCanvas(download.Hierarchy.RootDocumentNode, tool.Name, tool.NickName, description, null);
+            var (area, _, _) = await Select(rsm, "area");
+            Assert.True(area.Hopable);
+            var hopsId = Helper.AddHopsToActiveCanvas((await cc.DownloadHierarchy(index, area, true)).FilePath, area.NickName, null);
+            var (snip, _, _) = await Select(rsm, "snip");
+            download = await cc.DownloadHierarchy(index, snip, false);
+            var snippetIds = Helper.AddSnippetToActiveCanvas(download.Hierarchy, snip.NickName, null, download.Hierarchy.RootDocumentNode.Revision.ToEncodedJsonString(), null);
+
+            Revision Of(Guid? id) => target.FindObject(id.Value, true) switch { GH_Cluster c => c.ExtractRevision(), GH_Group g => g.ExtractRevision(), var o => o.GetDocument(null).ExtractRevision() };
+            Assert.Equal(new[] { ("tool", 1), ("area", 1), ("snip", 1) }, new[] { clusterId, hopsId, snippetIds[0] }.Select(Of).Select(r => (r.Slug, r.Version)));
+            Assert.Equal(new[] { "a", "b" }, target.Objects.OfType<Param_ScriptVariable>().Select(p => p.NickName));
+        });
+
+        [Fact]
+        public void ImportAsScriptPutsThePublishedCodeInAScriptComponentWithItsRevision() => Ui.Run(async () =>
+        {
+            // The host's script template, which the plug-in reads beside itself: a component whose params are named by their types.
+            var template = new CSharpComponent();
+            template.Params.RegisterInputParam(new ScriptVariableParam { NickName = "Double" });
+            template.Params.RegisterOutputParam(new ScriptVariableParam { NickName = "SystemObject" });
+            var archive = new GH_Archive();
+            archive.AppendObject(template, template.GetType().FullName);
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Loader).Assembly.Location), "RhinoCodePluginGH.Components.Template.xml"), archive.Serialize_Xml());
+            using var editor = new GH_DocumentEditor();
+            var rsm = await Manager();
+            var code = "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}";
+            var md = new MetaData("Doubler", null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow };
+            Assert.True((await rsm.GetLocationByIndex(0).Publish(_ => Encoding.UTF8.GetBytes(code), md, "Doubles x")).Success);
+
+            var target = Canvas(new GH_Document());
+            var (script, description, index) = await Select(rsm, "doubler");
+            var download = await new CanvasContext(rsm, Downloads, null).DownloadSourceCode(script.ContentFormat, index, script);
+            var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = Library, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
+            var id = Helper.AddScriptToActiveCanvas(script.ContentFormat, download.SourceCode, script.NickName, description, revision.ToEncodedJsonString(), null);
+
+            var component = Assert.IsType<CSharpComponent>(target.FindObject(id.Value, true));
+            Assert.Equal(("doubler", 1), (component.ExtractRevision().Slug, component.ExtractRevision().Version));
+            Assert.StartsWith("Doubles x", component.Tooltip);
+            Assert.Contains("a = x * 2;", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
+            Assert.Equal(new[] { "x", "a" }, component.Params.Input.Concat(component.Params.Output).Select(p => p.Name));
+        });
+
+        [Fact]
+        public void DownloadAndOpenOpensTheSavedFileOnceAndMaintainerAndRemovalChangeTheLibrary() => Ui.Run(async () =>
+        {
+            using var editor = new GH_DocumentEditor();
+            var rsm = await Manager();
+            await Publish(rsm, Ui.Document(Tool()), "Top");
+            var (top, _, index) = await Select(rsm, "top");
+
+            var path = (await new CanvasContext(rsm, Downloads, null).DownloadHierarchy(index, top, true)).FilePath;
+            Helper.OpenIfNeededAndSwitchTo(path);
+            var opened = Instances.ActiveCanvas.Document;
+            Assert.Equal((path, "top", "Tool"), (opened.FilePath, opened.ExtractRevision().Slug, opened.Objects.Single().NickName));
+            Canvas(new GH_Document());
+            Helper.OpenIfNeededAndSwitchTo(path);
+            Assert.Same(opened, Instances.ActiveCanvas.Document);
+
+            var location = rsm.GetLocationByIndex(index);
+            Assert.True(await location.UpdateMaintainer("tool", ContentFormat.Definition, "someone.else"));
+            Assert.Equal("someone.else", (await rsm.GetMetaData()).Single(t => t.Item1.Slug == "tool").Item1.Maintainer);
+            Assert.True(await location.RemoveDefinition("tool"));
+            Assert.Equal(new[] { "top" }, (await rsm.GetMetaData()).Select(t => t.Item1.Slug));
+            Assert.False(File.Exists(Path.Combine(Library, "gh", "tool.001.gh")));
+        });
+
+        [Fact]
+        public void ADefinitionHoldingAHopsOfAPublishedDefinitionImportsWithThatDefinitionDownloaded() => Ui.Run(async () =>
+        {
+            using var editor = new GH_DocumentEditor();
+            var rsm = await Manager();
+            await Publish(rsm, Ui.Document(Hopable(0)), "Area");
+            var (area, _, index) = await Select(rsm, "area");
+            var areaFile = (await new CanvasContext(rsm, Downloads, null).DownloadHierarchy(index, area, true)).FilePath;
+            await Publish(rsm, Ui.Document(new Hops.HopsComponent { RemoteDefinitionLocation = areaFile }), "Outer");
+            File.Delete(areaFile);
+
+            var (outer, _, _) = await Select(rsm, "outer");
+            var download = await new CanvasContext(rsm, Downloads, null).DownloadHierarchy(index, outer, true);
+            var hops = Assert.IsType<HopsContainerNode>(download.Hierarchy.RootDocumentNode.ChildContainers.Single());
+            Assert.Equal(("area", 1), (hops.DocumentNode.Revision.Slug, hops.DocumentNode.Revision.Version));
+            Assert.True(File.Exists(hops.FilePath));
+        });
+
+        [Fact]
+        public void DownloadsOfWhatTheLibraryDoesNotHoldFail() => Ui.Run(async () =>
+        {
+            var rsm = await Manager();
+            var cc = new CanvasContext(rsm, Downloads, null);
+            Assert.False((await cc.DownloadHierarchy(-1, new SlugNameVersion("Tool", "tool", 1), false)).Success);
+            Assert.False((await cc.DownloadHierarchy(0, new SlugNameVersion("Tool", "tool", 1), false)).Success);
+            Assert.False((await cc.DownloadSourceCode(ContentFormat.CSharp, 0, new SlugNameVersion("Doubler", "doubler", 0))).Success);
+        });
+    }
+}
