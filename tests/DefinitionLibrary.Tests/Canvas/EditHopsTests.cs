@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using DefinitionLibrary.Hierarchy;
 using Grasshopper;
-using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Hops;
@@ -27,10 +26,9 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void EditHopsSwitchesTheCanvasToTheDefinitionOfTheSelectedHops() => Ui.Run(() =>
         {
-            using var editor = new GH_DocumentEditor();
             Assert.True(new GH_DocumentIO(Ui.Document(new Param_ScriptVariable { NickName = "y" })).SaveQuiet(path));
             var hops = new HopsComponent { RemoteDefinitionLocation = path };
-            Instances.ActiveCanvas.Document = Ui.Document(hops);
+            Ui.Show(Ui.Document(hops));
             hops.Attributes.Selected = true;
 
             var node = Assert.IsType<HopsContainerNode>(Selected(Instances.ActiveCanvas.Document));

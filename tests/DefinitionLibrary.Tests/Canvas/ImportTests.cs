@@ -10,7 +10,6 @@ using DefinitionLibrary.Hierarchy;
 using DefinitionLibrary.Shared;
 using GH_IO.Serialization;
 using Grasshopper;
-using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
@@ -66,13 +65,6 @@ namespace DefinitionLibrary.Tests
             return (history.Last(), await location.GetDescriptionMarkdown(slug), index);
         }
 
-        static GH_Document Canvas(GH_Document document)
-        {
-            Instances.DocumentServer.AddDocument(document);
-            Instances.ActiveCanvas.Document = document;
-            return document;
-        }
-
         // A definition Hops can run: a param in an "RH_OUT" group.
         static IGH_DocumentObject[] Hopable(float x)
         {
@@ -97,7 +89,6 @@ namespace DefinitionLibrary.Tests
         public void ImportListsTheLibraryAndPutsItsClusterHopsAndSnippetOnAnotherCanvasWithTheirRevisions() => Ui.Run(async () =>
         {
             System.Reflection.Assembly.Load("Hops"); // the host loads its plug-ins
-            using var editor = new GH_DocumentEditor();
             var rsm = await Manager();
             var (a, b) = (new Param_ScriptVariable { NickName = "a" }, new Param_ScriptVariable { NickName = "b" });
             a.Attributes.Pivot = new PointF(500, 0);
@@ -108,7 +99,7 @@ namespace DefinitionLibrary.Tests
             await Publish(rsm, Ui.Document(new IGH_DocumentObject[] { Tool(), a, b, snippet }.Concat(Hopable(1000)).ToArray()), "Area");
             Assert.Equal(new[] { "area", "snip", "tool" }, (await rsm.GetMetaData()).Select(t => t.Item1.Slug).OrderBy(s => s));
 
-            var target = Canvas(new GH_Document());
+            var target = Ui.Show(new GH_Document());
             var cc = new CanvasContext(rsm, Downloads, null);
             var (tool, description, index) = await Select(rsm, "tool");
             Assert.Equal(("Doubles", 1, true), (description, tool.Version, tool.Clusterable));
@@ -136,13 +127,12 @@ namespace DefinitionLibrary.Tests
             var archive = new GH_Archive();
             archive.AppendObject(template, template.GetType().FullName);
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Loader).Assembly.Location), "RhinoCodePluginGH.Components.Template.xml"), archive.Serialize_Xml());
-            using var editor = new GH_DocumentEditor();
             var rsm = await Manager();
             var code = "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}";
             var md = new MetaData("Doubler", null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow };
             Assert.True((await rsm.GetLocationByIndex(0).Publish(_ => Encoding.UTF8.GetBytes(code), md, "Doubles x")).Success);
 
-            var target = Canvas(new GH_Document());
+            var target = Ui.Show(new GH_Document());
             var (script, description, index) = await Select(rsm, "doubler");
             var download = await new CanvasContext(rsm, Downloads, null).DownloadSourceCode(script.ContentFormat, index, script);
             var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = Library, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
@@ -158,16 +148,16 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void DownloadAndOpenOpensTheSavedFileOnceAndMaintainerAndRemovalChangeTheLibrary() => Ui.Run(async () =>
         {
-            using var editor = new GH_DocumentEditor();
             var rsm = await Manager();
             await Publish(rsm, Ui.Document(Tool()), "Top");
             var (top, _, index) = await Select(rsm, "top");
 
             var path = (await new CanvasContext(rsm, Downloads, null).DownloadHierarchy(index, top, true)).FilePath;
+            var before = Ui.Show(new GH_Document());
             Helper.OpenIfNeededAndSwitchTo(path);
             var opened = Instances.ActiveCanvas.Document;
             Assert.Equal((path, "top", "Tool"), (opened.FilePath, opened.ExtractRevision().Slug, opened.Objects.Single().NickName));
-            Canvas(new GH_Document());
+            Instances.ActiveCanvas.Document = before;
             Helper.OpenIfNeededAndSwitchTo(path);
             Assert.Same(opened, Instances.ActiveCanvas.Document);
 
@@ -182,7 +172,6 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void ADefinitionHoldingAHopsOfAPublishedDefinitionImportsWithThatDefinitionDownloaded() => Ui.Run(async () =>
         {
-            using var editor = new GH_DocumentEditor();
             var rsm = await Manager();
             await Publish(rsm, Ui.Document(Hopable(0)), "Area");
             var (area, _, index) = await Select(rsm, "area");

@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Grasshopper;
+using Grasshopper.GUI;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 
@@ -41,6 +43,16 @@ namespace DefinitionLibrary.Tests
             {
                 while (posted.TryDequeue(out var action)) action();
             }
+        }
+
+        // The document shown on the host's canvas (in the server, as opened ones are). The editor is made only if none was:
+        // a second one raises CanvasCreated again for a plug-in loaded before, which restarts its expiry check.
+        public static GH_Document Show(GH_Document document)
+        {
+            if (Instances.ActiveCanvas == null) new GH_DocumentEditor();
+            Instances.DocumentServer.AddDocument(document);
+            Instances.ActiveCanvas.Document = document;
+            return document;
         }
 
         public static GH_Document Document(params IGH_DocumentObject[] objects)
