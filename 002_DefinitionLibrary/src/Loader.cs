@@ -222,7 +222,7 @@ namespace DefinitionLibrary
         {
             try
             {
-                await UpdateTopDocVars(doc);
+                await LDocumentModifiedEvent(doc);
             }
             catch (Exception e)
             {
