@@ -21,15 +21,10 @@ namespace DefinitionLibrary.Tests
     public class CanvasStatusTests : IDisposable
     {
         readonly Library library = new Library();
-        GH_DocumentEditor editor;
 
         public void Dispose()
         {
-            if (editor != null)
-            {
-                Instances.DocumentServer.RemoveDocument(Instances.ActiveCanvas.Document);
-                editor.Dispose();
-            }
+            Instances.DocumentServer.RemoveDocument(Instances.ActiveCanvas?.Document);
             library.Dispose();
         }
 
@@ -53,15 +48,15 @@ namespace DefinitionLibrary.Tests
         }
 
         // What OnCanvasCreated sets up once the expiry check passes (its menu as the editor's Load builds it), then the
-        // document opened on the canvas.
+        // document opened on the canvas. An editor is made only if none was: then no plug-in listens to CanvasCreated.
         Loader Open(GH_Document document)
         {
-            editor = new GH_DocumentEditor();
+            if (Instances.ActiveCanvas == null) new GH_DocumentEditor();
             var loader = new Loader();
             Set(loader, "rsm", library.Rsm);
             Set(loader, "Settings", library.Settings);
             Set(loader, "ObjectDecorator", Decorator());
-            Call(loader, "OnDocumentEditorLoad", editor, EventArgs.Empty);
+            Call(loader, "OnDocumentEditorLoad", Instances.DocumentEditor, EventArgs.Empty);
             Instances.DocumentServer.AddDocument(document);
             Instances.ActiveCanvas.Document = document;
             return loader;
@@ -98,8 +93,8 @@ namespace DefinitionLibrary.Tests
             await Compare();
             Assert.Equal(("Tool", 1, true, 1), (labels[cluster.InstanceGuid].Name, labels[cluster.InstanceGuid].Version, changed[cluster.InstanceGuid], behind[cluster.InstanceGuid]));
 
-            // OnCanvasPaintEnd hands the canvas to OnPaintEnd, which draws "Tool v1*" and a yellow "-1" just above the cluster.
-            var canvas = Instances.ActiveCanvas;
+            // OnCanvasPaintEnd hands a canvas that paints to OnPaintEnd, which draws "Tool v1*" and a yellow "-1" just above the cluster.
+            using var canvas = new GH_Canvas { Size = new Size(600, 400), Document = document };
             canvas.CanvasPostPaintObjects += (CanvasPaintEventHandler)Delegate.CreateDelegate(typeof(CanvasPaintEventHandler), decorator, "OnPaintEnd");
             using var bitmap = new Bitmap(canvas.Width, canvas.Height);
             canvas.DrawToBitmap(bitmap, new Rectangle(Point.Empty, canvas.Size));
