@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -12,11 +13,30 @@ namespace DefinitionLibrary.Tests
         // As the host runs the plug-in: on a WinForms UI thread (Helper.RunOnUiThread marshals to it), pumping messages until done.
         public static void Run(Func<Task> body)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var pump = new Pump();
+            WindowsFormsSynchronizationContext.AutoInstall = false; // keep the pump when controls are created
+            SynchronizationContext.SetSynchronizationContext(pump);
             Helper.InitialiseUiContext();
             var task = body();
-            while (!task.IsCompleted) { Application.DoEvents(); Thread.Sleep(1); }
+            while (!task.IsCompleted) { pump.RunPending(); Application.DoEvents(); Thread.Sleep(1); }
             task.GetAwaiter().GetResult();
+        }
+
+        // Mono's WindowsFormsSynchronizationContext hands all work to the thread that first made one (its one static control),
+        // which a later test's thread is not: this one hands it to the thread that runs the test.
+        sealed class Pump : SynchronizationContext
+        {
+            readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
+            public override SynchronizationContext CreateCopy() => this;
+            public override void Post(SendOrPostCallback d, object state) => work.Enqueue(() => d(state));
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (Current == this) { d(state); return; }
+                using var done = new ManualResetEventSlim();
+                work.Enqueue(() => { try { d(state); } finally { done.Set(); } });
+                done.Wait();
+            }
+            public void RunPending() { while (work.TryDequeue(out var next)) next(); }
         }
 
         public static GH_Document Document(params IGH_DocumentObject[] objects)
