@@ -13,36 +13,33 @@ namespace DefinitionLibrary.Tests
     static class Ui
     {
         // As the host runs the plug-in: on a UI thread (Helper.RunOnUiThread marshals to it), running its posted work and
-        // pumping WinForms messages until done. The thread has a context of its own: Mono's WindowsFormsSynchronizationContext
-        // posts to the thread that first made one, which may be another test's thread.
+        // pumping WinForms messages until done.
         public static void Run(Func<Task> body)
         {
-            var context = new ThreadContext();
-            WindowsFormsSynchronizationContext.AutoInstall = false; // keep it when controls are created
-            SynchronizationContext.SetSynchronizationContext(context);
+            var pump = new Pump();
+            WindowsFormsSynchronizationContext.AutoInstall = false; // keep the pump when controls are created
+            SynchronizationContext.SetSynchronizationContext(pump);
             Helper.InitialiseUiContext();
             var task = body();
-            while (!task.IsCompleted) { context.RunPosted(); Application.DoEvents(); Thread.Sleep(1); }
+            while (!task.IsCompleted) { pump.RunPending(); Application.DoEvents(); Thread.Sleep(1); }
             task.GetAwaiter().GetResult();
         }
 
-        class ThreadContext : SynchronizationContext
+        // Mono's WindowsFormsSynchronizationContext hands all work to the thread that first made one (its one static control),
+        // which a later test's thread is not: this one hands it to the thread that runs the test.
+        sealed class Pump : SynchronizationContext
         {
-            readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-
-            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(() => d(state));
-
+            readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
+            public override SynchronizationContext CreateCopy() => this;
+            public override void Post(SendOrPostCallback d, object state) => work.Enqueue(() => d(state));
             public override void Send(SendOrPostCallback d, object state)
             {
+                if (Current == this) { d(state); return; }
                 using var done = new ManualResetEventSlim();
-                Post(s => { try { d(s); } finally { done.Set(); } }, state);
+                work.Enqueue(() => { try { d(state); } finally { done.Set(); } });
                 done.Wait();
             }
-
-            public void RunPosted()
-            {
-                while (posted.TryDequeue(out var action)) action();
-            }
+            public void RunPending() { while (work.TryDequeue(out var next)) next(); }
         }
 
         // The document shown on the host's canvas (in the server, as opened ones are). The editor is made only if none was:
