@@ -509,7 +509,7 @@ namespace DefinitionLibrary
 
 
 
-            // Builds hostDh, labels the published objects and watches the script components.
+            // Builds hostDh, labels the published objects, watches the script components and sets atLeastOnePublishedCluster.
             await LPlaceTopDocNodeInHierarchy(doc, changedOverride);
 
 
@@ -517,8 +517,6 @@ namespace DefinitionLibrary
             {
                 var revision = this.hostDh.RootDocumentNode.Revision;
                 this.ObjectDecorator.RevisionForHostDocument = revision;
-
-                this.atLeastOnePublishedCluster = HasAtLeastOnePublishedCluster();
 
                 this.topChanged = changedOverride;
             }
