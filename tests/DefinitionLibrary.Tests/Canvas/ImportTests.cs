@@ -25,22 +25,20 @@ namespace DefinitionLibrary.Tests
     public class ImportTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
-        string Library => Path.Combine(folder, "library");
+        readonly Library library = new Library();
         string Downloads => Path.Combine(folder, "downloads");
 
-        public void Dispose() => Directory.Delete(folder, true);
-
-        // As Loader does: a RemoteStorageManager reading a file-system connection group, authenticated as AuthenticateContexts does.
-        async Task<RemoteStorageManager> Manager()
+        public void Dispose()
         {
-            Directory.CreateDirectory(Library);
+            library.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        // The library's RemoteStorageManager (read from the settings, signed in as Loader does) and a download folder.
+        Task<RemoteStorageManager> Manager()
+        {
             Directory.CreateDirectory(Downloads);
-            var rsm = new RemoteStorageManager(null, DefinitionLibraryInfo.PluginVersion);
-            rsm.ReadSettings(new Settings { ConnectionGroups = new List<ConnectionGroup> { new ConnectionGroup { Urls = new List<string> { Library } } } });
-            var context = rsm.AuthenticationContexts.Single();
-            await context.GetPublicRepoInfoAndTrySavedAuthToken();
-            await rsm.GetRemoteStorageLocations(context).Single().GetConnectionInfoForCurrentUser();
-            return rsm;
+            return Task.FromResult(library.Rsm);
         }
 
         // As the Publish window does: every candidate of the document's hierarchy published, the unnamed top one named.
@@ -135,7 +133,7 @@ namespace DefinitionLibrary.Tests
             var target = Ui.Show(new GH_Document());
             var (script, description, index) = await Select(rsm, "doubler");
             var download = await new CanvasContext(rsm, Downloads, null).DownloadSourceCode(script.ContentFormat, index, script);
-            var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = Library, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
+            var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = library.Folder, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
             var id = Helper.AddScriptToActiveCanvas(script.ContentFormat, download.SourceCode, script.NickName, description, revision.ToEncodedJsonString(), null);
 
             var component = Assert.IsType<CSharpComponent>(target.FindObject(id.Value, true));
@@ -166,7 +164,7 @@ namespace DefinitionLibrary.Tests
             Assert.Equal("someone.else", (await rsm.GetMetaData()).Single(t => t.Item1.Slug == "tool").Item1.Maintainer);
             Assert.True(await location.RemoveDefinition("tool"));
             Assert.Equal(new[] { "top" }, (await rsm.GetMetaData()).Select(t => t.Item1.Slug));
-            Assert.False(File.Exists(Path.Combine(Library, "gh", "tool.001.gh")));
+            Assert.False(File.Exists(Path.Combine(library.Folder, "gh", "tool.001.gh")));
         });
 
         [Fact]
