@@ -34,7 +34,7 @@ public static class Helper
 
         try
         {
-            httpClient = ServiceProvider.GetService<IHttpClientFactory>().CreateClient();
+            httpClient = ServiceProvider.GetService<IHttpClientFactory>().CreateClient("DefinitionLibraryHttpClient");
         }
         catch (Exception ex)
         {
@@ -119,9 +119,10 @@ public static class Helper
     }
 
     /// <summary>
-    /// GitHub's API base URL, used by every GitHub call; another value (a replacement of GitHub's API) serves raw content under /raw.
+    /// GitHub's API base URL (or the environment variable DEFINITIONLIBRARY_GITHUB_API_BASE_URL when set), used by every GitHub call; another value (a replacement of GitHub's API) serves raw content under /raw.
     /// </summary>
-    public static string GitHubApiBaseUrl { get; set; } = "https://api.github.com";
+    public static string GitHubApiBaseUrl { get; set; } =
+        Environment.GetEnvironmentVariable("DEFINITIONLIBRARY_GITHUB_API_BASE_URL") ?? "https://api.github.com";
 
     /// <summary>
     /// Gets a url that is used to fetch raw content from gh

@@ -45,7 +45,7 @@ namespace GitHubStub
                 server.DeviceFlowLogin = args[1];
                 foreach (var repo in args.Skip(2)) server.AddRepository(args[1], repo);
             }
-            Console.WriteLine(server.BaseUrl);
+            Console.WriteLine("DEFINITIONLIBRARY_GITHUB_API_BASE_URL=" + server.BaseUrl);
             Thread.Sleep(Timeout.Infinite);
         }
 

@@ -416,7 +416,7 @@ namespace DefinitionLibrary.Hierarchy
                         Environment.NewLine,
                         [
                             ScriptComponentContainerNode.OriginalInfoSubstring,
-                            string.Join(",", origInstanceGuids)
+                            string.Join(Environment.NewLine, origInstanceGuids)
                         ]
                     );
             }

@@ -510,7 +510,7 @@ namespace DefinitionLibrary.Hierarchy
                 storageStr += String.Join(
                     Environment.NewLine,
                     ScriptComponentContainerNode.OriginalInfoSubstring,
-                    string.Join(",", origGuids)
+                    string.Join(Environment.NewLine, origGuids)
                 );
             }
 

@@ -94,7 +94,11 @@ namespace DefinitionLibrary.Tests
             var snippet = new GH_Group { NickName = "Snip" };
             snippet.AddObject(a.InstanceGuid);
             snippet.AddObject(b.InstanceGuid);
-            await Publish(rsm, Ui.Document(new IGH_DocumentObject[] { Tool(), a, b, snippet }.Concat(Hopable(1000)).ToArray()), "Area");
+            var source = Ui.Document(new IGH_DocumentObject[] { Tool(), a, b, snippet }.Concat(Hopable(1000)).ToArray());
+            await Publish(rsm, source, "Area");
+            // A snippet group keeps each object's original id (one a line in its description), once published and once imported.
+            SnippetContainerNode Group(GH_Document document, Guid id) => new Hierarchy.Hierarchy(document, null).RootDocumentNode.DescendantContainerNodes.OfType<SnippetContainerNode>().Single(c => c.InstanceId == id);
+            Assert.Equal(2, Group(source, snippet.InstanceGuid).OriginalGuids.Count);
             Assert.Equal(new[] { "area", "snip", "tool" }, (await rsm.GetMetaData()).Select(t => t.Item1.Slug).OrderBy(s => s));
 
             var target = Ui.Show(new GH_Document());
@@ -113,6 +117,9 @@ namespace DefinitionLibrary.Tests
             Revision Of(Guid? id) => target.FindObject(id.Value, true) switch { GH_Cluster c => c.ExtractRevision(), GH_Group g => g.ExtractRevision(), var o => o.GetDocument(null).ExtractRevision() };
             Assert.Equal(new[] { ("tool", 1), ("area", 1), ("snip", 1) }, new[] { clusterId, hopsId, snippetIds[0] }.Select(Of).Select(r => (r.Slug, r.Version)));
             Assert.Equal(new[] { "a", "b" }, target.Objects.OfType<Param_ScriptVariable>().Select(p => p.NickName));
+            var group = Group(target, snippetIds[0]); // and so compares unchanged with its published version
+            Assert.Equal(new[] { a.InstanceGuid, b.InstanceGuid }.OrderBy(g => g), group.OriginalGuids.OrderBy(g => g));
+            Assert.False((await rsm.GetLocationByIndex(index).ShallowCompareWithRemote(group.DocumentNode.DocContentCopyForSha1, "snip", 1, group.DocumentNode.ContentFormat)).Changed);
         });
 
         [Fact]
