@@ -76,13 +76,13 @@ namespace DefinitionLibrary
 
         public void OnChangeOrImportCluster(ImportChangeEventArgs changeOrImportEventArgs)
         {
-            VersionDiffByInstanceId.Upsert(changeOrImportEventArgs.InstanceId, changeOrImportEventArgs.VersionDiff);
-            ChangedByInstanceId.Upsert(changeOrImportEventArgs.InstanceId, false);
+            VersionDiffByInstanceId.Upsert(changeOrImportEventArgs.InstanceIds, changeOrImportEventArgs.VersionDiff);
+            ChangedByInstanceId.Upsert(changeOrImportEventArgs.InstanceIds, false);
         }
 
         public async Task CompareAndUpsertCache(Dictionary<Guid, Tuple<Revision, byte[]>> docInfo)
         {
-            if (ghc.State != AuthState.SignedIn)
+            if (ghc.State != AuthState.Authenticated)
             {
                 return;
             }
@@ -97,7 +97,7 @@ namespace DefinitionLibrary
                         var docRev = docInfo[id].Item1;
                         var docBytes = docInfo[id].Item2;
 
-                        int connInd = ghc.GetConnectionIndex(docRev.RepoUrl);
+                        int connInd = ghc.GetConnectionIndex(docRev.Url);
                         if (connInd < 0)
                         {
                             VersionDiffByInstanceId.TryRemove(id, out _);

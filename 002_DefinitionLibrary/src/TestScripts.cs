@@ -534,12 +534,12 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
             {
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py2CompName, ContentFormat.Version3Point30, null, $"py2-simple-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py2CompName, ContentFormat.IronPython, null, $"py2-simple-{i}", 100 + (i * 200), step1StartY);
                 }
                 else
                 {
                     // e.g. "RhinoCodePluginGH.Components.IronPython2Component";
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py2CompName, null, ContentFormat.Version3Point30, null, $"py2-simple-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py2CompName, null, ContentFormat.IronPython, null, $"py2-simple-{i}", 100 + (i * 200), step1StartY);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -553,12 +553,12 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
             {
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py3CompName, ContentFormat.Version3Point30, null, $"py3-simple-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py3CompName, ContentFormat.Python3, null, $"py3-simple-{i}", 100 + (i * 200), step1StartY);
                 }
                 else
                 {
                     // e.g. "RhinoCodePluginGH.Components.Python3Component";
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py3CompName, null, ContentFormat.Version3Point30, null, $"py3-simple-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py3CompName, null, ContentFormat.Python3, null, $"py3-simple-{i}", 100 + (i * 200), step1StartY);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -572,11 +572,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
             {
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py2CompName, ContentFormat.Version3Point30, null, $"py2-sdk-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py2CompName, ContentFormat.IronPython, null, $"py2-sdk-{i}", 100 + (i * 200), step1StartY);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py2CompName, null, ContentFormat.Version3Point30, null, $"py2-sdk-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py2CompName, null, ContentFormat.IronPython, null, $"py2-sdk-{i}", 100 + (i * 200), step1StartY);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -590,11 +590,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
             {
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py3CompName, ContentFormat.Version3Point30, null, $"py3-sdk-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, py3CompName, ContentFormat.Python3, null, $"py3-sdk-{i}", 100 + (i * 200), step1StartY);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py3CompName, null, ContentFormat.Version3Point30, null, $"py3-sdk-{i}", 100 + (i * 200), step1StartY);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[0], "", "test connection string", null, out compInstanceGuid, "RhinoCodePluginGH", py3CompName, null, ContentFormat.Python3, null, $"py3-sdk-{i}", 100 + (i * 200), step1StartY);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -635,11 +635,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                     if (isUpdatedLib)
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.IronPython, comp);
                     }
                     else
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.IronPython, comp);
                     }
 
                     compInstanceGuids.Add(compInstanceGuid.Value);
@@ -654,11 +654,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                     if (isUpdatedLib)
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Python3, comp);
                     }
                     else
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Python3, comp);
                     }
 
                     compInstanceGuids.Add(compInstanceGuid.Value);
@@ -673,11 +673,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                     if (isUpdatedLib)
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.IronPython, comp);
                     }
                     else
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.IronPython, comp);
                     }
 
                     compInstanceGuids.Add(compInstanceGuid.Value);
@@ -691,11 +691,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                     if (isUpdatedLib)
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, ContentFormat.Python3, comp);
                     }
                     else
                     {
-                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                        ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[1], "", "Step 2 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Python3, comp);
                     }
 
                     compInstanceGuids.Add(compInstanceGuid.Value);
@@ -737,11 +737,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.IronPython, comp);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.IronPython, comp);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -755,11 +755,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Python3, comp);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py_simple_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Python3, comp);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -773,11 +773,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py2_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.IronPython, comp);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py2_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.IronPython, comp);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -791,11 +791,11 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 if (isUpdatedLib)
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent_Updated(targetDoc, py3_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, ContentFormat.Python3, comp);
                 }
                 else
                 {
-                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Version3Point30, comp);
+                    ScriptComponentUtilities.CreateOrUpdateScriptComponent(targetDoc, py3_sdk_CodeVersions[2], "", "Step 3 connection string", null, out compInstanceGuid, null, null, null, ContentFormat.Python3, comp);
                 }
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -829,7 +829,7 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
             for (int i = 0; i < 3; i++)
             {
-                Tuple<bool, string> ccsc_result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[0], "", "test connection string", null, out var compInstanceGuid, grasshopperPluginVersionId, compName, null, ContentFormat.Version3Point30, null,
+                Tuple<bool, string> ccsc_result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[0], "", "test connection string", null, out var compInstanceGuid, grasshopperPluginVersionId, compName, null, (compName == py2CompName ? ContentFormat.IronPython : ContentFormat.Python3), null,
                     null, 100 + i * 200, 100);
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -841,14 +841,14 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
             {
                 var comp = (GH_Component)newDoc.FindObject(compInstanceGuids[i], true);
 
-                var updateResult = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[1], "", "v2 conn string", null, out var _, null, null, null, ContentFormat.Version3Point30, comp);
+                var updateResult = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[1], "", "v2 conn string", null, out var _, null, null, null, (compName == py2CompName ? ContentFormat.IronPython : ContentFormat.Python3), comp);
 
                 if (updateResult?.Item1 != true) { continue; }
             }
 
             var comp2 = (GH_Component)newDoc.FindObject(compInstanceGuids[2], true);
 
-            var r8_v3_Result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[2], "", "v3 conn string", null, out var _, null, null, null, ContentFormat.Version3Point30, comp2);
+            var r8_v3_Result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, pyCodeVersions[2], "", "v3 conn string", null, out var _, null, null, null, (compName == py2CompName ? ContentFormat.IronPython : ContentFormat.Python3), comp2);
 
             if (r8_v3_Result?.Item1 != true) { }
 
@@ -975,7 +975,7 @@ void MethodTwo()
 
             for (int i = 0; i < 3; i++)
             {
-                Tuple<bool, string> ccsc_result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[0], "", "test connection string", null, out var compInstanceGuid, grasshopperPluginVersionId, compTypeName, null, ContentFormat.Version3Point30, null,
+                Tuple<bool, string> ccsc_result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[0], "", "test connection string", null, out var compInstanceGuid, grasshopperPluginVersionId, compTypeName, null, ContentFormat.CSharp, null,
                 null, 100 + i * 200, 100);
 
                 compInstanceGuids.Add(compInstanceGuid.Value);
@@ -987,14 +987,14 @@ void MethodTwo()
             {
                 var comp = (GH_Component)newDoc.FindObject(compInstanceGuids[i], true);
 
-                var updateResult = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[1], "", "v2 conn string", null, out var _, null, null, null, ContentFormat.Version3Point30, comp);
+                var updateResult = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[1], "", "v2 conn string", null, out var _, null, null, null, ContentFormat.CSharp, comp);
 
                 if (updateResult?.Item1 != true) { continue; }
             }
 
             var comp2 = (GH_Component)newDoc.FindObject(compInstanceGuids[2], true);
 
-            var r8_v3_Result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[2], "", "v3 conn string", null, out var _, null, null, null, ContentFormat.Version3Point30, comp2);
+            var r8_v3_Result = ScriptComponentUtilities.CreateOrUpdateScriptComponent(newDoc, cs_CodeVersions[2], "", "v3 conn string", null, out var _, null, null, null, ContentFormat.CSharp, comp2);
 
             if (r8_v3_Result?.Item1 != true) { }
 

@@ -42,7 +42,7 @@ namespace DefinitionLibrary.UI
 
             this.ghc.AuthLogCallback = (l) =>
 
-                Helper.RunOnUiThread.Invoke(updateLogOnUi, new object[] { l });
+                Helper.RunOnUiThread(() => updateLogOnUi(l));
         }
 
         public string AuthLog
@@ -108,9 +108,9 @@ namespace DefinitionLibrary.UI
             get
             {
                 if (ghc.State == AuthState.Authenticated) return "Authenticated";
-                if (ghc.State == AuthState.NotAuthenticatedYet) return "Not authenticated yet";
+                if (ghc.State == AuthState.NotAuthenticated) return "Not authenticated yet";
                 if (ghc.State == AuthState.Errored) return "Errored";
-                if (ghc.State == AuthState.AuthenticationInProgress) return "Authentication is in progress";
+                if (ghc.State == AuthState.InProgress) return "Authentication is in progress";
 
                 return "Not Authenticated";
             }
@@ -134,7 +134,7 @@ namespace DefinitionLibrary.UI
 
             bool hasExplanationToDisplay = false;
 
-            if (ghc.State == AuthState.NotAuthenticatedYet)
+            if (ghc.State == AuthState.NotAuthenticated)
             {
                 OnPropertyChanged("AuthenticationStatus");
 

@@ -53,7 +53,7 @@ namespace DefinitionLibrary.UI
 
 		public string AuthLog => ghc != null ? string.Join("\r\n", ghc.AuthLogs) : "";
 
-		public bool EnableNewConnection => (ghc != null && ghc.State == AuthState.Success);
+		public bool EnableNewConnection => (ghc != null && ghc.State == AuthState.Authenticated);
 
 		public bool AddNewRepoUrlEnabled { get => addNewRepoUrlEnabled; set { addNewRepoUrlEnabled = value; OnPropertyChanged("AddNewRepoUrlEnabled"); } }
 		public string? NewRepoUrl { get => newRepositoryUrl; set { newRepositoryUrl = value; AddNewRepoUrlEnabled = true; OnPropertyChanged("NewRepoUrl"); } }
@@ -87,12 +87,12 @@ namespace DefinitionLibrary.UI
 		public bool IsAuthenticateEnabled => ghc != null &&
 		                                     (ghc != null &&
 		                                      !string.IsNullOrEmpty(clientId) &&
-											  (Settings == null || (ghc.State == AuthState.Default) || !DefinitionLibrary.Shared.Extensions.Eq(clientId, Settings.ClientId)));
+											  (Settings == null || (ghc.State == AuthState.NotAuthenticated) || !DefinitionLibrary.Shared.Extensions.Eq(clientId, Settings.ClientId)));
 
 		public string AuthenticationStatus => ghc != null ?
-		                                      ghc.State == AuthState.Success ? "Authenticated" :
-		                                      ghc.State == AuthState.WaitingForDeviceConfirmation ? "Not authenticated yet" :
-		                                      ghc.State == AuthState.Failure ? "Errored" :
+		                                      ghc.State == AuthState.Authenticated ? "Authenticated" :
+		                                      ghc.State == AuthState.NeedsInteraction ? "Not authenticated yet" :
+		                                      ghc.State == AuthState.Errored ? "Errored" :
 		                                      ghc.State == AuthState.InProgress ? "Authentication is in progress" :
 		                                      "Not Authenticated" :
 		                                      "Not Authenticated";
@@ -190,7 +190,7 @@ namespace DefinitionLibrary.UI
 
 		public string? PastedShareableCode { get => pastedShareableCode; set { pastedShareableCode = value; OnPropertyChanged("PastedShareableCode");  OnPropertyChanged("EnableIncorporateShareableCode"); } }
 
-		public Visibility IsPostAuthVisibility => (ghc != null && ghc.State == AuthState.Success) ? Visibility.Visible : Visibility.Collapsed;
+		public Visibility IsPostAuthVisibility => (ghc != null && ghc.State == AuthState.Authenticated) ? Visibility.Visible : Visibility.Collapsed;
 		public bool EnableIncorporateShareableCode => !string.IsNullOrEmpty(PastedShareableCode);
 
 		public string CopyToClipboardExplanation
@@ -240,7 +240,7 @@ namespace DefinitionLibrary.UI
 			}
 			if (this.ghc != null)
 				this.ghc.AuthLogCallback = (l) =>
-				Helper.RunOnUiThread(new Action<string>(updateLogOnUi), new object[] { l });
+				Helper.RunOnUiThread(() => updateLogOnUi(l));
 		}
 
 		#region properties
@@ -261,7 +261,7 @@ namespace DefinitionLibrary.UI
 			if (ghc == null) return;
 			ghc.ResetAuth();
 			ManualAuthentication();
-			if (ghc.State == AuthState.Success)
+			if (ghc.State == AuthState.Authenticated)
 			{
 				Settings ??= new Settings();
 				if (!DefinitionLibrary.Shared.Extensions.Eq(clientId, Settings.ClientId))
@@ -360,7 +360,7 @@ namespace DefinitionLibrary.UI
 		/// </summary>
 		private void CopyCodeToClipboard()
 		{
-			var settingsForShareableCode = new SettingsForShareableCode
+			var settingsForShareableCode = new SettingsForShareableCode(Settings)
 			{
 				ClientId = Settings.ClientId,
 				Connections = Settings.Connections,
@@ -455,7 +455,7 @@ namespace DefinitionLibrary.UI
 
 			SaveSettingsToFile();
 			PastedShareableCode = "";
-			if (ghc!.State == AuthState.Success && DefinitionLibrary.Shared.Extensions.Eq(prevClientId, newClientId))
+			if (ghc!.State == AuthState.Authenticated && DefinitionLibrary.Shared.Extensions.Eq(prevClientId, newClientId))
 				return;
 			Authenticate();
 		}
@@ -485,7 +485,7 @@ namespace DefinitionLibrary.UI
 		public string ToCompressedBase64Json<T>(T settings)
 		{
 			// Serialize the settings class to a JSON string
-			string jsonString = DefinitionLibrary.Extensions.SerialiseToJson(settings);
+			string jsonString = DefinitionLibrary.Extensions.SerialiseSettingsToJson(settings);
 			// Convert the JSON string to a byte array
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
 			// Create a MemoryStream to hold the compressed data
