@@ -166,6 +166,7 @@ namespace DefinitionLibrary
 
                 var positioner = new CanvasPositioner();
                 var window = new Publish(rsm: this.rsm, dc: cctx, cp: positioner, logger: logger);
+                window.ViewModel.Published += OnPublished;
 #if false // a hook into another program's scene (orgSceneVer, DefinitionLibraryPlugInAccess): none of it exists here (see the README)
                 window.ViewModel.Published += (s, args) =>
                 {
@@ -187,6 +188,14 @@ namespace DefinitionLibrary
             {
                 logger?.Log("OnPublishClick error", ee);
             }
+        }
+
+        // Tracks a published row: the revision its objects on the canvas now carry, the top document's as host, and its nested ones.
+        private void OnPublished(object sender, EventArgs e)
+        {
+            var published = hostDh?.RootDocumentNode?.DescendantContainerNodes?.FirstOrDefault(cn => ((PublishSetEventArgs)e).InstanceIds.Contains(cn.InstanceId))?.DocumentNode;
+            var nestedRevisions = published?.DescendantDocumentNodes?.Select(n => n.Revision)?.Where(rev => rev != null).ToList();
+            TrackPublishOnSeparateThread(published?.Revision, hostDh?.RootDocumentNode?.Revision, nestedRevisions);
         }
 
         private async Task LPlaceTopDocNodeInHierarchy(GH_Document docOverride = null, bool? changedOverride = null)

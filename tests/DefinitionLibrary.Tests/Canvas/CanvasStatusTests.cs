@@ -15,6 +15,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Xunit;
+using static DefinitionLibrary.Tests.Ui;
 
 namespace DefinitionLibrary.Tests
 {
@@ -28,10 +29,6 @@ namespace DefinitionLibrary.Tests
             library.Dispose();
         }
 
-        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-        static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Private).Invoke(o, args);
-        static void Set(object o, string field, object value) => o.GetType().GetField(field, Private).SetValue(o, value);
-        static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Private).GetValue(o);
 
         // ObjectDecorator as its constructor makes it at screen scale 1: the constructor reads the scale through UIHelper,
         // whose WPF members (SystemParameters, Window) Mono cannot load.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -51,6 +52,12 @@ namespace DefinitionLibrary.Tests
             Instances.ActiveCanvas.Document = document;
             return document;
         }
+
+        // The loader's private members, which the host's events and the windows reach.
+        public const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        public static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Private).Invoke(o, args);
+        public static void Set(object o, string field, object value) => o.GetType().GetField(field, Private).SetValue(o, value);
+        public static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Private).GetValue(o);
 
         public static GH_Document Document(params IGH_DocumentObject[] objects)
         {

@@ -3,8 +3,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
+using DefinitionLibrary.Document;
 using DefinitionLibrary.Shared;
 using DefinitionLibrary.Tracking;
+using Grasshopper.Kernel.Parameters;
 using TelemetryIngestion;
 using Xunit;
 
@@ -43,7 +46,7 @@ namespace DefinitionLibrary.Tests
         }
 
         [Fact]
-        public void TheCustomForwarderFoundByInterfaceLoaderSendsAPublishEvent()
+        public void TheCustomForwarderFoundByInterfaceLoaderSendsAPublishEvent() => Ui.Run(async () =>
         {
             var tracker = SetUp(InterfaceLoader.LoadImplementations<ITracker>("..\\Forwarders", null).ToList().FirstOrDefault(f => f.GetType().FullName.ToLower().Contains("azure")));
 
@@ -51,7 +54,22 @@ namespace DefinitionLibrary.Tests
 
             Assert.Equal(new[] { "beam", "3", "bridge", "2", "bolt", "1", DefinitionLibraryInfo.PluginVersion },
                 new[] { "Slug", "Version", "HostSlug", "HostVersion", "NestedSlug1", "NestedVersion1", "PluginVersion" }.Select(k => publish[k]));
-        }
+
+            // OnPublishClick: the forwarder set up from the tracking id, a cluster published through the canvas' hierarchy,
+            // and the window's Published event for its row.
+            using var library = new Library();
+            var loader = new Loader();
+            Ui.Set(loader, "Settings", new Settings { TrackingConsent = false, TrackingId = server.ConnectionString });
+            Ui.Call(loader, "LoadTelemetryForwarders");
+            var cluster = Ui.Cluster("Tool", new Param_ScriptVariable());
+            await (Task)Ui.Call(loader, "LPlaceTopDocNodeInHierarchy", Ui.Document(cluster), null);
+            var context = new CanvasContext(Ui.Get<Hierarchy.Hierarchy>(loader, "hostDh"), library.Rsm, library.Folder, null);
+            Assert.True(await context.CreatePublishCandidates());
+            Assert.True(await context.Publish(context.PublishCandidates.IndexOf(Library.Of(context, cluster))));
+
+            var published = Arrived(1, () => Ui.Call(loader, "OnPublished", null, new PublishSetEventArgs(0, new[] { cluster.InstanceGuid }, new string[0]))).Single();
+            Assert.Equal(("Publish", "tool", "1"), (published.Name, published.Properties["Slug"], published.Properties["Version"]));
+        });
 
         [Fact]
         public void TheBasicTrackerDropsSolveEventsAndHashesEachSlugOnce()
