@@ -1,4 +1,4 @@
-// Test-only stand-in of Rhino 8's C# script component: the plug-in sets its Tooltip and the script text of its
+// Stand-in of Rhino 8's C# script component: the plug-in sets its Tooltip and the script text of its
 // "Script" chunk ("Text", the code as base64), and reads them back.
 using System;
 using GH_IO.Serialization;

@@ -1,4 +1,4 @@
-// Test-only stand-in of Rhino 8's script parameter: the plug-in reads the type its Converter converts to.
+// Stand-in of Rhino 8's script parameter: the plug-in reads the type its Converter converts to.
 using System;
 using GH_IO.Serialization;
 using Grasshopper.Kernel;

@@ -1,4 +1,4 @@
-// Test-only stand-in of the Hops plug-in: its library id, and a component with the Hops component id that keeps the
+// Stand-in of the Hops plug-in: its library id, and a component with the Hops component id that keeps the
 // path of the definition it runs (RemoteDefinitionLocation), as the plug-in reads and sets it.
 using System;
 using GH_IO.Serialization;
