@@ -86,7 +86,7 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void ImportListsTheLibraryAndPutsItsClusterHopsAndSnippetOnAnotherCanvasWithTheirRevisions() => Ui.Run(async () =>
         {
-            System.Reflection.Assembly.Load("Hops"); // the host loads its plug-ins
+            Assert.True(Helper.IsHopsInstalled()); // the host has loaded its plug-ins, Hops.gha among them
             var rsm = await Manager();
             var (a, b) = (new Param_ScriptVariable { NickName = "a" }, new Param_ScriptVariable { NickName = "b" });
             a.Attributes.Pivot = new PointF(500, 0);

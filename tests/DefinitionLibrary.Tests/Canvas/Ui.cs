@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -12,6 +14,12 @@ namespace DefinitionLibrary.Tests
 {
     static class Ui
     {
+        // As the host does before it runs anything: it loads its plug-in libraries (*.gha, the Hops stand-in among them).
+        static Ui()
+        {
+            foreach (var library in Directory.GetFiles(Path.GetDirectoryName(typeof(Ui).Assembly.Location), "*.gha")) Assembly.LoadFrom(library);
+        }
+
         // As the host runs the plug-in: on a UI thread (Helper.RunOnUiThread marshals to it), running its posted work and
         // pumping WinForms messages until done.
         public static void Run(Func<Task> body)
