@@ -8,13 +8,11 @@ using System.Threading.Tasks;
 using DefinitionLibrary.Document;
 using DefinitionLibrary.Hierarchy;
 using DefinitionLibrary.Shared;
-using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using RhinoCodePluginGH.Components;
-using RhinoCodePluginGH.Parameters;
 using Xunit;
 
 namespace DefinitionLibrary.Tests
@@ -125,13 +123,6 @@ namespace DefinitionLibrary.Tests
         [Fact]
         public void ImportAsScriptPutsThePublishedCodeInAScriptComponentWithItsRevision() => Ui.Run(async () =>
         {
-            // The host's script template, which the plug-in reads beside itself: a component whose params are named by their types.
-            var template = new CSharpComponent();
-            template.Params.RegisterInputParam(new ScriptVariableParam { NickName = "Double" });
-            template.Params.RegisterOutputParam(new ScriptVariableParam { NickName = "SystemObject" });
-            var archive = new GH_Archive();
-            archive.AppendObject(template, template.GetType().FullName);
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(typeof(Loader).Assembly.Location), "RhinoCodePluginGH.Components.Template.xml"), archive.Serialize_Xml());
             var rsm = await Manager();
             var code = "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}";
             var md = new MetaData("Doubler", null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow };
