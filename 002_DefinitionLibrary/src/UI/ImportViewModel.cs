@@ -97,8 +97,8 @@ namespace DefinitionLibrary.UI
         #region Headers
         public string NameHeaderText { get { return GenerateHeaderText("Name"); } }
         public string VersionsHeaderText { get { return GenerateHeaderText("Versions", "Ver."); } }
-        public string LanguageHeaderText { get { return GenerateHeaderText("Language", "Lang."); } }
-        public string LocationHeaderText { get { return GenerateHeaderText("StorageLocation", "Storage location"); } }
+        public string LanguageHeaderText { get { return GenerateHeaderText(nameof(SearchResultViewModel.ContentFormatStr), "Lang."); } }
+        public string LocationHeaderText { get { return GenerateHeaderText(nameof(SearchResultViewModel.Label), "Storage location"); } }
         public string PlatformHeaderText { get { return GenerateHeaderText("Platform"); } }
         public string DateHeaderText { get { return GenerateHeaderText("LatestPublishDate", "Date"); } }
         public string AuthorMaintainerHeaderText { get { return GenerateHeaderText("AuthorMaintainer", "Author/Maintainer"); } }
@@ -1483,6 +1483,7 @@ namespace DefinitionLibrary.UI
             OnPropertyChanged(nameof(this.AuthorMaintainerHeaderText));
             OnPropertyChanged(nameof(this.TagsHeaderText));
             OnPropertyChanged(nameof(this.PluginsHeaderText));
+            OnPropertyChanged(nameof(this.OwnerHeaderText));
         }
 
         public void SortResults()
