@@ -326,13 +326,13 @@ namespace DefinitionLibrary.Hierarchy
                 }
 
                 // Create inputs/outputs
-                foreach (var param in first_param)
+                foreach (var param in first_param ?? new List<IGH_Param>())
                 {
                     // Parameters are registered in the order they were parsed from the source.
                     newObj.Params.RegisterInputParam(param);
                 }
 
-                foreach (var param in last_param)
+                foreach (var param in last_param ?? new List<IGH_Param>())
                 {
                     newObj.Params.RegisterOutputParam(param);
                 }

@@ -766,6 +766,7 @@ namespace DefinitionLibrary.Hierarchy
 				List<ParamSpec> mergedParamSpecs = MergeSignatureAndCommentSpecs(sigParamSpecs, inputCommentSpecs);
 
 				var parsedSigParamTypes = new List<string>();
+				var keptParamSpecs = new List<ParamSpec>();
 
 				foreach (var sigParamSpec in mergedParamSpecs)
 				{
@@ -777,18 +778,19 @@ namespace DefinitionLibrary.Hierarchy
 					if (templateInputs[componentType].ContainsKey(parsedSigParamType))
 					{
 						parsedSigParamTypes.Add(parsedSigParamType);
+						keptParamSpecs.Add(sigParamSpec);
 						IGH_Param importParam = templateInputs[componentType][parsedSigParamType];
 						gHParams.Add(importParam);
 					}
 				}
+				// Only the kept specs stay, so mergedParamSpecs[i] lines up with the clones below.
+				mergedParamSpecs = keptParamSpecs;
 
 				if (gHParams != null && gHParams.Any())
 				{
-					// The template parameters go to Extensions.CloneGhObjects, and the copies
-					// returned in newObjects are what get configured and returned.
-					Extensions.CloneGhObjects(gHParams, logger, out List<IGH_DocumentObject> sourceObjects, out List<IGH_DocumentObject> newObjects, out bool sourcesModified);
-
-					var newParams = newObjects.Cast<IGH_Param>().ToList();
+					// Each template parameter goes to Extensions.CloneGhObjects on its own, as two
+					// specs of one type share it, and the copies are what get configured and returned.
+					var newParams = gHParams.Select(p => { Extensions.CloneGhObjects(new[] { p }, logger, out _, out List<IGH_DocumentObject> newObjects, out _); return (IGH_Param)newObjects.Single(); }).ToList();
 					for (int i = 0; i < newParams.Count; i++)
 					{
 						// A fresh instance id keeps each copy distinct from its template and from

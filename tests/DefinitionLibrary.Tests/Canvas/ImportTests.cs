@@ -13,6 +13,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using RhinoCodePluginGH.Components;
+using RhinoCodePluginGH.Parameters;
 using Xunit;
 
 namespace DefinitionLibrary.Tests
@@ -124,21 +125,42 @@ namespace DefinitionLibrary.Tests
         public void ImportAsScriptPutsThePublishedCodeInAScriptComponentWithItsRevision() => Ui.Run(async () =>
         {
             var rsm = await Manager();
-            var code = "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}";
-            var md = new MetaData("Doubler", null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow };
-            Assert.True((await rsm.GetLocationByIndex(0).Publish(_ => Encoding.UTF8.GetBytes(code), md, "Doubles x")).Success);
+            async Task PublishCode(string name, string code) => Assert.True((await rsm.GetLocationByIndex(0).Publish(_ => Encoding.UTF8.GetBytes(code), new MetaData(name, null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow }, "Doubles x")).Success);
+            await PublishCode("Doubler", "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}");
+            await PublishCode("Stepper", "public class Script_Instance\n{\n  public void RunScript(Interval span, double step, ref object tag)\n  {\n  }\n}");
+            await PublishCode("Printer", "public class Script_Instance\n{\n  public void RunScript(double level)\n  {\n    Print(level.ToString());\n  }\n}");
+            // A Rhino 8 Python 3 script on a canvas, published as the Publish window does.
+            var adder = new Python3Component { NickName = "Adder", Text = Convert.ToBase64String(Encoding.UTF8.GetBytes("a = x + y")) };
+            foreach (var name in new[] { "x", "y" })
+            {
+                var input = new ScriptVariableParam { Name = name, NickName = name };
+                input.Converter.TargetType = typeof(double);
+                adder.Params.RegisterInputParam(input);
+            }
+            adder.Params.RegisterOutputParam(new ScriptVariableParam { Name = "a", NickName = "a" });
+            await Publish(rsm, Ui.Document(adder), "Sum");
 
             var target = Ui.Show(new GH_Document());
-            var (script, description, index) = await Select(rsm, "doubler");
-            var download = await new CanvasContext(rsm, Downloads, null).DownloadSourceCode(script.ContentFormat, index, script);
-            var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = library.Folder, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
-            var id = Helper.AddScriptToActiveCanvas(script.ContentFormat, download.SourceCode, script.NickName, description, revision.ToEncodedJsonString(), null);
+            async Task<CSharpComponent> Import(string slug)
+            {
+                var (script, description, index) = await Select(rsm, slug);
+                var download = await new CanvasContext(rsm, Downloads, null).DownloadSourceCode(script.ContentFormat, index, script);
+                var revision = new Revision { Slug = script.Slug, Name = script.Name, Version = script.Version, Date = script.DateTimeUtc, Url = library.Folder, RelativePath = Shared.Helper.RelPath_Content(script.ContentFormat, script.Slug, 0) };
+                var id = Helper.AddScriptToActiveCanvas(script.ContentFormat, download.SourceCode, script.NickName, description, revision.ToEncodedJsonString(), null);
+                return Assert.IsAssignableFrom<CSharpComponent>(target.FindObject(id.Value, true));
+            }
+            string[] Names(CSharpComponent component) => component.Params.Input.Concat(component.Params.Output).Select(p => p.Name).ToArray();
 
-            var component = Assert.IsType<CSharpComponent>(target.FindObject(id.Value, true));
+            var component = Assert.IsType<CSharpComponent>(await Import("doubler"));
             Assert.Equal(("doubler", 1), (component.ExtractRevision().Slug, component.ExtractRevision().Version));
             Assert.StartsWith("Doubles x", component.Tooltip);
             Assert.Contains("a = x * 2;", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
-            Assert.Equal(new[] { "x", "a" }, component.Params.Input.Concat(component.Params.Output).Select(p => p.Name));
+            Assert.Equal(new[] { "x", "a" }, Names(component));
+            Assert.Equal(new[] { "step", "tag" }, Names(await Import("stepper"))); // Interval has no template entry
+            Assert.Equal(new[] { "level" }, Names(await Import("printer")));
+            component = Assert.IsType<Python3Component>(await Import("adder"));
+            Assert.Equal(new[] { "x", "y", "a" }, Names(component));
+            Assert.Contains("a = x + y", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
         });
 
         [Fact]
