@@ -788,9 +788,8 @@ namespace DefinitionLibrary.Hierarchy
 
 				if (gHParams != null && gHParams.Any())
 				{
-					// Each template parameter goes to Extensions.CloneGhObjects on its own, as two
-					// specs of one type share it, and the copies are what get configured and returned.
-					var newParams = gHParams.Select(p => { Extensions.CloneGhObjects(new[] { p }, logger, out _, out List<IGH_DocumentObject> newObjects, out _); return (IGH_Param)newObjects.Single(); }).ToList();
+					// The template parameters are copied, and the copies are what get configured and returned.
+					var newParams = CloneEachTemplateParam(gHParams, logger);
 					for (int i = 0; i < newParams.Count; i++)
 					{
 						// A fresh instance id keeps each copy distinct from its template and from
@@ -832,6 +831,13 @@ namespace DefinitionLibrary.Hierarchy
 			}
 			return null;
 		}
+
+		/// <summary>
+		/// Copies each template parameter through Extensions.CloneGhObjects on its own, in order, as
+		/// two params of one type share a template and CloneGhObjects takes each object once.
+		/// </summary>
+		static List<IGH_Param> CloneEachTemplateParam(List<IGH_Param> templateParams, IFileLogger logger) =>
+			templateParams.Select(p => { Extensions.CloneGhObjects(new[] { p }, logger, out _, out List<IGH_DocumentObject> copies, out _); return (IGH_Param)copies.Single(); }).ToList();
 
 		public static List<IGH_Param> ParseOutputs_r7(this string code, bool isPython)
 		{

@@ -70,9 +70,8 @@ namespace DefinitionLibrary.Hierarchy
 				{
 					// The template parameters are cloned rather than returned, so the shared
 					// templates are never renamed. The clones are paired with key by index, so
-					// they must keep the order of result. Each is cloned on its own, as two outputs
-					// of one type share a template.
-					var newOutputs = result.Select(p => { new[] { p }.CloneGhObjects(logger, out var _, out var newSourceObjectList, out _); return (IGH_Param)newSourceObjectList.Single(); }).ToList();
+					// they must keep the order of result.
+					var newOutputs = CloneEachTemplateParam(result, logger);
 					for (int i = 0; i < newOutputs.Count; i++)
 					{
 						// A new instance Guid keeps each clone distinct from its template and from
