@@ -679,6 +679,7 @@ namespace DefinitionLibrary.Document
                         var origin = rsm.GetAuthenticationContextByUrl(up.NewUrl);
                         await SetLatestAndNewMetaData(up, origin.UserInfo.Login);
                     }
+                    AssignNewMetaDataNestedSNVs();
                 }
 
 

@@ -32,8 +32,14 @@ namespace DefinitionLibrary.Tests
 
             cluster.Document(null).AddObject(new Param_ScriptVariable { NickName = "y" }, false);
             Assert.Equal(PublishType.Update, Library.Of(await library.Candidates(document, cluster), cluster).PublishType);
-            await library.Publish(document, cluster, "second");
+            var context = await library.Candidates(document); // one window: the cluster's row, then the document's
+            Library.Of(context, cluster).NewMetaData.Note = "second";
+            Assert.True(await context.Publish(context.PublishCandidates.IndexOf(Library.Of(context, cluster))));
+            context.PublishCandidates[0].NewMetaData.Name = "Bench";
+            Assert.True(await context.Publish(0));
             Assert.Equal(2, cluster.ExtractRevision().Version);
+            var bench = (await library.Location.GetMetaDataHistory("bench", ContentFormat.Definition)).Single();
+            Assert.Equal(("tool", 2), (bench.Nested.Single().Slug, bench.Nested.Single().Version));
             Assert.True(File.Exists(Path.Combine(library.Folder, "gh", "tool.002.gh")));
             var history = await library.Location.GetMetaDataHistory("tool", ContentFormat.Definition);
             Assert.Equal(new[] { (1, "first"), (2, "second") }, history.Select(h => (h.Version, h.Note)));
