@@ -692,7 +692,7 @@ namespace DefinitionLibrary.Document
 
                 foreach (IPublishCandidate npc in PublishCandidates.Where(pc => pc != pcToPublish))
                 {
-                    IDocumentNode doc = pcToPublish.Nodes.First();
+                    IDocumentNode doc = npc.Nodes.First();
 
                     if (npc.PublishType == PublishType.Update && npc.NewMetaData == null)
                     {
@@ -728,6 +728,8 @@ namespace DefinitionLibrary.Document
                 logger?.Log(ex, "index", index,
               "pcToPublish.PublishType", pcToPublish?.PublishType,
               "ContainerTypes", containerTypes);
+                rsm.LogCallback = null;
+                pcToPublish.PublishProgress = PublishProgress.Errored;
 
 
 
@@ -828,7 +830,7 @@ namespace DefinitionLibrary.Document
                     cc.Label = location.Label;
                     cc.Platform = location.LocationType;
                     cc.Owner = location.Owner;
-                    cc.LatestMetaData = versionHistoryBySlug[r.Slug][r.Version - 1];
+                    cc.LatestMetaData = versionHistoryBySlug[r.Slug].FirstOrDefault(md => md.Version == r.Version);
                     if (markdownBySlug.ContainsKey(r.Slug) && !string.IsNullOrEmpty(markdownBySlug[r.Slug]))
                     {
                         cc.LatestDescriptionMarkdown = markdownBySlug[r.Slug];
@@ -919,6 +921,7 @@ namespace DefinitionLibrary.Document
 
                     if (!downloadResult.Success)
                     {
+                        rsm.LogCallback = null;
                         return null;
                     }
 
@@ -946,6 +949,11 @@ namespace DefinitionLibrary.Document
                 else
                 {
                     var downloadResult = await DownloadSourceCode(cf, locationIndex, newRevision);
+                    if (!downloadResult.Success)
+                    {
+                        rsm.LogCallback = null;
+                        return null;
+                    }
                     downloadedSourceCode = downloadResult?.SourceCode;
                 }
 
@@ -953,6 +961,7 @@ namespace DefinitionLibrary.Document
             catch (Exception ex)
             {
                 logger?.Log("Error in downloading hierary", ex, "index", index, "Slug", selectedMetaData?.Slug ?? "no slug", "Version", selectedMetaData?.Version ?? 0);
+                rsm.LogCallback = null;
                 return null;
             }
 
@@ -1230,7 +1239,7 @@ namespace DefinitionLibrary.Document
                     {
                         foreach (var deserialiseMessage in deserialiseMessages)
                         {
-                            rsm.LogCallback(deserialiseMessage);
+                            rsm.LogCallback?.Invoke(deserialiseMessage);
                         }
                     }
 
