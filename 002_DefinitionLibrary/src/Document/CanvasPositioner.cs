@@ -72,6 +72,7 @@ namespace DefinitionLibrary.Document
                 this.PivotXYsBySetId.Add(setId, new List<XY<float>>());
             }
             this.PivotXYsBySetId[setId].Clear();
+            if (this.nodesBySetId.ContainsKey(setId)) this.nodesBySetId[setId].Clear();
 
             var navigableNodes = nodes.Where(n => n.IsNavigable)?.ToList();
             if (navigableNodes == null || !navigableNodes.Any()) return false;
@@ -182,7 +183,7 @@ namespace DefinitionLibrary.Document
         public void NavigateToNext(string setId)
         {
             if (IsHome) { IsHome = false; }
-            else if (currIndexBySetId[setId] == PivotXYsBySetId[setId].Count - 1)
+            else if (currIndexBySetId[setId] >= PivotXYsBySetId[setId].Count - 1)
             {
                 currIndexBySetId[setId] = 0;
             }
