@@ -41,7 +41,7 @@ namespace DefinitionLibrary.Document
         
         public GH_ReaderWriterBase(IFileLogger logger, int index = -1)
         {
-            if (index > 0)
+            if (index >= 0)
             {
                 this.Index = index;
             }
@@ -150,7 +150,7 @@ namespace DefinitionLibrary.Document
 
         public virtual bool RemoveChunk(GH_IChunk chunk)
         {
-            var singleNameAndValue = chunksByName?.Where(kvp => kvp.Value == chunk)?.First();
+            var singleNameAndValue = chunksByName?.Where(kvp => kvp.Value == chunk)?.Cast<KeyValuePair<string, GH_ReaderWriterBase>?>().FirstOrDefault();
             if (singleNameAndValue != null)
             {
                 chunksByName.Remove(singleNameAndValue.Value.Key);
@@ -159,10 +159,10 @@ namespace DefinitionLibrary.Document
             }
           
             
-            var indexedNameAndValue = chunksByNameAndIndex?.Where(kvp => kvp.Value == chunk)?.First();
+            var indexedNameAndValue = chunksByNameAndIndex?.SelectMany(kvp => kvp.Value.Where(ikvp => ikvp.Value == chunk).Select(ikvp => new KeyValuePair<string, int>(kvp.Key, ikvp.Key)))?.Cast<KeyValuePair<string, int>?>().FirstOrDefault();
             if (indexedNameAndValue != null)
             {
-                chunksByName.Remove(indexedNameAndValue.Value.Key);
+                RemoveChunk(indexedNameAndValue.Value.Key, indexedNameAndValue.Value.Value);
                     
                 return true;
             }
@@ -621,7 +621,7 @@ namespace DefinitionLibrary.Document
 
         public virtual GH_Item FindItem(string name, int index)
         {
-            return indexedValues.ContainsKey(name) && indexedValues[name].ContainsKey(index) ? GH_ItemFactory.CreateGHItem(name, indexedValues[name][index]) : null;
+            return indexedValues.ContainsKey(name) && indexedValues[name].ContainsKey(index) ? GH_ItemFactory.CreateGHItem(name, index, indexedValues[name][index]) : null;
         }
 
         public virtual bool ItemExists(string name, int index)
@@ -714,7 +714,7 @@ namespace DefinitionLibrary.Document
             if ( item_name.Eq(@"InstanceGuid") )
                 return InstanceGuid;
 
-            throw new NotImplementedException();
+            return GetValue<Guid>(item_name);
         }
 
         public virtual Guid GetGuid(string item_name, int item_index)
