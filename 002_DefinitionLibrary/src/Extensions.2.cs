@@ -414,7 +414,7 @@ namespace DefinitionLibrary
                         if (paramData != null)
                         {
                             GH_IO.Serialization.GH_Chunk paramMap = FindFirstChunkByName(container, "ParamMap");
-                            int paramMapCount = paramMap.GetInt32("Count");
+                            int paramMapCount = paramMap?.GetInt32("Count") ?? 0;
 
                             if (paramData.ItemExists("InputCount"))
                             {
@@ -555,7 +555,11 @@ namespace DefinitionLibrary
 
                 return doc;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                messages = new List<string>() { "Unable to deserialise file" };
+                logger?.Log("DeserialiseArchiveToGhDocument error", ex);
+            }
             return null;
         }
     }
