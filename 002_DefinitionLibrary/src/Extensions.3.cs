@@ -80,8 +80,8 @@ namespace DefinitionLibrary
 
         public static void ReplaceCluster(this GH_Cluster cluster, string filePath)
         {
-            var inputs = cluster.Params.Input?.Select(i => i.Sources.First())?.ToList();
-            var outputs = cluster.Params.Output?.Select(i => i.Recipients.First())?.ToList();
+            var inputs = cluster.Params.Input?.Select(i => i.Sources.ToList())?.ToList();
+            var outputs = cluster.Params.Output?.Select(i => i.Recipients.ToList())?.ToList();
 
             cluster.CreateFromFilePath(filePath);
 
@@ -91,7 +91,8 @@ namespace DefinitionLibrary
                 for (int i = 0; i < maxIndex; i++)
                 {
                     cluster.Params.Input[i].RemoveAllSources();
-                    cluster.Params.Input[i].AddSource(inputs[i]);
+                    foreach (var source in inputs[i])
+                        cluster.Params.Input[i].AddSource(source);
                 }
             }
 
@@ -100,7 +101,8 @@ namespace DefinitionLibrary
                 var maxIndex = Math.Min(outputs.Count(), cluster.Params.Output.Count());
                 for (int i = 0; i < maxIndex; i++)
                 {
-                    outputs[i].AddSource(cluster.Params.Output[i]);
+                    foreach (var recipient in outputs[i])
+                        recipient.AddSource(cluster.Params.Output[i]);
                 }
             }
         }
@@ -111,7 +113,7 @@ namespace DefinitionLibrary
 
             if (adjustIfFileExists && File.Exists(fPath))
             {
-                var timePart = DateTime.Now.ToString("yyMMddmmss");
+                var timePart = DateTime.Now.ToString("yyMMddHHmmss");
                 fPath = Path.Combine(saveDirectory, $"{snv.Slug}.{timePart}.{snv.Version}.gh" + (isCluster ? "cluster" : ""));
             }
 
@@ -143,8 +145,8 @@ namespace DefinitionLibrary
 
         public static V GetOrDefault<U, V>(this ConcurrentDictionary<U, V> d, U k, V @default)
         {
-            if (d.ContainsKey(k))
-                return d[k];
+            if (d.TryGetValue(k, out var value))
+                return value;
 
             return @default;
         }
