@@ -505,8 +505,8 @@ namespace DefinitionLibrary
 
         public static string ToPascalCase(this string input)
         {
-            // Remove characters other than alphanumeric, hyphen (used for splitting), or period
-            string cleanedInput = Regex.Replace(input, @"[^a-zA-Z0-9\-\.]", "");
+            // Remove characters other than alphanumeric, hyphen, period or whitespace (used for splitting)
+            string cleanedInput = Regex.Replace(input, @"[^a-zA-Z0-9\-\.\s]", "");
 
             // Split by hyphens, periods, or spaces; ensuring no empty entries
             var words = Regex.Split(cleanedInput, @"[\-\.\s]+");
