@@ -239,8 +239,13 @@ namespace DefinitionLibrary
                     var container = FindFirstChunkByName(objectChunk, "Container");
                     if (container != null)
                     {
-                        var inputParam = container.ItemExists("SourceCount") ? container : FindFirstChunkByName(container, "param_input");
-                        if (inputParam != null)
+                        var inputParams = container.ItemExists("SourceCount") ? new List<GH_IO.Serialization.GH_Chunk> { container } : container.Chunks.OfType<GH_IO.Serialization.GH_Chunk>().Where(c => c.Name.Eq("param_input")).ToList();
+                        if (inputParams.Count == 0)
+                        {
+                            var firstInputParam = FindFirstChunkByName(container, "param_input");
+                            if (firstInputParam != null) inputParams.Add(firstInputParam);
+                        }
+                        foreach (var inputParam in inputParams)
                         {
                             int sources = inputParam.GetInt32("SourceCount");
                             for (int k = 0; k < sources; k++)
@@ -797,11 +802,11 @@ namespace DefinitionLibrary
                 return null;
             }
 
-            if (indexConnectionString > 0 && indexOriginalInfo < 0)
+            if (indexConnectionString >= 0 && indexOriginalInfo < 0)
             {
                 connectionString = group.Description.Split(Environment.NewLine).Where(l => !string.IsNullOrEmpty(l?.Trim())).Last();
             }
-            else if (indexOriginalInfo > indexConnectionString)
+            else if (indexConnectionString >= 0 && indexOriginalInfo > indexConnectionString)
             {
                 var connectionStringLength = indexOriginalInfo - indexConnectionString - ScriptComponentContainerNode.ConnectionStringSubstring.Length;
                 connectionString = group.Description.Substring(indexConnectionString + ScriptComponentContainerNode.ConnectionStringSubstring.Length, connectionStringLength);
