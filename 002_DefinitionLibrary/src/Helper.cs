@@ -108,6 +108,7 @@ namespace DefinitionLibrary
                     }
                     catch (Exception ex)
                     {
+                        Trace.TraceError($"Exception in UI thread invoked by {caller} at {Path.GetFileName(file)}:{line}: {ex}");
                     }
                 }, null);
             }
@@ -167,6 +168,7 @@ namespace DefinitionLibrary
                 }
                 catch (Exception ex)
                 {
+                    Trace.TraceError($"Exception in UI thread invoked by {caller} at {Path.GetFileName(file)}:{line}: {ex}");
                 }
             }, null);
 
@@ -301,7 +303,7 @@ namespace DefinitionLibrary
             {
                 var serialisedValues = string.Join("\n", values);
                 Instances.Settings.SetValue(settingName, serialisedValues);
-                return GetGrasshopperSetting(settingName).All(v => values.Contains(v));
+                return (GetGrasshopperSetting(settingName) ?? new List<string>()).All(v => values.Contains(v));
             }
             return false;
         }
@@ -440,7 +442,7 @@ namespace DefinitionLibrary
             float targetX = visibleRegion.Left + 20f + (cloneBounds.Width / 2);
             float targetY = (visibleRegion.Top + visibleRegion.Height / 2f);
 
-            float position = FindNonOverlappingPosition(targetX, targetY, cloneBounds, targetDoc.Objects, margin);
+            float position = FindNonOverlappingPosition(targetX, targetY, cloneBounds, targetDoc.Objects, margin, widthOverride);
             float currX = cloneBounds.X + cloneBounds.Width / 2f;
             float currY = cloneBounds.Y + cloneBounds.Height / 2f;
             float dx = position - currX;
@@ -556,7 +558,7 @@ namespace DefinitionLibrary
         #region Thread Context
         /// The Rhino UI thread's synchronization context.
         public static System.Threading.SynchronizationContext UiContext =
-            System.Threading.SynchronizationContext.Current ?? throw new System.InvalidOperationException("Must capture on UI thread!");
+            System.Threading.SynchronizationContext.Current;
         #endregion
 
         public static Action<Settings> SaveSettings = s =>
