@@ -53,6 +53,7 @@ namespace DefinitionLibrary.Hierarchy
         {
             var cluster = (GH_Cluster)Component;
             var oldDocumentGroupId = DocumentNode?.GroupId;
+            var oldDocumentNode = DocumentNode;
             try
             {
                 this.DocumentNode.RemoveParentContainer(this);
@@ -81,9 +82,15 @@ namespace DefinitionLibrary.Hierarchy
                 this.GetCanvasDocumentNode().ClearCachedData();
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                logger?.Log("Error when replacing document node in cluster container", new object[]
+                if (!ReferenceEquals(this.DocumentNode, oldDocumentNode))
+                {
+                    newDocumentNode.RemoveParentContainer(this);
+                    this.DocumentNode = oldDocumentNode;
+                    oldDocumentNode?.AddParentContainer(this);
+                }
+                logger?.Log("Error when replacing document node in cluster container", ex, new object[]
                 {
                     "OldDocumentGroupId", oldDocumentGroupId,
                     "NewDocumentGroupId", newDocumentNode.GroupId,
