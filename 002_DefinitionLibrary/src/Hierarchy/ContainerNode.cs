@@ -257,15 +257,6 @@ namespace DefinitionLibrary.Hierarchy
             this.InstanceId = instanceId;
             this.ParentDocumentNode = parentDocumentNode;
             this.logger = logger;
-            var component = Component;
-            if (component is object)
-            {
-                component.ObjectChanged += OnComponentChanged;
-            }
-        }
-
-        private void OnComponentChanged(IGH_DocumentObject sender, GH_ObjectChangedEventArgs e)
-        {
         }
     }
 }
