@@ -291,6 +291,7 @@ namespace DefinitionLibrary.Hierarchy
             }
 
             objectIndexByGuid.Clear();
+            groupGuidsByObjectGuid.Clear();
 
             var groupGuids = new HashSet<Guid>();
             var objectGuids = new HashSet<Guid>();
