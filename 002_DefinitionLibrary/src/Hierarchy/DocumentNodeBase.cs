@@ -119,7 +119,7 @@ namespace DefinitionLibrary.Hierarchy
                 {
                     currentPath.Add(currentContainer);
 
-                    if (currentContainer.DocumentNode.ChildContainers == null || !currentContainer.DocumentNode.ChildContainers.Any())
+                    if (currentContainer.DocumentNode?.ChildContainers == null || !currentContainer.DocumentNode.ChildContainers.Any())
                     {
                         // Leaf container: add the full path
                         descendantPaths.Add(new List<IContainerNode>(currentPath));
