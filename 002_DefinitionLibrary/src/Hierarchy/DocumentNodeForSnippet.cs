@@ -354,6 +354,11 @@ namespace DefinitionLibrary.Hierarchy
                     ? null
                     : docBytes.DeserialiseToGhDocument(DefinitionLibrary.Extensions.DocumentIdsAction.UseOriginal, DefinitionLibrary.Extensions.HopsParamsGuidsAction.Nullify, logger, out var documentId, out var warnings);
 
+                if (deserialisedDoc is null)
+                {
+                    return [];
+                }
+
                 var revision = this.Revision;
                 var canvasDocId = revision is null ? deserialisedDoc.DocumentID : revision.OriginalDocumentId;
 
