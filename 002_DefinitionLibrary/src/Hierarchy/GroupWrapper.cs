@@ -33,11 +33,16 @@ namespace DefinitionLibrary.Hierarchy
 		private readonly Dictionary<Guid, IGH_DocumentObject> _docObjects;
 
 		public GroupWrapper(GH_Group group, Dictionary<Guid, IGH_DocumentObject> docObjects)
+			: this(group, docObjects, new HashSet<Guid>())
+		{
+		}
+
+		private GroupWrapper(GH_Group group, Dictionary<Guid, IGH_DocumentObject> docObjects, HashSet<Guid> path)
 		{
 			Group = group ?? throw new ArgumentNullException(nameof(group));
 			_docObjects = docObjects ?? throw new ArgumentNullException(nameof(docObjects));
 
-			BuildValidMembers(new HashSet<Guid>());
+			BuildValidMembers(path);
 		}
 
 		private void BuildValidMembers(HashSet<Guid> path)
@@ -59,7 +64,7 @@ namespace DefinitionLibrary.Hierarchy
 
 				if (docObj is GH_Group nestedGroup)
 				{
-					var wrapper = new GroupWrapper(nestedGroup, _docObjects);
+					var wrapper = new GroupWrapper(nestedGroup, _docObjects, path);
 					if (!wrapper.IsDisqualified && wrapper.HasValidContent)
 					{
 						NestedGroupWrappers.Add(wrapper);
