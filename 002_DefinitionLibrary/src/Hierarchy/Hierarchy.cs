@@ -411,6 +411,9 @@ namespace DefinitionLibrary.Hierarchy
                     {
                         var originalDefNode = (ScriptComponentContainerNode)originalChildContainerNode;
                         var newScriptNode = new ScriptComponentContainerNode(originalDefNode.Component.InstanceGuid, duplicateNode, logger);
+                        duplicateNode.AddChildContainer(newScriptNode);
+
+                        DuplicateNodeRecursivelyNumberTwo(originalChildContainerNode.DocumentNode, newScriptNode);
 
                         continue;
                     }

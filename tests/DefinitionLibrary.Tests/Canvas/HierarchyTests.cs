@@ -60,5 +60,13 @@ namespace DefinitionLibrary.Tests
             Assert.NotEqual(first, Hash());
             return Task.CompletedTask;
         });
+
+        [Fact]
+        public void ADuplicateHierarchyKeepsItsScriptComponents() => Ui.Run(() =>
+        {
+            var duplicate = new Hierarchy.Hierarchy(Ui.Document(new RhinoCodePluginGH.Tests.CSharpScriptCSharpComponent()), null).DuplicateHierarchy();
+            Assert.NotNull(Assert.IsType<ScriptComponentContainerNode>(duplicate.RootDocumentNode.ChildContainers.Single()).DocumentNode);
+            return Task.CompletedTask;
+        });
     }
 }
