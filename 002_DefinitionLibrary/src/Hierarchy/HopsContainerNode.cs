@@ -30,6 +30,7 @@ namespace DefinitionLibrary.Hierarchy
     public override bool ReplaceDocumentNode(IDocumentNode newDocumentNode, string nickName, string description, bool newIsExternalised, string filePath = null)
     {
       var oldGroupId = DocumentNode?.GroupId;
+      var oldDocumentNode = DocumentNode;
       try
       {
         var component = Component;
@@ -56,7 +57,11 @@ namespace DefinitionLibrary.Hierarchy
         this.GetCanvasDocumentNode().ClearCachedData();
         return true;
       }
-      catch (Exception e) { logger?.Log("Error in replacing document node in Hops container", e, "OldDocumentGroupId", oldGroupId, "NewDocumentGroupId", newDocumentNode?.GroupId, "InstanceId", InstanceId); return false; }
+      catch (Exception e)
+      {
+        if (!ReferenceEquals(DocumentNode, oldDocumentNode)) { DocumentNode.RemoveParentContainer(this); DocumentNode = oldDocumentNode; oldDocumentNode?.AddParentContainer(this); }
+        logger?.Log("Error in replacing document node in Hops container", e, "OldDocumentGroupId", oldGroupId, "NewDocumentGroupId", newDocumentNode?.GroupId, "InstanceId", InstanceId); return false;
+      }
     }
 
     // Must happen only if hops container is embedded
