@@ -40,7 +40,7 @@ public static class NewGroupsForSnippetsHierarchyBuilder
             var ungroupedObjects = refDictionaryGuidToIGHDocObj.Values.Except(groups).ToList();
             
             var grouplessRefDictionaryGuidToIGHDocObj 
-                = docObjects.ToDictionary(o => o.InstanceGuid, o => o);
+                = refDictionaryGuidToIGHDocObj.Values.ToDictionary(o => o.InstanceGuid, o => o);
 
             Dictionary<GH_Group, GroupWrapper> groupWrappersByGroup 
                 = new Dictionary<GH_Group, GroupWrapper>();
