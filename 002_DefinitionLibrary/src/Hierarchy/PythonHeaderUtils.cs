@@ -132,7 +132,7 @@ namespace DefinitionLibrary.Hierarchy
                         parsingImportantComment = true;
                         // A docstring that opens and closes on one line falls through, so the
                         // block below records it and leaves docstring mode at once.
-                        if ((line.Length >= 6 && line.EndsWith(tripleDoubleQuote)) || line.EndsWith(tripleSingleQuote)) {
+                        if (line.Length >= 6 && (line.EndsWith(tripleDoubleQuote) || line.EndsWith(tripleSingleQuote))) {
                             // finish comment
                         } else {
                             // The opening line of a multi-line docstring doesn't advance
@@ -175,12 +175,12 @@ namespace DefinitionLibrary.Hierarchy
                 var newVersionLine = $"__version__ = \"{connectionString}\"";
                 int insertionIndex = 0;
 
-                // The new line goes first in the file unless lines[0] opens a docstring, in which
+                // The new line goes first in the file unless the first non-blank line opens a docstring, in which
                 // case it goes after the whole header range, trailing blank lines included. For
                 // """Doc""", a blank line and import x, veryLastGood is 2, so the version line
                 // lands at index 2, just before import x.
                 if (veryLastGood > 0) {
-                    var firstLine = lines[0].Trim();
+                    var firstLine = lines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l))?.Trim() ?? "";
                     if (firstLine.StartsWith(tripleDoubleQuote) || firstLine.StartsWith(tripleSingleQuote)) {
                         insertionIndex = veryLastGood; // behind the initial docstring
                     }

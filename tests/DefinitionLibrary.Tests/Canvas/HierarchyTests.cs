@@ -68,5 +68,15 @@ namespace DefinitionLibrary.Tests
             Assert.NotNull(Assert.IsType<ScriptComponentContainerNode>(duplicate.RootDocumentNode.ChildContainers.Single()).DocumentNode);
             return Task.CompletedTask;
         });
+
+        [Fact]
+        public void AVersionLineGoesBehindAPythonDocstring()
+        {
+            foreach (var code in new[] { "'''\nDoc\n'''\nimport x", "\n\"\"\"Doc\"\"\"\nimport x" })
+            {
+                var published = code.InsertConnectionString("c");
+                Assert.Equal(("c", "Doc"), (published.ReadConnectionString(), published.ReadInitialMarkdown().Trim()));
+            }
+        }
     }
 }
