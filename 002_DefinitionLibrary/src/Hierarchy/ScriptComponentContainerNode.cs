@@ -109,7 +109,7 @@ namespace DefinitionLibrary.Hierarchy
       {
         bool isRhino8 = ((GH_Component)Component).IsRhino8();
         // Rhino 7
-        if (!isRhino8 && !string.IsNullOrEmpty(value))
+        if (!isRhino8)
         {
           if (ContentFormat == ContentFormat.IronPython)
           {
@@ -131,7 +131,8 @@ namespace DefinitionLibrary.Hierarchy
           var oldStorageString = StorageString;
           var oldConnectionString = oldStorageString.IndexOf(ConnectionStringSubstring) < 0
             ? "" : oldStorageString.Split(Environment.NewLine).Last();
-          StorageString = string.Join(Environment.NewLine, new string[]
+          StorageString = string.IsNullOrEmpty(oldConnectionString) ? value
+            : string.Join(Environment.NewLine, new string[]
           {
             value, Environment.NewLine + ConnectionStringSubstring, oldConnectionString,
           });
