@@ -102,8 +102,10 @@ namespace DefinitionLibrary.Hierarchy
                     // no format is given, then a format with an explicit version, then the
                     // existing component. For example, with cf Undefined and both strings set, the
                     // first branch runs even when an existing component is passed.
-                    if (!ComponentTypeToContentFormatIsPython(libName, compType, out cf, out isPython, out isRhino8))
+                    if (!ComponentTypeToContentFormatIsPython(libName, compType, out cf, out isPython, out isRhino8) || cf == ContentFormat.Unknown)
                     {
+                        var msg = "Unrecognized library name and component type";
+                        return new Tuple<bool, string>(false, msg);
                     }
                 }
                 // get the rest from given content format
@@ -346,11 +348,11 @@ namespace DefinitionLibrary.Hierarchy
                 if (existingComponent == null)
                 {
                     // A position of (0,0) means no position was given, so the free-spot search
-                    // runs on the active canvas's document, with 200 and SpaceFindingIncrement as
+                    // runs on the target document, with 200 and SpaceFindingIncrement as
                     // arguments.
                     if (x == 0 && y == 0)
                     {
-                        Helper.ApplyFreeSpotRepositioning(Grasshopper.Instances.ActiveCanvas.Document, newObj, 200, SpaceFindingIncrement);
+                        Helper.ApplyFreeSpotRepositioning(doc, newObj, 200, SpaceFindingIncrement);
                     }
                     else
                     {

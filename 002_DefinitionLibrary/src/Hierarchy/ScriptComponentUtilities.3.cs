@@ -460,7 +460,7 @@ namespace DefinitionLibrary.Hierarchy
                         // No existing component, no x or y: 
                         // Find a spot where the component doesn't overlap with others
                         Helper.ApplyFreeSpotRepositioning(
-                            Grasshopper.Instances.ActiveCanvas.Document,
+                            doc,
                             scriptCompObject,
                             200f,
                             CanvasContext.SpaceFindingIncrement);
