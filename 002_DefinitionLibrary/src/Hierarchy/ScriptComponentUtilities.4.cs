@@ -109,7 +109,12 @@ namespace DefinitionLibrary.Hierarchy
 				string remainingCode = string.Join(Environment.NewLine, lines.Skip(classDeclarationLineIndex));
 
 				// Parse the remaining code into the script, additional body, and usings sections
-				SplitScriptCode_r7(remainingCode, out scriptCode, out string classOtherContent, out string outsideClassContent);
+				var splitResult = SplitScriptCode_r7(remainingCode, out scriptCode, out string classOtherContent, out string outsideClassContent);
+				if (!splitResult.Item1)
+				{
+					scriptCode = null;
+					return Tuple.Create(false, splitResult.Item2);
+				}
 
 				// Combine the additional code sections. Keep them separate in case we need them
 				// as distinct pieces to jam into the standard template later.
@@ -369,7 +374,7 @@ namespace DefinitionLibrary.Hierarchy
 					else if (trimmed.StartsWith("public class Script_Instance"))
 					{
 						// Parse this line such that "Script_Instance" becomes "Script_Instance : GH_ScriptInstance"
-						lines[i] = "public class Script_Instance : GH_ScriptInstance";
+						lines[i] = Regex.Replace(trimmed, @"^public class Script_Instance\b(\s*:\s*GH_ScriptInstance\b)?", "public class Script_Instance : GH_ScriptInstance");
 
 						// Found the class declaration line
 						classDeclarationLineIndex = i;

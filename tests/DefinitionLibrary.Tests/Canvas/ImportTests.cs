@@ -128,7 +128,7 @@ namespace DefinitionLibrary.Tests
             async Task PublishCode(string name, string code) => Assert.True((await rsm.GetLocationByIndex(0).Publish(_ => Encoding.UTF8.GetBytes(code), new MetaData(name, null, false, false, ContentFormat.CSharp) { DateTimeUtc = DateTime.UtcNow }, "Doubles x")).Success);
             await PublishCode("Doubler", "public class Script_Instance\n{\n  public void RunScript(double x, ref object a)\n  {\n    a = x * 2;\n  }\n}");
             await PublishCode("Stepper", "public class Script_Instance\n{\n  public void RunScript(Interval span, double step, ref object tag)\n  {\n  }\n}");
-            await PublishCode("Printer", "public class Script_Instance\n{\n  public void RunScript(double level)\n  {\n    Print(level.ToString());\n  }\n}");
+            await PublishCode("Printer", "public class Script_Instance {\n  public void RunScript(double level)\n  {\n    Print(level.ToString());\n  }\n}");
             // A Rhino 8 Python 3 script on a canvas, published as the Publish window does.
             var adder = new Python3Component { NickName = "Adder", Text = Convert.ToBase64String(Encoding.UTF8.GetBytes("a = x + y")) };
             foreach (var name in new[] { "x", "y" })
@@ -157,7 +157,9 @@ namespace DefinitionLibrary.Tests
             Assert.Contains("a = x * 2;", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
             Assert.Equal(new[] { "x", "a" }, Names(component));
             Assert.Equal(new[] { "step", "tag" }, Names(await Import("stepper"))); // Interval has no template entry
-            Assert.Equal(new[] { "level" }, Names(await Import("printer")));
+            component = await Import("printer");
+            Assert.Equal(new[] { "level" }, Names(component));
+            Assert.Contains("public class Script_Instance : GH_ScriptInstance {", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
             component = Assert.IsType<Python3Component>(await Import("adder"));
             Assert.Equal(new[] { "x", "y", "a" }, Names(component));
             Assert.Contains("a = x + y", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
