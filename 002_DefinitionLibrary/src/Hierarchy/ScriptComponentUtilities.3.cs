@@ -360,15 +360,14 @@ namespace DefinitionLibrary.Hierarchy
                     entryAccessProperty.SetValue(_scriptVarParam, spec.ParamAccess.GetValueOrDefault());
 
                     IGH_Param parameter = (IGH_Param)_scriptVarParam;
-                    // The flags combine bitwise, so a spec marked both graft and flatten sets both
-                    // bits.
+                    // Graft is kept when a spec is marked both graft and flatten.
                     GH_DataMapping dataMapping = GH_DataMapping.None;
                     if (spec.Graft)
                     {
                         dataMapping |= GH_DataMapping.Graft;
                     }
 
-                    if (spec.Flatten)
+                    else if (spec.Flatten)
                     {
                         dataMapping |= GH_DataMapping.Flatten;
                     }
@@ -429,7 +428,7 @@ namespace DefinitionLibrary.Hierarchy
                     {
                         dataMapping |= GH_DataMapping.Graft;
                     }
-                    if (spec.Flatten)
+                    else if (spec.Flatten)
                     {
                         dataMapping |= GH_DataMapping.Flatten;
                     }

@@ -715,15 +715,14 @@ namespace DefinitionLibrary.Hierarchy
 					Simplify = paramSpec.Simplify,
 				};
 
-				// Flatten and Graft are OR'ed into DataMapping, so a spec with both flags sets
-				// both bits.
+				// Flatten or Graft replaces DataMapping; Graft is kept when both are requested.
 				if (paramSpec.Flatten)
 				{
-					param.DataMapping |= GH_DataMapping.Flatten;
+					param.DataMapping = GH_DataMapping.Flatten;
 				}
 				if (paramSpec.Graft)
 				{
-					param.DataMapping |= GH_DataMapping.Graft;
+					param.DataMapping = GH_DataMapping.Graft;
 				}
 
 				// The type hint is applied only when GetTypeHint returns one; otherwise the
@@ -809,11 +808,11 @@ namespace DefinitionLibrary.Hierarchy
 						// Apply flatten/graft data mapping based on flags
 						if (mergedParamSpecs[i].Flatten)
 						{
-							newParams[i].DataMapping |= GH_DataMapping.Flatten;
+							newParams[i].DataMapping = GH_DataMapping.Flatten;
 						}
 						if (mergedParamSpecs[i].Graft)
 						{
-							newParams[i].DataMapping |= GH_DataMapping.Graft;
+							newParams[i].DataMapping = GH_DataMapping.Graft;
 						}
 						newParams[i].Name = mergedParamSpecs[i].Name;
 						// The call below uses dynamic so that SetPersistentData is resolved on the
@@ -868,11 +867,11 @@ namespace DefinitionLibrary.Hierarchy
 
 				if (paramSpec.Flatten)
 				{
-					param.DataMapping |= GH_DataMapping.Flatten;
+					param.DataMapping = GH_DataMapping.Flatten;
 				}
 				if (paramSpec.Graft)
 				{
-					param.DataMapping |= GH_DataMapping.Graft;
+					param.DataMapping = GH_DataMapping.Graft;
 				}
 
 				// Set Simplify as defined by the user

@@ -83,13 +83,13 @@ namespace DefinitionLibrary.Hierarchy
 						newOutputs[i].Reverse = key[i].Reverse;
 						if (key[i].Flatten)
 						{
-							// Flatten and Graft are OR-ed into the mapping the clone already
-							// carries.
-							newOutputs[i].DataMapping |= GH_DataMapping.Flatten;
+							// Flatten or Graft replaces the mapping the clone already carries,
+							// and Graft is kept when both are requested.
+							newOutputs[i].DataMapping = GH_DataMapping.Flatten;
 						}
 						if (key[i].Graft)
 						{
-							newOutputs[i].DataMapping |= GH_DataMapping.Graft;
+							newOutputs[i].DataMapping = GH_DataMapping.Graft;
 						}
 						newOutputs[i].Name = key[i].Name;
 					}
