@@ -101,10 +101,10 @@ public static partial class ScriptComponentUtilities
       //Find the indent level of the second line
       int leastIndentLevel = lines[1].TakeWhile(c => c == ' ').Count();
       // The second line's indentation sets the base. Leading spaces count one each, and the run of
-      // tabs or spaces after them counts four each. For example, "  \t\tfoo" gives
-      // leastIndentLevel 2, wrongIndentLevel 2 and standardIndent 2 + 2*4 = 10.
+      // tabs or spaces after them also counts one character each. For example, "  \t\tfoo" gives
+      // leastIndentLevel 2, wrongIndentLevel 2 and standardIndent 2 + 2 = 4.
       int wrongIndentLevel = lines[1].TakeWhile(c => c == ' ' || c == '\t').Count() - leastIndentLevel;
-      standardIndent = leastIndentLevel + wrongIndentLevel * 4;
+      standardIndent = leastIndentLevel + wrongIndentLevel;
     }
 
     //Append first
