@@ -13,6 +13,7 @@ using Grasshopper.Kernel;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -127,10 +128,10 @@ namespace DefinitionLibrary.Hierarchy
                 normalizedType.Equals("float", StringComparison.InvariantCultureIgnoreCase) ||
                 normalizedType.Equals("system.single", StringComparison.InvariantCultureIgnoreCase))
             {
-                // double.TryParse uses the current culture, so "3,5" versus "3.5" depends on the
-                // machine's settings; "float" and "System.Single" also become a double-based
+                // double.TryParse uses the invariant culture, so "3.5" reads the same on every
+                // machine; "float" and "System.Single" also become a double-based
                 // GH_Number.
-                if (double.TryParse(valueStr, out double d))
+                if (double.TryParse(valueStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
                     return new Grasshopper.Kernel.Types.GH_Number(d);
             }
             else if (normalizedType.Equals("system.int32", StringComparison.InvariantCultureIgnoreCase) || normalizedType.Equals("int", StringComparison.InvariantCultureIgnoreCase))
@@ -176,8 +177,8 @@ namespace DefinitionLibrary.Hierarchy
 			else if (normalizedType.Eq("python.float"))
 			{
 				// The python.* branches repeat the C# conversions for type strings that carry a
-				// python prefix, with the same culture-dependent parsing.
-				if (double.TryParse(valueStr, out double d))
+				// python prefix, with the same invariant parsing.
+				if (double.TryParse(valueStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
 					return new Grasshopper.Kernel.Types.GH_Number(d);
 			}
 			else if (normalizedType.Eq("python.int"))
@@ -462,7 +463,7 @@ namespace DefinitionLibrary.Hierarchy
                 }
             }
 
-            if (last < paramList.Length)
+            if (last < paramList.Length && paramList.Substring(last).Trim().Length > 0)
                 parts.Add(paramList.Substring(last).Trim());
 
             return parts;

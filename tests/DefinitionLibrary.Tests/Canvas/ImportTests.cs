@@ -26,9 +26,11 @@ namespace DefinitionLibrary.Tests
         readonly string folder = Path.Combine(Path.GetTempPath(), "import-" + Guid.NewGuid().ToString("N"));
         readonly Library library = new Library();
         string Downloads => Path.Combine(folder, "downloads");
+        readonly System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
 
         public void Dispose()
         {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             library.Dispose();
             Directory.Delete(folder, true);
         }
@@ -141,6 +143,7 @@ namespace DefinitionLibrary.Tests
             await Publish(rsm, Ui.Document(adder), "Sum");
 
             var target = Ui.Show(new GH_Document());
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // a comma-decimal machine
             async Task<CSharpComponent> Import(string slug)
             {
                 var (script, description, index) = await Select(rsm, slug);
@@ -156,6 +159,8 @@ namespace DefinitionLibrary.Tests
             Assert.StartsWith("Doubles x", component.Tooltip);
             Assert.Contains("a = x * 2;", Encoding.UTF8.GetString(Convert.FromBase64String(component.Text)));
             Assert.Equal(new[] { "x", "a" }, Names(component));
+            var parsed = "// @GHInput: x(double)[Default=3.5]\npublic class Script_Instance\n{\n  public void RunScript(double x)\n  {\n  }\n}".ParseInputs_r8(typeof(CSharpComponent).FullName, null);
+            Assert.Equal("3.5", ((ScriptVariableParam)parsed.Single()).PersistentData.Single().ToString());
             Assert.Equal(new[] { "step", "tag" }, Names(await Import("stepper"))); // Interval has no template entry
             component = await Import("printer");
             Assert.Equal(new[] { "level" }, Names(component));
