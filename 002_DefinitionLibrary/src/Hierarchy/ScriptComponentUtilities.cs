@@ -207,6 +207,8 @@ namespace DefinitionLibrary.Hierarchy
             // libName is the text before the first dot, so "RhinoCodePluginGH.Components.X" gives
             // "RhinoCodePluginGH".
             var dotIndex = fullname.IndexOf('.');
+            if (dotIndex < 0)
+            { return false; }
             libName = fullname.Substring(0, dotIndex);
             compType = fullname;
             return ComponentTypeToContentFormatIsPython(libName, compType, out cf, out isPython, out isRhino8);
