@@ -86,9 +86,9 @@ namespace DefinitionLibrary.Hierarchy
             set {
                 var existingDescr = this.Component.Description;
 
-                var origInfoLines = new string[value.Count + 1];
+                var origInfoLines = new string[(value?.Count ?? 0) + 1];
                 origInfoLines[0] = ScriptComponentContainerNode.OriginalInfoSubstring;
-                for (int i = 0; i < value.Count; i++)
+                for (int i = 0; i < (value?.Count ?? 0); i++)
                     origInfoLines[i + 1] = value[i].ToString();
 
                 if (string.IsNullOrEmpty(existingDescr))
@@ -113,7 +113,7 @@ namespace DefinitionLibrary.Hierarchy
                         existingDescr += Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, origInfoLines);
                 }
 
-                if (!string.IsNullOrEmpty(existingDescr))
+                if (!string.IsNullOrEmpty(existingDescr) || origInfoSubstringIndex >= 0)
                     this.Component.Description = existingDescr;
             }
         }
