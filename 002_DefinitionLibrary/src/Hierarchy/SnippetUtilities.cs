@@ -85,7 +85,7 @@ namespace DefinitionLibrary.Hierarchy
                 // 6a. remove groups first
                 if (existingGroups != null && existingGroups.Any())
                 {
-                    foreach (IGH_DocumentObject g in existingObjects)
+                    foreach (IGH_DocumentObject g in existingGroups)
                         canvasDoc.RemoveObject(g, false);
                 }
 
