@@ -44,11 +44,13 @@ namespace DefinitionLibrary
 
             // cancel any already running comparison
             CancellationTokenSource cts;
+            CancellationToken token;
 
             lock (lockObject)
             {
                 cts = topDocCompareCancellationSource;
                 topDocCompareCancellationSource = new System.Threading.CancellationTokenSource();
+                token = topDocCompareCancellationSource.Token;
             }
 
             cts?.Cancel();
@@ -71,9 +73,15 @@ namespace DefinitionLibrary
                         var result = await location.ShallowCompareWithRemote(content, topRevision.Slug, topRevision.Version, hostDh.RootDocumentNode.ContentFormat);
                         if (result != null)
                         {
-                            topChanged = result.Changed;
+                            lock (lockObject)
+                            {
+                                if (!token.IsCancellationRequested)
+                                {
+                                    topChanged = result.Changed;
+                                }
+                            }
                         }
-                    }, topDocCompareCancellationSource.Token).ContinueWith((t) => UpdateLibraryMenuDisplay());
+                    }, token).ContinueWith((t) => UpdateLibraryMenuDisplay());
                 }
             }
 
@@ -93,7 +101,11 @@ namespace DefinitionLibrary
                 // top doc hasn't been removed from library
                 if (topChanged.HasValue)
                 {
-                    topChanged = true;
+                    lock (lockObject)
+                    {
+                        topDocCompareCancellationSource?.Cancel();
+                        topChanged = true;
+                    }
                     UpdateLibraryMenuDisplay();
                 }
             }
