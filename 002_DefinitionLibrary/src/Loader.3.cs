@@ -94,7 +94,7 @@ namespace DefinitionLibrary
         bool docAndValidPlugIn = validPlugIn && doc != null;
         var selectedObjects = GetSelected();
         bool isAuthDataPresent = IsAuthDataPresent() && canvasLockedToAnotherDocument;
-        Revision topRevision = doc.ExtractRevision();
+        Revision topRevision = doc?.ExtractRevision();
         bool singleRelevantSelectedIsPublishableIfDocActive = false;
         bool singleRelevantSelectedIsUpdatableIfDocActive = false;
         bool atLeastOneObjectHasRevision = false;
@@ -345,7 +345,7 @@ namespace DefinitionLibrary
               await UpdateTopDocVars(null, null);
 
               // Trigger Forwarders comparison of downloaded files
-              TriggerCompareForInstanceGuids(eArgs.InstanceIds);
+              await TriggerCompareForInstanceGuids(eArgs.InstanceIds);
 
               // Track usage
               string filterType = null;
