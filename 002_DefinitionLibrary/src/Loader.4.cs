@@ -256,7 +256,7 @@ namespace DefinitionLibrary
         }
         GH_Document clusterDoc = cluster.Document(null);
 
-        string filename = $"{dt.ToString("yyMMddmmss")}_cluster.ghx";
+        string filename = $"{dt.ToString("yyMMddHHmmss")}_cluster.ghx";
 
         GH_DocumentIO clusterDocIO = new GH_DocumentIO(clusterDoc);
         if (clusterDocIO.SaveQuiet(Path.Combine("C:\\Temp", filename)))
@@ -339,7 +339,7 @@ namespace DefinitionLibrary
             return new Tuple<bool, List<string>>(false, savedPaths);
           }
 
-          return new Tuple<bool, List<string>>(true, savedPaths);
+          return new Tuple<bool, List<string>>(success, savedPaths);
         }
 
         if (onlyClustersSelected)
@@ -350,7 +350,7 @@ namespace DefinitionLibrary
             {
               IRemoteStorageLocation location = rsm.GetLocationByUrl(nodeToPublish.DocumentNode.Revision.Url);
               Tuple<bool, List<string>> publishingRes = await FetchRemoteContentAndSaveItToDisk(nodeToPublish.DocumentNode, location);
-              if (publishingRes.Item1 is false)
+              if (publishingRes?.Item1 is false)
               {
                 success = false;
               }
@@ -369,7 +369,7 @@ namespace DefinitionLibrary
               IRemoteStorageLocation location = rsm.GetLocationByUrl(hostDh.RootDocumentNode.Revision?.Url);
 
               Tuple<bool, List<string>> testRes = await FetchRemoteContentAndSaveItToDisk(hostDh.RootDocumentNode, location);
-              success = testRes.Item1;
+              success = testRes?.Item1 ?? success;
             }
             #pragma warning disable CA1031
             catch { success = false; }
@@ -472,7 +472,7 @@ namespace DefinitionLibrary
     }
     private bool HasAtLeastOnePublishedCluster()
     {
-      return hostDh?.RootDocumentNode.DescendantDocumentNodes?.Any(n => n.Revision is not null) == true;
+      return hostDh?.RootDocumentNode?.DescendantDocumentNodes?.Any(n => n.Revision is not null) == true;
     }
 
     private static DialogResult ShowLoadErrorMessageBox(string errMessage = null)
@@ -503,8 +503,11 @@ namespace DefinitionLibrary
         if (!string.IsNullOrEmpty(Settings?.TrackingId))
         {
           ITracker tracker = InterfaceLoader.LoadImplementations<ITracker>("..\\Forwarders", logger).ToList().FirstOrDefault(f => f.GetType().FullName.ToLower().Contains("azure"));
-          tracker.SetFieldValue("ConnectionString", Settings.TrackingId);
-          Forwarders.Add(tracker);
+          if (tracker is not null)
+          {
+            tracker.SetFieldValue("ConnectionString", Settings.TrackingId);
+            Forwarders.Add(tracker);
+          }
         }
 
         foreach (ITracker forwarder in Forwarders)
@@ -536,7 +539,7 @@ namespace DefinitionLibrary
       List<IAuthenticationContext> acs = new List<IAuthenticationContext>();
       try
       {
-        if (hostDh is null || hostDh.RootDocumentNode is null) { return null; }
+        if (hostDh is null || hostDh.RootDocumentNode is null) { return acs; }
         if (hostDh?.RootDocumentNode is not null && HasCloudUrl(hostDh.RootDocumentNode))
         {
           IAuthenticationContext ac0 = rsm.GetAuthenticationContextByUrl(hostDh.RootDocumentNode.Revision.Url);
