@@ -65,7 +65,7 @@ namespace DefinitionLibrary
             {
                 return null;
             }
-            List<bool?> dialogResults = Enumerable.Repeat<bool?>(false, authContextsToAuth.Length).ToList();
+            List<bool?> dialogResults = Enumerable.Repeat<bool?>(null, authContextsToAuth.Length).ToList();
             try
             {
                 bool needsSaving = false;
