@@ -44,21 +44,28 @@ namespace DefinitionLibrary
 
             ObjectDecorator.IsTryingRightNowToConnect = true;
 
-            var revision = doc.ExtractRevision();
-            UpdateLibraryMenuDisplay(revision);
-
-            if (IsAuthDataPresent())
+            try
             {
-                await UpdateTopDocVars(doc);
-                AuthenticateAllContextsInHierarchy();
-                await CompareTopDocAndClusters(doc);
+                var revision = doc.ExtractRevision();
+                UpdateLibraryMenuDisplay(revision);
 
+                if (IsAuthDataPresent())
+                {
+                    await UpdateTopDocVars(doc);
+                    AuthenticateAllContextsInHierarchy();
+                    await CompareTopDocAndClusters(doc);
+
+                    ObjectDecorator.IsTryingRightNowToConnect = false;
+                    EnsureForwardersHaveUserLogin();
+
+                    var r = revision == null ? null : new Revision(revision);
+                    var nodes = hostDh?.RootDocumentNode?.DescendantDocumentNodes?.Select(n => n.Revision)?.Where(rev => rev != null);
+                    TrackOnSeparateThread(r, nodes, TrackingEvent.OpenDocument);
+                }
+            }
+            finally
+            {
                 ObjectDecorator.IsTryingRightNowToConnect = false;
-                EnsureForwardersHaveUserLogin();
-
-                var r = revision == null ? null : new Revision(revision);
-                var nodes = hostDh?.RootDocumentNode?.DescendantDocumentNodes?.Select(n => n.Revision)?.Where(rev => rev != null);
-                TrackOnSeparateThread(r, nodes, TrackingEvent.OpenDocument);
             }
         }
 
@@ -100,7 +107,7 @@ namespace DefinitionLibrary
                         }).ContinueWith(_ =>
                         {
                             Instances.ActiveCanvas.Refresh();
-                        });
+                        }, TaskScheduler.FromCurrentSynchronizationContext());
                     }
                 }
             }
