@@ -164,13 +164,7 @@ namespace DefinitionLibrary
 
                 if (validPlugIn)
                 {
-                    Instances.DocumentServer.DocumentAdded += OnDocumentAdded;
-                    Instances.DocumentServer.DocumentRemoved += OnDocumentRemoved;
                     System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-                    Instances.ActiveCanvas.DocumentChanged += OnDocumentChanged;
-                    Instances.ActiveCanvas.Document_ObjectsAdded += OnObjectsAdded;
-                    Instances.ActiveCanvas.Document_ObjectsDeleted += OnObjectsDeleted;
-                    Instances.ActiveCanvas.CanvasPostPaintObjects += OnCanvasPaintEnd;
 
                     await Task.Run(() =>
                     {
@@ -182,6 +176,15 @@ namespace DefinitionLibrary
                         ObjectDecorator = new ObjectDecorator();
 
                     await Task.Run(() => LoadTelemetryForwarders()).ConfigureAwait(false);
+
+                    Instances.DocumentServer.DocumentAdded += OnDocumentAdded;
+                    Instances.DocumentServer.DocumentRemoved += OnDocumentRemoved;
+                    Instances.ActiveCanvas.DocumentChanged += OnDocumentChanged;
+                    Instances.ActiveCanvas.Document_ObjectsAdded += OnObjectsAdded;
+                    Instances.ActiveCanvas.Document_ObjectsDeleted += OnObjectsDeleted;
+                    Instances.ActiveCanvas.CanvasPostPaintObjects += OnCanvasPaintEnd;
+
+                    await UpdateTopDocVars();
                 }
             }
             catch (Exception e)
