@@ -61,6 +61,7 @@ namespace DefinitionLibrary
                 }
 
                 var retVal = authsWithSameClientId
+                    .Where(ac => ac.UserInfo != null)
                     .Select(ac => ac.UserInfo.Login)
                     .ToList();
 
@@ -562,6 +563,11 @@ namespace DefinitionLibrary
 
             for (int i = 0; i < results.Count; i++)
             {
+                if (results[i] == null)
+                {
+                    continue;
+                }
+
                 foreach (var metaData in results[i])
                 {
                     retList.Add(new Tuple<MetaData, int>(metaData, i));
