@@ -90,8 +90,14 @@ namespace DefinitionLibrary.Tracking
 
                     foreach (var type in impTypes)
                     {
-                        var implementation = (T)Activator.CreateInstance(type);
-                        outList.Add(implementation);
+                        try
+                        {
+                            var implementation = (T)Activator.CreateInstance(type);
+                            outList.Add(implementation);
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
                 catch
@@ -120,7 +126,6 @@ namespace DefinitionLibrary.Tracking
                 if (allInterfaces.Any(i => i.FullName.Equals(it.FullName, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     typesWithTypeAsInterface.Add(type);
-                    break;
                 }
             }
             return typesWithTypeAsInterface;
