@@ -29,6 +29,7 @@ namespace DefinitionLibrary.UI
                 if (url != value)
                 {
                     url = value;
+                    CanConfirm = false;
 
                     OnPropertyChanged(nameof(CheckStatusText));
                     OnPropertyChanged(nameof(CanCheck));
@@ -191,6 +192,7 @@ namespace DefinitionLibrary.UI
         {
             url = currentUrl;
             checkStatusText = "";
+            CanConfirm = false;
             OnPropertyChanged(nameof(CanCheck));
             OnPropertyChanged(nameof(CheckStatusText));
         }
