@@ -78,7 +78,7 @@ namespace DefinitionLibrary.UI
             get
             {
                 return (Cand.ContainerNodes?.Select(x => 
-                x.DocumentNode?.Revision)?.Where(r => r != null)?.ToList()?.First()?.Version ?? 0) < highestVersion;
+                x.DocumentNode?.Revision)?.Where(r => r != null)?.ToList()?.FirstOrDefault()?.Version ?? 0) < highestVersion;
             }
         }
 
@@ -174,7 +174,9 @@ namespace DefinitionLibrary.UI
                 }
                 else
                 {
-                    metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == (revisions?.FirstOrDefault()?.Version ?? 0)).IsEnabled = false;
+                    var currentMetaData = metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == (revisions?.FirstOrDefault()?.Version ?? 0));
+                    if (currentMetaData != null)
+                        currentMetaData.IsEnabled = false;
                     SelectedMetaData = metaDataHistory.Count == 1 ? null : currVersion == highestVersion ? null : metaDataHistory.FirstOrDefault(mdhi => mdhi.Version == currVersion + 1);
                 }
 
@@ -406,6 +408,7 @@ namespace DefinitionLibrary.UI
                 return;
             }
 
+            var previousProgress = Cand.ChangeProgress;
             Cand.ChangeProgress = ChangeProgress.InProgress;
             ChangeLog = "Communicating with library to change this cluster";
             await Task.Yield();
@@ -443,7 +446,7 @@ namespace DefinitionLibrary.UI
                 if (changedGuidRevisions.Count > 1)
                 for (int i = 1; i < changedGuidRevisions.Count; i++)
                 {
-                    var updateItem = new Tuple<Guid, SlugNameVersion, int, string>(changedGuidRevisions[i].Item1, changedGuidRevisions[i].Item2, 0, changedGuidRevisions[0].Item2.Url);
+                    var updateItem = new Tuple<Guid, SlugNameVersion, int, string>(changedGuidRevisions[i].Item1, changedGuidRevisions[i].Item2, 0, changedGuidRevisions[i].Item2.Url);
                     updateItems.Add(updateItem);
                 }
 
@@ -453,6 +456,11 @@ namespace DefinitionLibrary.UI
             else
             {
                 ChangeLog = "Unable to change the cluster";
+                Cand.ChangeProgress = previousProgress;
+                OnPropertyChanged(nameof(ChangeVisibility));
+                OnPropertyChanged(nameof(ChangeProgressVisibility));
+                OnPropertyChanged(nameof(ActionEnabled));
+                OnPropertyChanged(nameof(ChangeButtonExplanation));
             }
         }
 
