@@ -51,6 +51,7 @@ namespace DefinitionLibrary.UI
                     }
                     this.OnPropertyChanged(nameof(this.CurrentNewMaintainer));
                     this.OnPropertyChanged(nameof(this.NewMaintainerEnabled));
+                    this.OnPropertyChanged(nameof(this.Warning));
                 }
             }
         }
@@ -77,10 +78,9 @@ namespace DefinitionLibrary.UI
         }
         private void UpdateNewMaintainerEnabled()
         {
-            if (!string.IsNullOrEmpty(this.currentNewMaintainer))
-            {
-                this.newMaintainerEnabled = true;
-            }
+            this.newMaintainerEnabled = !string.IsNullOrEmpty(this.currentNewMaintainer)
+                && this.originalOtherCollaborators.ContainsKey(this.currentNewMaintainer);
+            this.OnPropertyChanged(nameof(this.NewMaintainerEnabled));
         }
         private void SetNewMaintainer()
         {
