@@ -284,6 +284,7 @@ namespace DefinitionLibrary.UI
             }
 
             OnPropertyChanged(nameof(Locations));
+            OnPropertyChanged(nameof(LocationsSummaryText));
         }
 
         private void RemoveLocation()
