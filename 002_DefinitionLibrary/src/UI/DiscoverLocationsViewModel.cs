@@ -130,12 +130,12 @@ namespace DefinitionLibrary.UI
                 }
                 else
                 {
-                    DiscoveryStatusStr = $"Found {res?.Count ?? 0} new available locations";
+                    DiscoveryStatusStr = $"Found {unusedDiscoveredLocations.Count} new available locations";
                 }
 
                 if (unusedDiscoveredLocations != null && unusedDiscoveredLocations.Count > 0)
                 {
-                    DiscoveryStatusStr = $"Found {res?.Count ?? 0} new available locations";
+                    DiscoveryStatusStr = $"Found {unusedDiscoveredLocations.Count} new available locations";
                     foreach (var loc in unusedDiscoveredLocations)
                     {
                         DiscoveredLocations.Add(loc);
