@@ -57,7 +57,7 @@ namespace DefinitionLibrary.UI
             if (e.Key == System.Windows.Input.Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
                 var slv = sender as System.Windows.Controls.ListView;
-                if (slv?.SelectedItems == null && slv.Items.Count > 0)
+                if (slv != null && slv.SelectedItems.Count == 0 && slv.Items.Count > 0)
                 {
                     slv.SelectedIndex = 0;
                 }
