@@ -407,7 +407,7 @@ namespace DefinitionLibrary.UI
 
             ChangeOwner changeOwnerWindow = new ChangeOwner(
                 ViewModel.SelectedSearchResult.Name, 
-                currentUser.Name, 
+                currentUser?.Name, 
                 ViewModel.OtherCollaboratorsLoginsByName(locationIndex));
             UIHelper.Position(changeOwnerWindow);
             var result = changeOwnerWindow.ShowDialog();
