@@ -160,7 +160,7 @@ namespace DefinitionLibrary.UI
             var ac = rsm.GetLocationByIndex(locationIndex).AuthContext;
             if (UserNamesByLogin != null && this.LoginsByLocationIndex.Any() && this.LoginsByLocationIndex.ContainsKey(locationIndex))
             {
-                return this.LoginsByLocationIndex[locationIndex].Where(l => UserNamesByLogin.ContainsKey(l) && !l.Eq(ac.UserInfo.Login)).ToDictionary(l => UserNamesByLogin[l], l => l);
+                return this.LoginsByLocationIndex[locationIndex].Where(l => UserNamesByLogin.ContainsKey(l) && !l.Eq(ac?.UserInfo?.Login)).ToDictionary(l => UserNamesByLogin[l], l => l);
             }
             else { return null; }
         }
@@ -177,6 +177,7 @@ namespace DefinitionLibrary.UI
                     new ObservableCollection<string>(new List<string> { "" }.Concat(RepoMaintainers.Skip(1).Concat(newMaintainerName).OrderBy(m => m)));
                 OnPropertyChanged(nameof(RepoMaintainers));
             }
+            if (!success) { return; }
             foreach (int mdIndex in mdIndicesByNameOrSlug[slug].Except(removedMdIndices))
             {
                 mdIndicesByMaintainerName.Upsert(newMaintainerName, mdIndex);
@@ -642,7 +643,7 @@ namespace DefinitionLibrary.UI
         public bool EnableClearRepositories { get { return this.AddedRepositories != null && this.AddedRepositories.Any(); } }
         public bool EnableClearPlugins { get { return this.Plugins != null && this.Plugins.Any(); } }
 
-        public bool CloseEnabled { get { return !isDownloadingDocument && !isImportingCluster && !isImportingHops; } }
+        public bool CloseEnabled { get { return !isDownloadingDocument && !isImportingCluster && !isImportingHops && !isImportingSnippet && !isImportingScript; } }
 
         public Visibility DisplayHopableVisibility { get { return this.isHopsLoaded ? Visibility.Visible : Visibility.Collapsed; } }
         public Visibility LoadFromLocalVisibility => Visibility.Collapsed;
@@ -763,9 +764,9 @@ namespace DefinitionLibrary.UI
             }
 
             Dictionary<int, List<UserInfo>> allCollaborators = await taskGetAllCurrentCollaboratorsInfo;
+            if (this.UserNamesByLogin == null) { this.UserNamesByLogin = new Dictionary<string, string>(); }
             if (allCollaborators != null)
             {
-                if (this.UserNamesByLogin == null) { this.UserNamesByLogin = new Dictionary<string, string>(); }
                 foreach (int connIndex in allCollaborators.Keys.Where(k => allCollaborators[k] != null))
                 {
                     foreach (var ui in allCollaborators[connIndex])
@@ -819,7 +820,7 @@ namespace DefinitionLibrary.UI
                     }
                     if ((mds[i].Plugins?.Count ?? 0) > 0)
                     {
-                        foreach (var pluginNameVersion in mds[i].Plugins.Where(p => !string.IsNullOrEmpty(p.Name) && !p.Name.Contains("Grasshopper")))
+                        foreach (var pluginNameVersion in mds[i].Plugins.Where(p => p != null && !string.IsNullOrEmpty(p.Name) && !p.Name.Contains("Grasshopper")))
                         {
                             var pluginAndVersion = pluginNameVersion.Name + (string.IsNullOrEmpty(pluginNameVersion.Version) ? "" : (" " + pluginNameVersion.Version));
                             mdIndicesByPlugins.Upsert(pluginAndVersion, i);
@@ -1035,6 +1036,7 @@ namespace DefinitionLibrary.UI
             var srList = new List<SearchResultViewModel>();
             foreach (int mdi in relevantIndices)
             {
+                if (!locationIndexByMdIndex.ContainsKey(mdi)) { continue; }
                 var location = this.rsm.GetLocationByIndex(locationIndexByMdIndex[mdi]);
                 var authorName = string.IsNullOrEmpty(mds[mdi].Author) || !this.UserNamesByLogin.ContainsKey(mds[mdi].Author) ? mds[mdi].Author : this.UserNamesByLogin[mds[mdi].Author];
                 var maintainerName = string.IsNullOrEmpty(mds[mdi].Maintainer) || !this.UserNamesByLogin.ContainsKey(mds[mdi].Maintainer) ? mds[mdi].Maintainer : this.UserNamesByLogin[mds[mdi].Maintainer];
@@ -1123,28 +1125,31 @@ namespace DefinitionLibrary.UI
             this.ViewInBrowserEnabled = false;
 
             var location = rsm.GetLocationByIndex(this.selectedSearchResult.LocationIndex);
+            var selected = this.selectedSearchResult;
+            var dataRetrievalCancellationToken = this.dataRetrievalTokenSource.Token;
             Task.Run(async () =>
             {
                 try
                 {
-                    var dataRetrievalCancellationToken = this.dataRetrievalTokenSource.Token;
                     if (dataRetrievalCancellationToken.IsCancellationRequested) { return; }
 
-                    var dataTask = location.GetMetaDataHistory(selectedSearchResult.Slug, this.selectedSearchResult.ContentFormat);
-                    var summaryTask = location.GetDescriptionMarkdown(selectedSearchResult.Slug);
+                    var dataTask = location.GetMetaDataHistory(selected.Slug, selected.ContentFormat);
+                    var summaryTask = location.GetDescriptionMarkdown(selected.Slug);
 
                     await Task.WhenAll(dataTask, summaryTask);
+                    if (dataRetrievalCancellationToken.IsCancellationRequested) { return; }
 
                     var data = dataTask.Result;
                     var retrievedSummary = summaryTask.Result;
 
                     Action<List<MetaData>> updateLogOnUi = (mds) =>
                     {
+                        if (dataRetrievalCancellationToken.IsCancellationRequested || !ReferenceEquals(this.selectedSearchResult, selected)) { return; }
                         // Filter by version, as GetMetaDataHistory will discard nested slugs and versions for non-latest revisions.
-                        this.ResultItemHistory = mds?.GroupBy(m => m.Version).Select(g => g.OrderBy(m => m.DateTimeUtc).First()).ToList()?.Select(md => new ResultItemHistoryViewModel(md, this.selectedSearchResult.LocationIndex, this.Tags, this.realCultureInfo)).ToList();
+                        this.ResultItemHistory = mds?.GroupBy(m => m.Version).Select(g => g.OrderBy(m => m.DateTimeUtc).First()).ToList()?.Select(md => new ResultItemHistoryViewModel(md, selected.LocationIndex, this.Tags, this.realCultureInfo)).ToList();
                         this.ResultItemHistorySelection = this.ResultItemHistory?.Last();
                         this.DescriptionMarkdown = string.IsNullOrEmpty(retrievedSummary) ? "" : retrievedSummary;
-                        var viewInBrowserUrl = location.GetDescriptionViewInBrowserUrl(this.selectedSearchResult.Slug);
+                        var viewInBrowserUrl = location.GetDescriptionViewInBrowserUrl(selected.Slug);
                         var viewInBrowserEnabled = !string.IsNullOrEmpty(this.descriptionMarkdown) && !string.IsNullOrEmpty(viewInBrowserUrl);
                         this.ViewInBrowserEnabled = viewInBrowserEnabled;
                     };
@@ -1152,7 +1157,7 @@ namespace DefinitionLibrary.UI
                     this.RaiseResultsItemSelected();
                 }
                 catch (OperationCanceledException) { }
-            }, this.dataRetrievalTokenSource.Token);
+            }, dataRetrievalCancellationToken);
         }
 
         private async void DownloadAndOpen()
@@ -1189,6 +1194,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(DownloadProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(ImportAsSnippetEnabled));
+            OnPropertyChanged(nameof(ImportAsScriptEnabled));
+            OnPropertyChanged(nameof(ImportAsClusterEnabled));
+            OnPropertyChanged(nameof(ImportAsHopsEnabled));
         }
 
         private async void ImportAsCluster()
@@ -1230,6 +1239,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(ImportClusterProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(DownloadAndOpenEnabled));
+            OnPropertyChanged(nameof(ImportAsHopsEnabled));
+            OnPropertyChanged(nameof(ImportAsSnippetEnabled));
+            OnPropertyChanged(nameof(ImportAsScriptEnabled));
         }
 
         private async void ImportAsHops()
@@ -1271,6 +1284,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(ImportHopsProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(DownloadAndOpenEnabled));
+            OnPropertyChanged(nameof(ImportAsClusterEnabled));
+            OnPropertyChanged(nameof(ImportAsSnippetEnabled));
+            OnPropertyChanged(nameof(ImportAsScriptEnabled));
         }
 
         private async void ImportAsSnippet()
@@ -1316,6 +1333,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(ImportSnippetProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(DownloadAndOpenEnabled));
+            OnPropertyChanged(nameof(ImportAsHopsEnabled));
+            OnPropertyChanged(nameof(ImportAsClusterEnabled));
+            OnPropertyChanged(nameof(ImportAsScriptEnabled));
         }
 
         private async void ImportAsScript()
@@ -1367,6 +1388,10 @@ namespace DefinitionLibrary.UI
                 OnPropertyChanged(nameof(ImportScriptProgressVisibility));
                 OnPropertyChanged(nameof(CloseEnabled));
             }
+            OnPropertyChanged(nameof(DownloadAndOpenEnabled));
+            OnPropertyChanged(nameof(ImportAsHopsEnabled));
+            OnPropertyChanged(nameof(ImportAsClusterEnabled));
+            OnPropertyChanged(nameof(ImportAsSnippetEnabled));
         }
 
         private void ClearAllNestedNames()
