@@ -25,7 +25,7 @@ public class PublishCandidateViewModel : BasePublishViewModel
 
     readonly Func<PublishCandidateViewModel, Task> ParentPostPublishCallback;
     readonly Action ParentNaviationCallback;
-    HashSet<string> librarySlugs;
+    HashSet<string> librarySlugs = new HashSet<string>();
     HashSet<string> originalLibraryTags;
     List<Shared.IRemoteStorageLocation> locations;
     bool repoDataRetrieved, uniqueName;
@@ -386,7 +386,7 @@ public class PublishCandidateViewModel : BasePublishViewModel
         {
             Cand.NewUrl = value;
             var l = locations?.Where(l => l != null).FirstOrDefault(l => l.LocationId.Equals(value, StringComparison.InvariantCultureIgnoreCase));
-            if (l != null)
+            if (l != null && Cand.NewMetaData != null)
                 Cand.NewMetaData.Author = l.AuthContext.UserInfo.Login;
             OnPropertyChanged(nameof(SelectedLocationUrl));
         }
@@ -720,7 +720,7 @@ public class PublishCandidateViewModel : BasePublishViewModel
             Cand.NewMetaData.Tags.Remove(tag);
         }
 
-        if (originalLibraryTags.Contains(tag))
+        if (originalLibraryTags != null && originalLibraryTags.Contains(tag))
         {
             repoTags.Add(tag);
             RepoTags = new ObservableCollection<string>(repoTags.OrderBy(x => x));
