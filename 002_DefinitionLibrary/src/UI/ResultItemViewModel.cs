@@ -76,7 +76,7 @@ namespace DefinitionLibrary.UI
         {
             AuthorName = authorName;
             MaintainerName = maintainerName;
-            plugins = md.Plugins?.Where(p=>!p.Name.Contains("Grasshopper"))?.Select(p => string.Join(" ", p?.Name, p?.Version)).Where(s => !string.IsNullOrEmpty(s)).ToList();
+            plugins = md.Plugins?.Where(p=>p != null && !(p.Name?.Contains("Grasshopper") ?? false))?.Select(p => string.Join(" ", p?.Name, p?.Version)).Where(s => !string.IsNullOrEmpty(s)).ToList();
             this.locationId = locationId;
             this.label = label;
             this.platform = platform;
