@@ -25,6 +25,10 @@ namespace DefinitionLibrary
             {
                 return false; // Handle invalid URI format
             }
+            catch (InvalidOperationException)
+            {
+                return false; // Handle relative URIs, which have no scheme or host
+            }
         }
 
         private static string NormalizeUri(Uri uri)
@@ -68,7 +72,8 @@ namespace DefinitionLibrary
                     string value = pair.Length > 1 ? WebUtility.UrlDecode(pair[1].Trim()) : string.Empty;
                     return new { key, value };
                 })
-                .ToDictionary(kvp => kvp.key, kvp => kvp.value, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(kvp => kvp.key, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => string.Join(",", g.Select(kvp => kvp.value)), StringComparer.OrdinalIgnoreCase);
 
             // Sort and reconstruct the query string
             return string.Join("&", queryParams.OrderBy(kvp => kvp.Key).Select(kvp => WebUtility.UrlEncode(kvp.Key) + "=" + WebUtility.UrlEncode(kvp.Value)));
