@@ -35,7 +35,7 @@ namespace DefinitionLibrary.FileSystem
             try
             {
                 UserInfo = new();
-                WindowsIdentity identity = WindowsIdentity.GetCurrent();
+                using WindowsIdentity identity = WindowsIdentity.GetCurrent();
                 if (identity == null)
                 {
                     var name = Environment.UserName;
