@@ -276,6 +276,7 @@ namespace DefinitionLibrary.FileSystem
                 var relCodePath = Helper.RelPath_Content(newMetaData.ContentFormat, newMetaData.Slug);
                 newMetaData.Sha1 = content.CalculateGitSha1();
                 newMetaData.Maintainer = authContext.UserInfo.Login;
+                newMetaData.Version = version;
                 newMetaData.SerialiseMetaData();
                 var relContentPath = Helper.RelPath_Content(newMetaData.ContentFormat, newMetaData.Slug, version);
 
@@ -462,6 +463,8 @@ namespace DefinitionLibrary.FileSystem
             var cts = new CancellationTokenSource(TimeSpan.FromSeconds(NumAccessPermissionTimeoutSeconds));
             try
             {
+                var collaborators = new Dictionary<string, UserInfo>();
+                var deniedLogins = new HashSet<string>();
                 await Task.Run(() =>
                 {
                     var directoryInfo = new DirectoryInfo(path);
@@ -469,6 +472,7 @@ namespace DefinitionLibrary.FileSystem
 
                     foreach (System.Security.AccessControl.FileSystemAccessRule rule in dirAccessRules)
                     {
+                        cts.Token.ThrowIfCancellationRequested();
                         var ntAccount = rule.IdentityReference as System.Security.Principal.SecurityIdentifier;
                         if (ntAccount == null)
                         {
@@ -492,25 +496,25 @@ namespace DefinitionLibrary.FileSystem
 
                         // Check if the rule grants write access or modify rights
                         if ((rule.FileSystemRights & System.Security.AccessControl.FileSystemRights.Write) != 0 ||
-                            (rule.FileSystemRights & System.Security.AccessControl.FileSystemRights.Modify) != 0)
+                            (rule.FileSystemRights & System.Security.AccessControl.FileSystemRights.Modify) == System.Security.AccessControl.FileSystemRights.Modify)
                         {
                             UserInfo ui;
 
                             if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Allow)
                             {
                                 UserInfoByLogin.Upsert(login, new UserInfo() { Name = name, Login = login });
+                                collaborators[login] = new UserInfo() { Name = name, Login = login };
                             }
-                            else if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Deny &&
-                                     UserInfoByLogin.ContainsKey(login) &&
-                                     UserInfoByLogin.ContainsKey(login))
+                            else if (rule.AccessControlType == System.Security.AccessControl.AccessControlType.Deny)
                             {
+                                deniedLogins.Add(login);
                                 UserInfoByLogin.TryRemove(login, out ui);
                             }
                         }
                     }
                 }, cts.Token);
 
-                return UserInfoByLogin.Values.OrderBy(v => v.Login).ToList();
+                return collaborators.Values.Where(v => !deniedLogins.Contains(v.Login)).OrderBy(v => v.Login).ToList();
             }
             catch (OperationCanceledException)
             {

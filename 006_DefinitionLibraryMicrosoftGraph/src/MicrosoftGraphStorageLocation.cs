@@ -190,6 +190,7 @@ namespace DefinitionLibrary.MicrosoftGraph
                 var content = finaliseContent(newMetaData.DateTimeUtc.ToLocalTime());
                 newMetaData.Sha1 = content.CalculateGitSha1();
                 newMetaData.Maintainer = authContext.UserInfo.Login;
+                newMetaData.Version = version;
                 await Upload(Helper.RelPath_Content(newMetaData.ContentFormat, newMetaData.Slug, version), content);
 
                 container.Items.Add(new MetaDataContainerItem

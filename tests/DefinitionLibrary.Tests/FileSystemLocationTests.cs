@@ -57,6 +57,10 @@ namespace DefinitionLibrary.Tests
             var compare = await location.ShallowCompareWithRemote(Encoding.UTF8.GetBytes("one"), "my_cluster", 1, ContentFormat.Definition);
             Assert.False(compare.Changed);
             Assert.Equal(1, compare.VersionDiff);
+
+            // A publish that still carries version 2 (another publish came first) is stored as the version it is written as.
+            Assert.Equal(3, (await Publish(location, "My Cluster", "three", 2)).Revision.Version);
+            Assert.Equal(new[] { 1, 2, 3 }, (await location.GetMetaDataHistory("my_cluster", ContentFormat.Definition)).Select(h => h.Version));
         }
 
         [Fact]
