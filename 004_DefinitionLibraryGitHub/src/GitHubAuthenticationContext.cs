@@ -326,6 +326,8 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error fetching repositories: " + ex.Message);
+                    logger?.Log("Error fetching repositories", ex);
+                    return null;
                 }
             }
             return repositories;
@@ -898,7 +900,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                             foreach (var node in nodes)
                             {
                                 var mdText = node.file.@object.text;
-                                MetaData transformed = mdText.DeserialiseMetaData_GitHub(owner, repo, slug, node.author.user.login, logger);
+                                MetaData transformed = mdText.DeserialiseMetaData_GitHub(owner, repo, slug, node.author?.user?.login, logger);
 
                                 if (transformed is not null)
                                 {
@@ -997,8 +999,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     lock (Lock_Cache)
                     {
                         // Initially check the cache
-                        if (FileSha1sBySlug.ContainsKey(slug) && FileSha1sBySlug[slug].Count >= version)
-                            cachedSha1 = FileSha1sBySlug[slug][version - 1].CommitSha1;
+                        var cacheKey = CacheKey(owner, repo, relativePath);
+                        if (FileSha1sBySlug.ContainsKey(cacheKey) && FileSha1sBySlug[cacheKey].Count >= version)
+                            cachedSha1 = FileSha1sBySlug[cacheKey][version - 1].CommitSha1;
                     }
 
                     if (string.IsNullOrEmpty(cachedSha1))
@@ -1098,8 +1101,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     lock (Lock_Cache)
                     {
                         // Initially check the cache
-                        if (FileSha1sBySlug.ContainsKey(slug) && FileSha1sBySlug[slug].Count >= version)
-                            cachedSha1 = FileSha1sBySlug[slug][version - 1].CommitSha1;
+                        var cacheKey = CacheKey(owner, repo, relativePath);
+                        if (FileSha1sBySlug.ContainsKey(cacheKey) && FileSha1sBySlug[cacheKey].Count >= version)
+                            cachedSha1 = FileSha1sBySlug[cacheKey][version - 1].CommitSha1;
                     }
 
                     if (string.IsNullOrEmpty(cachedSha1))
@@ -1185,7 +1189,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         "version", version,
                         "relativePath", relativePath);
                 }
-                return new Tuple<bool, List<string>>(true, null);
+                return new Tuple<bool, List<string>>(false, null);
             }
 
             var fileSha1s = hacResult.Item2;
@@ -1274,6 +1278,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 MergeMethod = PullRequestMergeMethod.Merge
             };
 
+            var merged = true;
             try
             {
                 await MergeWithFixedRetry(owner, repo, pullRequest.Number, mergePullRequest);
@@ -1281,6 +1286,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             catch (PullRequestNotMergeableException)
             {
                 logger?.Log("PullRequestNotMergeableException logged, so trying again");
+                merged = false;
             }
             catch (Exception e)
             {
@@ -1291,6 +1297,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     "Version", version,
                     "Slug", slug,
                     "BranchName", MainBranchName);
+                merged = false;
             }
 
             var pullRequestUpdate = new PullRequestUpdate
@@ -1313,7 +1320,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     "BranchName", MainBranchName);
             }
 
-            return true;
+            return merged;
         }
 
         private async Task<PullRequestMerge> MergeWithFixedRetry(
@@ -1467,14 +1474,14 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             var treeItem = Helper.RelPath_Txt(slug);
 
-            var newTree = new NewTree { BaseTree = slug };
+            var master = (await GetBranchFromRepo(owner, repo, slug, logErrIfNotFound: false)).Commit.Sha;
+            var newTree = new NewTree { BaseTree = master };
             var blob = CreateNewBlob(metaDataStr, EncodingType.Utf8);
             var blobRef = await Client.Git.Blob.Create(owner, repo, blob);
             newTree.Tree.Add(CreateNewTreeItem(treeItem, blobRef.Sha));
 
             var treeResponse = await Client.Git.Tree.Create(owner, repo, newTree);
 
-            var master = (await GetBranchFromRepo(owner, repo, slug, logErrIfNotFound: false)).Commit.Sha;
             var newCommit = new NewCommit(note, treeResponse.Sha, master);
 
             // Create semantically meaningful commit 
@@ -1492,6 +1499,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 MergeMethod = PullRequestMergeMethod.Merge
             };
 
+            var merged = true;
             try
             {
                 await Client.PullRequest.Merge(owner, repo, pullRequest.Number, mergePullRequest);
@@ -1504,6 +1512,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     "pullRequest.Number", pullRequest.Number,
                     "newMetaData.Slug", slug,
                     "BranchName", MainBranchName);
+                merged = false;
             }
 
             var pullRequestUpdate = new PullRequestUpdate()
@@ -1523,7 +1532,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     "newMetaData.Slug", slug,
                     "BranchName", MainBranchName);
             }
-            return true;
+            return merged;
         }
 
         public async Task<StorageAccessType> GetStorageAccessType(string owner, string repoName)
@@ -1584,6 +1593,11 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             return v == RepositoryVisibility.Public ? StorageAccessType.Public : StorageAccessType.Private;
         }
+
+        private static string CacheKey(string owner, string repo, string relativePath)
+        {
+            return $"{owner}/{repo}/{relativePath}";
+        }
       
         private async Task<Tuple<bool, List<FileSha1Details>, string>> GetFileSha1HistoryAndUpsertCache(string owner, string repo, string relativePath, string slug, bool okIfNotFound = false)
         {
@@ -1593,19 +1607,21 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             DateTime? since = null;
             string error = null;      
 
+            var cacheKey = CacheKey(owner, repo, relativePath);
+
             // Scope 1: check cache
             lock (Lock_Cache)
             {
-                if (FileSha1sBySlug.TryGetValue(slug, out cachedItems)
+                if (FileSha1sBySlug.TryGetValue(cacheKey, out cachedItems)
                         && cachedItems is not null && cachedItems.Any())
                 {
                     // If within 15 seconds, return the cache
-                    if (LastApiCallTimeBySlug.TryGetValue(slug, out var time) && (DateTime.Now - time) < CacheExpiry)
+                    if (LastApiCallTimeBySlug.TryGetValue(cacheKey, out var time) && (DateTime.Now - time) < CacheExpiry)
                     {
                         return new Tuple<bool, List<FileSha1Details>, string>(true, cachedItems.ToList(), null);
                     }
 
-                    since = LatestCommitDateBySlug.ContainsKey(slug) ? LatestCommitDateBySlug[slug] : null;
+                    since = LatestCommitDateBySlug.ContainsKey(cacheKey) ? LatestCommitDateBySlug[cacheKey] : null;
                 }
             }
 
@@ -1643,11 +1659,11 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         try
                         {
                             // Update the historical list of retrieved shas and the stale-data timestamp
-                            bool sha1Updated = FileSha1sBySlug.Upsert(slug, extCachedItems);
+                            bool sha1Updated = FileSha1sBySlug.Upsert(cacheKey, extCachedItems);
                             if (latestCommitDate.HasValue)
                             {
-                                bool latestCommitUpdated = LatestCommitDateBySlug.Upsert(slug, latestCommitDate.Value);
-                                bool lastApiCallTimeUpdated = LastApiCallTimeBySlug.Upsert(slug, DateTime.Now);
+                                bool latestCommitUpdated = LatestCommitDateBySlug.Upsert(cacheKey, latestCommitDate.Value);
+                                bool lastApiCallTimeUpdated = LastApiCallTimeBySlug.Upsert(cacheKey, DateTime.Now);
 
                                 if (!sha1Updated || !latestCommitUpdated || !lastApiCallTimeUpdated)
                                 {
@@ -1741,6 +1757,10 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                                 }
                             }
                             orderedDetails = fileSha1Details.OrderBy(d => d.CommitDate).ToList();
+                        }
+                        else
+                        {
+                            error = $"GitHub GraphQL endpoint returned status {(int)httpResponse.StatusCode} ({httpResponse.StatusCode})";
                         }
                     }
                     catch (Exception e)
