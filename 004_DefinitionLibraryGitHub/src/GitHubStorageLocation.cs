@@ -331,13 +331,15 @@ namespace DefinitionLibrary.GitHub
                 return new PublishResult() { Success = false, Error = "Failed to create content to publish. This could be because there are unpublished referenced files." };
             }
             int newVersion = brc.Item3;
+            newMetaData.Version = newVersion;
             string clientRepoPath = brc.Item4;
             string relativePath = $"{Helper.RelPath_Content(newMetaData.ContentFormat, newMetaData.Slug)}";
 
             //turn MD into json
             var newMDString = newMetaData.SerialiseMetaData();
 
-            await authContext.Publish(owner, repo, newMetaData.Slug, newVersion, newMetaData.Note, content, newMDString, descriptionMarkdown, clientRepoPath, newMetaData.ContentFormat);
+            if (!await authContext.Publish(owner, repo, newMetaData.Slug, newVersion, newMetaData.Note, content, newMDString, descriptionMarkdown, clientRepoPath, newMetaData.ContentFormat))
+                return new PublishResult() { Success = false };
             var revision = new Revision() { Url = Url, Version = newVersion, Name = newMetaData.Name, Slug = newMetaData.Slug, OriginalDocumentId = originalDocumentId, RelativePath = relativePath, Date = newMetaData.DateTimeUtc.ToLocalTime() };
             return new PublishResult() { Success = true, Revision = revision };
         }
@@ -357,6 +359,10 @@ namespace DefinitionLibrary.GitHub
         public async Task<bool> UpdateMaintainer(string slug, ContentFormat cf, string newMaintainerLogin)
         {
             var md = await GetMetaData(slug, cf);
+            if (md == null)
+            {
+                return false;
+            }
 
             //turn MD into json
             var newMDString = (new MetaData(md) { Maintainer = newMaintainerLogin }).SerialiseMetaData();
