@@ -441,6 +441,8 @@ namespace DefinitionLibrary.Shared
                     d.Add(u, new Dictionary<V, List<W>>());
                 if (!d[u].ContainsKey(v))
                     d[u].Add(v, wList);
+                else
+                    d[u][v].AddRange(wList.Where(w => !d[u][v].Contains(w)).ToList());
                 return true;
             }
             catch
@@ -813,7 +815,7 @@ namespace DefinitionLibrary.Shared
                     string[] remainingLines = lines.Skip(firstLineWithADelimiter).ToArray();
                     GetMarkerInfo(remainingLines, out var markerIndices, out var markers);
 
-                    if (markers.Contains(v3SHA1Marker))
+                    if (markers.Contains(v3SHA1Marker) || markers.Contains("A"))
                     {
                         DeserialiseMetaData_v3(metaData, remainingLines, markerIndices, markers);
                     }
@@ -921,7 +923,7 @@ namespace DefinitionLibrary.Shared
                 return true;
 
             firstLineWithADelimiter = 2;
-            if (lines[2].Length != 2 || !lines[2].EndsWith(":") || lines[2].Length != 2)
+            if ((lines[2].Length != 2 || !lines[2].EndsWith(":") || lines[2].Length != 2) && !Eq(lines[2], Helper.MetaDataSectionDelimiter))
             {
                 metaData.Maintainer = lines[2].Trim();
                 firstLineWithADelimiter++;

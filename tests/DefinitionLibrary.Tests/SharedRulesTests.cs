@@ -50,6 +50,13 @@ namespace DefinitionLibrary.Tests
             Assert.Equal(("jo", "jo", "MC", "abc"), (back.Maintainer, back.Author, back.NickName, back.Sha1));
             Assert.Equal(new SlugNameVersion("Inner", "inner", 3), back.Nested[0]);
             Assert.Equal(new[] { "tag" }, back.Tags);
+
+            // The older form writes no maintainer line when there is none.
+            md.Maintainer = null;
+            var old = md.SerialiseMetaData_old().DeserialiseMetaData("my_cluster", "C:/defs");
+            Assert.Null(old.Maintainer);
+            Assert.Equal(new SlugNameVersion("Inner", "inner", 3), old.Nested[0]);
+            Assert.Equal(new[] { "tag" }, old.Tags);
         }
     }
 }
