@@ -228,11 +228,10 @@ public class FileLogger : IFileLogger
         }
         else
         {
-            // Caller pairs come first, then ExceptionMessage and ExceptionType; Union also drops
-            // any string already seen, keeping first occurrences in order.
+            // Caller pairs come first, then ExceptionMessage and ExceptionType.
             return keyValues
                 .Select(v => v?.ToString() ?? "null")
-                .Union(exceptionNames)
+                .Concat(exceptionNames)
                 .Cast<string>()
                 .ToArray();
         }
