@@ -230,7 +230,7 @@ public static class Helper
         if (!uri.Host.Equals("onedrive.live.com", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        var queryParams = uri.Query.TrimStart('?').Split(['&'], StringSplitOptions.RemoveEmptyEntries).Select(q => q.Split('=')).ToDictionary(q => q[0], q => q.Length > 1 ? q[1] : null);
+        var queryParams = uri.Query.TrimStart('?').Split(['&'], StringSplitOptions.RemoveEmptyEntries).Select(q => q.Split('=')).GroupBy(q => q[0]).ToDictionary(g => g.Key, g => g.First().Length > 1 ? g.First()[1] : null);
 
         if (queryParams.TryGetValue("cid", out cid) && queryParams.TryGetValue("id", out id))
         {
