@@ -56,7 +56,7 @@ public class MetaDataContainerItem
         }
         set
         {
-            if (contentFormat != value)
+            if (contentFormat != value || value == default(ContentFormat))
             {
                 Folder = value.FolderName();
                 contentFormat = value;
