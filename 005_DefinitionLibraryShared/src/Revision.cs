@@ -75,6 +75,8 @@ public class Revision : SlugNameVersion
         Name = toCopy.Name;
         Slug = toCopy.Slug;
         DateStr = toCopy.DateStr;
+        PluginVersion = toCopy.PluginVersion;
+        OriginalDocumentId = toCopy.OriginalDocumentId;
     }
 
     public string Url
