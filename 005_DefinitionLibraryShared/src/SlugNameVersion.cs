@@ -45,6 +45,8 @@ namespace DefinitionLibrary.Shared {
         this.Slug = string.Copy(toCopy.Slug);
 
       this.Version = toCopy?.Version ?? 0;
+      this.RepoOwner = toCopy?.RepoOwner;
+      this.RepoName = toCopy?.RepoName;
     }
     #endregion
 
