@@ -21,10 +21,14 @@ namespace DefinitionLibrary.Shared
                 Uri uri1 = new Uri(url1, UriKind.RelativeOrAbsolute);
                 Uri uri2 = new Uri(url2, UriKind.RelativeOrAbsolute);
                 // A relative Uri makes UriBuilder throw InvalidOperationException, which the catch
-                // below does not handle.
+                // below treats as unequal.
                 return NormalizeUri(uri1) == NormalizeUri(uri2);
             }
             catch (UriFormatException)
+            {
+                return false;
+            }
+            catch (InvalidOperationException)
             {
                 return false;
             }
@@ -69,7 +73,7 @@ namespace DefinitionLibrary.Shared
                     var value = parts.Length > 1 ? WebUtility.UrlDecode(parts[1].Trim()) : string.Empty;
                     return new { Key = key, Value = value };
                 })
-                .ToDictionary(param => param.Key, param => param.Value, StringComparer.OrdinalIgnoreCase)
+                .ToList()
                 .OrderBy(kvp => kvp.Key)
                 .Select(kvp => $"{WebUtility.UrlEncode(kvp.Key)}={WebUtility.UrlEncode(kvp.Value)}");
 
