@@ -24,7 +24,7 @@ namespace DefinitionLibrary.Shared {
 
     public override int GetHashCode()
     {
-      return (Login?.GetHashCode() ?? 0);
+      return (Login == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Login));
     }
   }
 }
