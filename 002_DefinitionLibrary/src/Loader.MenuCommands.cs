@@ -69,7 +69,7 @@ namespace DefinitionLibrary
         return new Tuple<bool, List<ClusterContainerNode>>(false, stale);
       }
     }
-#if false // an empty older copy: the built OnPublishClick is in Loader.7.cs (see the README)
+#if false // an empty older copy: the built OnPublishClick is in Loader.Publish.cs (see the README)
     private async void OnPublishClick(object sender, EventArgs e)
     {
     }
@@ -192,7 +192,7 @@ namespace DefinitionLibrary
         Instances.ActiveCanvas.Refresh();
       }
     }
-#if false // an older copy: the built OnDisconnectSelectedClick is in Loader.6.cs (see the README)
+#if false // an older copy: the built OnDisconnectSelectedClick is in Loader.Disconnect.cs (see the README)
     private async void OnDisconnectSelectedClick(object sender, EventArgs e)
     {
       try
