@@ -813,7 +813,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             var author = "";
             var shaToRetrieve = "";
 
-            author = UserInfo.Login;
+            author = UserInfo?.Login;
             shaToRetrieve = MainBranchName;
 
             try

@@ -659,7 +659,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
         {
             string author = "";
             string shaToRetrieve = "";
-            author = UserInfo.Login;
+            author = UserInfo?.Login;
             if (version == null || version == 0)
             {
                 shaToRetrieve = BranchName;
@@ -686,9 +686,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         string cachedSha1 = null;
                         lock (Lock_Cache)
                         {
-                            if ((FileSha1sBySlug.ContainsKey(slug)) && (FileSha1sBySlug[slug].Count >= version.Value))
+                            if ((FileSha1sBySlug.ContainsKey(CacheKey(connIndex, slug))) && (FileSha1sBySlug[CacheKey(connIndex, slug)].Count >= version.Value))
                             {
-                                cachedSha1 = FileSha1sBySlug[slug][version.Value - 1].CommitSha1;
+                                cachedSha1 = FileSha1sBySlug[CacheKey(connIndex, slug)][version.Value - 1].CommitSha1;
                             }
                         }
                         if (string.IsNullOrEmpty(cachedSha1))
@@ -974,6 +974,8 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             return new Tuple<bool, List<FileSha1Details>, string>(string.IsNullOrEmpty(error), orderedDetails, error);
         }
 
+        private string CacheKey(int connIndex, string slug) => $"{Connections[connIndex].Owner}/{Connections[connIndex].Repo}/{slug}";
+
         internal async Task<Tuple<bool, List<FileSha1Details>, string>> GetFileSha1HistoryAndUpsertCache(int connIndex, string slug)
         {
             List<FileSha1Details> cachedItems = null;
@@ -985,18 +987,18 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             // Initial cache check with lock
             lock (Lock_Cache)
             {
-                if (FileSha1sBySlug.TryGetValue(slug, out cachedItems) && cachedItems != null && cachedItems.Any())
+                if (FileSha1sBySlug.TryGetValue(CacheKey(connIndex, slug), out cachedItems) && cachedItems != null && cachedItems.Any())
                 {
 
                     // Check if the last API call was made recently
-                    if (LastApiCallTimeBySlug.TryGetValue(slug, out DateTime lastApiCallTime) &&
+                    if (LastApiCallTimeBySlug.TryGetValue(CacheKey(connIndex, slug), out DateTime lastApiCallTime) &&
                         (DateTime.Now - lastApiCallTime) < CacheExpiry)
                     {
                         // Return cached items if the last API call was made within the cache expiry time
                         return new Tuple<bool, List<FileSha1Details>, string>(true, cachedItems.ToList(), null);
                     }
 
-                    latestCommitDate = LatestCommitDateBySlug.ContainsKey(slug) ? (DateTime?)LatestCommitDateBySlug[slug] : null;
+                    latestCommitDate = LatestCommitDateBySlug.ContainsKey(CacheKey(connIndex, slug)) ? (DateTime?)LatestCommitDateBySlug[CacheKey(connIndex, slug)] : null;
                 }
             }
 
@@ -1044,11 +1046,11 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         try
                         {
                             // Atomically update the cache
-                            bool retrievedItemsUpdate = FileSha1sBySlug.Upsert(slug, filteredCommits);
+                            bool retrievedItemsUpdate = FileSha1sBySlug.Upsert(CacheKey(connIndex, slug), filteredCommits);
                             if (latestCommitDateTemp != null)
                             {
-                                bool latestCommitDateUpdate = LatestCommitDateBySlug.Upsert(slug, latestCommitDateTemp.Value);
-                                bool lastApiCallUpdate = LastApiCallTimeBySlug.Upsert(slug, DateTime.Now);
+                                bool latestCommitDateUpdate = LatestCommitDateBySlug.Upsert(CacheKey(connIndex, slug), latestCommitDateTemp.Value);
+                                bool lastApiCallUpdate = LastApiCallTimeBySlug.Upsert(CacheKey(connIndex, slug), DateTime.Now);
 
 
                                 if (!retrievedItemsUpdate || !latestCommitDateUpdate || !lastApiCallUpdate)
@@ -1188,9 +1190,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     string cachedSha1 = null;
                     lock (Lock_Cache)
                     {
-                        if ((FileSha1sBySlug.ContainsKey(slug)) && (FileSha1sBySlug[slug].Count >= version))
+                        if ((FileSha1sBySlug.ContainsKey(CacheKey(connectionIndex, slug))) && (FileSha1sBySlug[CacheKey(connectionIndex, slug)].Count >= version))
                         {
-                            cachedSha1 = FileSha1sBySlug[slug][version - 1].CommitSha1;
+                            cachedSha1 = FileSha1sBySlug[CacheKey(connectionIndex, slug)][version - 1].CommitSha1;
                         }
                     }
                     if (string.IsNullOrEmpty(cachedSha1))
@@ -1271,9 +1273,9 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     string cachedSha1 = null;
                     lock (Lock_Cache)
                     {
-                        if ((FileSha1sBySlug.ContainsKey(slug)) && (FileSha1sBySlug[slug].Count >= version))
+                        if ((FileSha1sBySlug.ContainsKey(CacheKey(connIndex, slug))) && (FileSha1sBySlug[CacheKey(connIndex, slug)].Count >= version))
                         {
-                            cachedSha1 = FileSha1sBySlug[slug][version - 1].CommitSha1;
+                            cachedSha1 = FileSha1sBySlug[CacheKey(connIndex, slug)][version - 1].CommitSha1;
                         }
                     }
                     if (string.IsNullOrEmpty(cachedSha1))
@@ -1519,8 +1521,8 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             else
             {
                 // Check whether the current user is authorised to commit to the slug branch
-                var existingMetaData = (await GetMetaData(slug, null, connectionIndex)).Item1;
-                if (!string.IsNullOrEmpty(existingMetaData.Maintainer) && !existingMetaData.Maintainer.Eq(UserInfo.Login))
+                var existingMetaData = (await GetMetaData(slug, null, connectionIndex))?.Item1;
+                if (!string.IsNullOrEmpty(existingMetaData?.Maintainer) && !existingMetaData.Maintainer.Eq(UserInfo.Login))
                 {
                     return new BranchPrep() { Success = false };
                 }
@@ -1908,7 +1910,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 }
                 if (lines.Length == 2) return retVal; // Note that remaining lines will be processed below.
                 int startLine = 2;
-                if ((lines[2].Length == 2 && !lines[2].EndsWith(":")) || lines[2].Length != 2)
+                if (((lines[2].Length == 2 && !lines[2].EndsWith(":")) || lines[2].Length != 2) && lines[2] != MetaDataSectionDelimiter)
                 {
                     retVal.Maintainer = lines[2].Trim();
                     startLine++;
@@ -2048,7 +2050,7 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 }
 
                 if (metaData.Nested == null) metaData.Nested = new List<SlugNameVersion>();
-                string repoOwner = (splitNested.Length >= 4 ? splitNested[3] : repoOwnerDefault);
+                string repoOwner = (splitNested.Length >= 4 && !string.IsNullOrEmpty(splitNested[3]) ? splitNested[3] : repoOwnerDefault);
                 string repoName = (splitNested.Length >= 5 ? splitNested[4] : repoNameDefault);
                 metaData.Nested.Add(new SlugNameVersion(splitNested[1], splitNested[0], int.Parse(splitNested[2]), repoOwner, repoName));
             }

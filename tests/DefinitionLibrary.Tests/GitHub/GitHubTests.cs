@@ -167,6 +167,18 @@ namespace DefinitionLibrary.Tests
         }
 
         [Fact]
+        public async Task ALocationOfAGroupWithNoLoginStillReadsTheDefinitions()
+        {
+            f.Server.AddRepository("alice", "open-defs");
+            await Publish(f.Location("alice", "open-defs"), "Open", "x");
+            // As RemoteStorageManager builds it from settings whose group has no login (e.g. a pasted shareable code).
+            var noLogin = f.NewContext(null);
+            await noLogin.GetPublicRepoInfoAndTrySavedAuthToken();
+            var location = new GitHubStorageLocation(noLogin, "https://github.com/alice/open-defs", null);
+            Assert.Equal("Open", (await location.GetMetaData("open", ContentFormat.Definition)).Name);
+        }
+
+        [Fact]
         public async Task ChangingTheMaintainerHandsTheDefinitionToACollaborator()
         {
             f.Server.AddRepository("alice", "shared");
