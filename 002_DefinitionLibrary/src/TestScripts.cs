@@ -611,7 +611,8 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 string publishedPySourceCode = ScriptComponentUtilities.CreatePythonSourceCodeToPublish_r8(compInstance, contentFormat);
 
-                sourceCodeToPublishListStep1[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", ""));
+                if (!sourceCodeToPublishListStep1[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", "")))
+                    logger?.Log("Step1: the published code differs from the expected source", "index", i);
             }
         }
 
@@ -713,7 +714,8 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 string publishedPySourceCode = ScriptComponentUtilities.CreatePythonSourceCodeToPublish_r8(compInstance, contentFormat);
 
-                sourceCodeToPublishList[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", ""));
+                if (!sourceCodeToPublishList[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", "")))
+                    logger?.Log("Step2: the published code differs from the expected source", "index", i);
             }
         }
 
@@ -812,7 +814,8 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
                 string publishedPySourceCode = ScriptComponentUtilities.CreatePythonSourceCodeToPublish_r8(compInstance, contentFormat);
 
-                sourceCodeToPublishList[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", ""));
+                if (!sourceCodeToPublishList[i].Replace(" ", "").Replace("\r", "").Replace("\n", "").Eq(publishedPySourceCode.Replace(" ", "").Replace("\r", "").Replace("\n", "")))
+                    logger?.Log("Step3: the published code differs from the expected source", "index", i);
             }
         }
 
@@ -858,11 +861,12 @@ class MyComponent(Grasshopper.Kernel.GH_ScriptInstance):
 
             for (int i = 0; i < 3; i++)
             {
-                string publishedPythonSourceCode = ScriptComponentUtilities.CreateCSharpSourceCodeToPublish_r8((GH_Component)newDoc.FindObject(compInstanceGuids[i], true), "test-slug", null);
+                string publishedPythonSourceCode = ScriptComponentUtilities.CreatePythonSourceCodeToPublish_r8((GH_Component)newDoc.FindObject(compInstanceGuids[i], true), (compName == py2CompName ? ContentFormat.IronPython : ContentFormat.Python3));
 
                 string expectedPyCode = pyCodeVersions[i];
 
-                expectedPyCode.Replace(" ", "").Replace("\r\n", "").Eq(publishedPythonSourceCode.Replace(" ", "").Replace("\r\n", ""));
+                if (!expectedPyCode.Replace(" ", "").Replace("\r\n", "").Eq(publishedPythonSourceCode.Replace(" ", "").Replace("\r\n", "")))
+                    logger?.Log("Run_Python_r8: the published code differs from the expected source", "index", i);
             }
         }
 
@@ -1008,7 +1012,8 @@ void MethodTwo()
 
                 string expectedPyCode = cs_CodeVersions[i];
 
-                expectedPyCode.Replace(" ", "").Replace("\r\n", "").Eq(publishedPythonSourceCode.Replace(" ", "").Replace("\r\n", ""));
+                if (!expectedPyCode.Replace(" ", "").Replace("\r\n", "").Eq(publishedPythonSourceCode.Replace(" ", "").Replace("\r\n", "")))
+                    logger?.Log("Run_CSharp_r8: the published code differs from the expected source", "index", i);
             }
         }
     }

@@ -97,12 +97,12 @@ namespace DefinitionLibrary.Document
             Grasshopper.Kernel.GH_Component hopsComponent = (Grasshopper.Kernel.GH_Component)hopsObj;
             try
             {
-                GH_ReaderWriterForHops.CallWriteReadForRemoteDefinitionLocationWithTimeout(hopsComponent, logger, newRemoteDefinitionLocation);
-                return true;
+                return GH_ReaderWriterForHops.CallWriteReadForRemoteDefinitionLocationWithTimeout(hopsComponent, logger, newRemoteDefinitionLocation);
             }
             catch (Exception ex)
             {
-                return true;
+                error = ex.Message;
+                return false;
             }
         }
 
@@ -174,8 +174,14 @@ namespace DefinitionLibrary.Document
                 FileLogger logger1 = logger as FileLogger;
                 string filePath = (string)logger1.FilePath.Clone();
                 logger1.StopLogging();
-                GH_ReaderWriterForHops.CallWriteReadForInternalDefinitionWithTimeout(hopsComponent, logger, newInternalDoc);
+                bool written = GH_ReaderWriterForHops.CallWriteReadForInternalDefinitionWithTimeout(hopsComponent, logger, newInternalDoc);
                 logger1.RestartLogging(filePath);
+                if (!written)
+                {
+                    hopsComponent.Locked = false;
+                    error = "Unable to write the new definition into the Hops component";
+                    return false;
+                }
                 IEnumerable<Grasshopper.Kernel.GH_Component> gh_Components1 = hostDoc?.Objects?.Where<Grasshopper.Kernel.IGH_DocumentObject>(o => o is Grasshopper.Kernel.GH_Component).Cast<Grasshopper.Kernel.GH_Component>();
                 IEnumerable<Grasshopper.Kernel.IGH_Param> source1 = hostDoc?.Objects?.Where<Grasshopper.Kernel.IGH_DocumentObject>(o => o is Grasshopper.Kernel.IGH_Param).Cast<Grasshopper.Kernel.IGH_Param>();
                 IEnumerable<Guid> source2 = new List<Guid>();
@@ -185,7 +191,7 @@ namespace DefinitionLibrary.Document
                 {
                     if (gh_Components1 != null && gh_Components1.Any<Grasshopper.Kernel.GH_Component>())
                         source2 = source2.Concat<Guid>(gh_Components1.SelectMany(p => p.Params.Output.Select(o => o.InstanceGuid)));
-                    for (int index = 0; index < prevInputSources.Count; ++index)
+                    for (int index = 0; index < prevInputSources.Count && index < hopsComponent.Params.Input.Count; ++index)
                     {
                         hopsComponent.Params.Input[index].RemoveAllSources();
                         foreach (Grasshopper.Kernel.IGH_Param igh_Param in prevInputSources[index])
@@ -212,7 +218,7 @@ namespace DefinitionLibrary.Document
                             {
                                 foreach (int index in compSources[key1][key2][key3])
                                 {
-                                    if (source2.Contains(key1.Params.Input[key2].InstanceGuid))
+                                    if (source2.Contains(key1.Params.Input[key2].InstanceGuid) && index < hopsComponent.Params.Output.Count)
                                         key1.Params.Input[key2].AddSource(hopsComponent.Params.Output[index]);
                                 }
                             }
@@ -227,29 +233,29 @@ namespace DefinitionLibrary.Document
                             param1.RemoveSource(param2);
                         foreach (int key1 in paramSources[param1].Keys)
                         {
-                            foreach (int index in paramSources[param1][key1])
+                            foreach (int index in paramSources[param1][key1].Where(i => i < hopsComponent.Params.Output.Count))
                                 param1.AddSource((Grasshopper.Kernel.IGH_Param)hopsComponent.Params.Output[index]);
                         }
                     }
                 }
                 if (prevInputPivots != null && prevInputPivots.Any<PointF>())
                 {
-                    for (int index = 0; index < prevInputPivots.Count; ++index)
+                    for (int index = 0; index < prevInputPivots.Count && index < hopsComponent.Params.Input.Count; ++index)
                         hopsComponent.Params.Input[index].Attributes.Pivot = prevInputPivots[index];
                 }
                 if (prevInputBounds != null && prevInputBounds.Any<RectangleF>())
                 {
-                    for (int index = 0; index < prevInputBounds.Count; ++index)
+                    for (int index = 0; index < prevInputBounds.Count && index < hopsComponent.Params.Input.Count; ++index)
                         hopsComponent.Params.Input[index].Attributes.Bounds = prevInputBounds[index];
                 }
                 if (prevOutputPivots != null && prevOutputPivots.Any<PointF>())
                 {
-                    for (int index = 0; index < prevOutputPivots.Count; ++index)
+                    for (int index = 0; index < prevOutputPivots.Count && index < hopsComponent.Params.Output.Count; ++index)
                         hopsComponent.Params.Output[index].Attributes.Pivot = prevOutputPivots[index];
                 }
                 if (prevOutputBounds != null && prevOutputBounds.Any<RectangleF>())
                 {
-                    for (int index = 0; index < prevOutputBounds.Count; ++index)
+                    for (int index = 0; index < prevOutputBounds.Count && index < hopsComponent.Params.Output.Count; ++index)
                         hopsComponent.Params.Output[index].Attributes.Bounds = prevOutputBounds[index];
                 }
                 hopsComponent.Locked = false;
@@ -258,6 +264,8 @@ namespace DefinitionLibrary.Document
             }
             catch (Exception ex)
             {
+                hopsComponent.Locked = false;
+                if (logger is FileLogger fileLogger) fileLogger.RestartLogging(fileLogger.FilePath);
                 error = ex.Message;
                 return false;
             }

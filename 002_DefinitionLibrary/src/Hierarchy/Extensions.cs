@@ -827,7 +827,7 @@ public static class Extensions
     });
   }
 
-  public static Tuple<bool, string?> CloneObjectsAndApplyToDoc(this IEnumerable<IGH_DocumentObject> originalObjects, GH_Group referenceGroup, IFileLogger logger, GH_Document? newDoc = null)
+  public static Tuple<bool, string?> CloneObjectsAndApplyToDoc(this IEnumerable<IGH_DocumentObject> originalObjects, GH_Group referenceGroup, IFileLogger logger, out GH_Document? newDoc)
   {
     newDoc = null;
 

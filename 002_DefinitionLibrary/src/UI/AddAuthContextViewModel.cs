@@ -222,7 +222,7 @@ namespace DefinitionLibrary.UI
             get => this.isCustomChecked;
             set
             {
-                if (this.isDefaultChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
+                if (this.isCustomChecked != value && NewContext != null && NewContext.State == AuthState.Authenticated)
                 {
                     NewContext.ResetAuth();
                     this.NewContext = null;

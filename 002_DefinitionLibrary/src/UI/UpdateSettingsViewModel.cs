@@ -455,7 +455,7 @@ namespace DefinitionLibrary.UI
 
 			SaveSettingsToFile();
 			PastedShareableCode = "";
-			if (ghc!.State == AuthState.Authenticated && DefinitionLibrary.Shared.Extensions.Eq(prevClientId, newClientId))
+			if (ghc?.State == AuthState.Authenticated && DefinitionLibrary.Shared.Extensions.Eq(prevClientId, newClientId ?? prevClientId))
 				return;
 			Authenticate();
 		}

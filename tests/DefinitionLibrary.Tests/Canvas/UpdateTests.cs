@@ -82,5 +82,18 @@ namespace DefinitionLibrary.Tests
             Assert.Equal((2, 2, 1), (cluster.ExtractRevision().Version, copy.ExtractRevision().Version, other.ExtractRevision().Version));
             Assert.Equal(2, copy.Document(null).ObjectCount);
         });
+
+        // A Hops holding its definition inside (no path) takes the new one as HopsContainerNode.UpdateDocument hands it on,
+        // here with the tests' null logger, which the write/read step can't stop; the failure must not leave it locked.
+        [Fact]
+        public void AHopsThatFailsToTakeANewDefinitionIsLeftUnlocked() => Ui.Run(() =>
+        {
+            var hops = new Hops.HopsComponent();
+            var canvas = Ui.Document(hops);
+            Assert.False(hops.UpdateDocument(Ui.Document(new Param_ScriptVariable()), canvas, out var error, null));
+            Assert.NotNull(error);
+            Assert.False(hops.Locked);
+            return System.Threading.Tasks.Task.CompletedTask;
+        });
     }
 }
