@@ -684,11 +684,12 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                     {
                         // Check whether the specified version of MetaData is valid in the cache
                         string cachedSha1 = null;
+                        var cacheKey = CacheKey(connIndex, slug);
                         lock (Lock_Cache)
                         {
-                            if ((FileSha1sBySlug.ContainsKey(CacheKey(connIndex, slug))) && (FileSha1sBySlug[CacheKey(connIndex, slug)].Count >= version.Value))
+                            if ((FileSha1sBySlug.ContainsKey(cacheKey)) && (FileSha1sBySlug[cacheKey].Count >= version.Value))
                             {
-                                cachedSha1 = FileSha1sBySlug[CacheKey(connIndex, slug)][version.Value - 1].CommitSha1;
+                                cachedSha1 = FileSha1sBySlug[cacheKey][version.Value - 1].CommitSha1;
                             }
                         }
                         if (string.IsNullOrEmpty(cachedSha1))
@@ -983,22 +984,23 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
             List<FileSha1Details> fileSha1List = null;
             DateTime? latestCommitDate = null;
             string error = null;
+            var cacheKey = CacheKey(connIndex, slug);
 
             // Initial cache check with lock
             lock (Lock_Cache)
             {
-                if (FileSha1sBySlug.TryGetValue(CacheKey(connIndex, slug), out cachedItems) && cachedItems != null && cachedItems.Any())
+                if (FileSha1sBySlug.TryGetValue(cacheKey, out cachedItems) && cachedItems != null && cachedItems.Any())
                 {
 
                     // Check if the last API call was made recently
-                    if (LastApiCallTimeBySlug.TryGetValue(CacheKey(connIndex, slug), out DateTime lastApiCallTime) &&
+                    if (LastApiCallTimeBySlug.TryGetValue(cacheKey, out DateTime lastApiCallTime) &&
                         (DateTime.Now - lastApiCallTime) < CacheExpiry)
                     {
                         // Return cached items if the last API call was made within the cache expiry time
                         return new Tuple<bool, List<FileSha1Details>, string>(true, cachedItems.ToList(), null);
                     }
 
-                    latestCommitDate = LatestCommitDateBySlug.ContainsKey(CacheKey(connIndex, slug)) ? (DateTime?)LatestCommitDateBySlug[CacheKey(connIndex, slug)] : null;
+                    latestCommitDate = LatestCommitDateBySlug.ContainsKey(cacheKey) ? (DateTime?)LatestCommitDateBySlug[cacheKey] : null;
                 }
             }
 
@@ -1046,11 +1048,11 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                         try
                         {
                             // Atomically update the cache
-                            bool retrievedItemsUpdate = FileSha1sBySlug.Upsert(CacheKey(connIndex, slug), filteredCommits);
+                            bool retrievedItemsUpdate = FileSha1sBySlug.Upsert(cacheKey, filteredCommits);
                             if (latestCommitDateTemp != null)
                             {
-                                bool latestCommitDateUpdate = LatestCommitDateBySlug.Upsert(CacheKey(connIndex, slug), latestCommitDateTemp.Value);
-                                bool lastApiCallUpdate = LastApiCallTimeBySlug.Upsert(CacheKey(connIndex, slug), DateTime.Now);
+                                bool latestCommitDateUpdate = LatestCommitDateBySlug.Upsert(cacheKey, latestCommitDateTemp.Value);
+                                bool lastApiCallUpdate = LastApiCallTimeBySlug.Upsert(cacheKey, DateTime.Now);
 
 
                                 if (!retrievedItemsUpdate || !latestCommitDateUpdate || !lastApiCallUpdate)
@@ -1188,11 +1190,12 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 {
                     // Check whether the specified version of MetaData is valid in the cache
                     string cachedSha1 = null;
+                    var cacheKey = CacheKey(connectionIndex, slug);
                     lock (Lock_Cache)
                     {
-                        if ((FileSha1sBySlug.ContainsKey(CacheKey(connectionIndex, slug))) && (FileSha1sBySlug[CacheKey(connectionIndex, slug)].Count >= version))
+                        if ((FileSha1sBySlug.ContainsKey(cacheKey)) && (FileSha1sBySlug[cacheKey].Count >= version))
                         {
-                            cachedSha1 = FileSha1sBySlug[CacheKey(connectionIndex, slug)][version - 1].CommitSha1;
+                            cachedSha1 = FileSha1sBySlug[cacheKey][version - 1].CommitSha1;
                         }
                     }
                     if (string.IsNullOrEmpty(cachedSha1))
@@ -1271,11 +1274,12 @@ query ($repoName: String!, $owner: String!, $filePath: String!, $first: Int!, $s
                 {
                     // Check whether the specified version of MetaData is valid in the cache
                     string cachedSha1 = null;
+                    var cacheKey = CacheKey(connIndex, slug);
                     lock (Lock_Cache)
                     {
-                        if ((FileSha1sBySlug.ContainsKey(CacheKey(connIndex, slug))) && (FileSha1sBySlug[CacheKey(connIndex, slug)].Count >= version))
+                        if ((FileSha1sBySlug.ContainsKey(cacheKey)) && (FileSha1sBySlug[cacheKey].Count >= version))
                         {
-                            cachedSha1 = FileSha1sBySlug[CacheKey(connIndex, slug)][version - 1].CommitSha1;
+                            cachedSha1 = FileSha1sBySlug[cacheKey][version - 1].CommitSha1;
                         }
                     }
                     if (string.IsNullOrEmpty(cachedSha1))
